@@ -3,6 +3,7 @@ namespace BridaLin.Core.Access
     public enum UserRole { OPERATOR, SUPERVISOR, ADMIN }
     public enum SessionStatus { ACTIVE, SWITCHED, CLOSED }
     public enum ActivationStatus { PENDING, ACTIVATED, REVOKED }
+    public enum AuditEventType { TERMINAL_ACTIVATED, TERMINAL_REVOKED }
 
     /// <summary>
     /// One supervisor approval: who approved, for which target user, what action and why.

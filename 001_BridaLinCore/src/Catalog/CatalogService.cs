@@ -289,12 +289,12 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             UnitPriceCents: price.PriceCents,
             TotalCents: totalCents,
             IsWeighed: product.IsWeighed,
-            ScannedBarcode: barcode,
-            IsWholesaleTier: isWhole,
-            IsScaleEncoded: false,
-            ScaleLabelDetail: null,
+            BarcodeUsed: barcode,
+            IsWholesalePrice: isWhole,
+            IsScaleBarcode: false,
+            ScaleDetails: null,
             PriceTableVersion: price.PriceTableVersion,
-            InfoStockQuantity: product.InfoStockQuantity
+            StockInfo: product.InfoStockQuantity
         );
     }
 
@@ -353,12 +353,12 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             UnitPriceCents: price.PriceCents,
             TotalCents: totalCents,
             IsWeighed: true,
-            ScannedBarcode: rawBarcode,
-            IsWholesaleTier: false,
-            IsScaleEncoded: true,
-            ScaleLabelDetail: detail,
+            BarcodeUsed: rawBarcode,
+            IsWholesalePrice: false,
+            IsScaleBarcode: true,
+            ScaleDetails: detail,
             PriceTableVersion: price.PriceTableVersion,
-            InfoStockQuantity: product.InfoStockQuantity
+            StockInfo: product.InfoStockQuantity
         );
     }
 

@@ -568,7 +568,7 @@ public sealed class ErpClient : IDisposable
             IssuedAt: Json.Str(d, "issued_at") ?? Json.Str(d, "created_at"),
             TpEmis: Json.Str(d, "tp_emis") ?? "1",
             Total: Json.Dec(d, "total"),
-            Products: totals.ValueKind == JsonValueKind.Object ? Json.Dec(totals, "products") : Json.Dec(d, "total"),
+            ProductsTotal: totals.ValueKind == JsonValueKind.Object ? Json.Dec(totals, "products") : Json.Dec(d, "total"),
             Discount: totals.ValueKind == JsonValueKind.Object ? Json.Dec(totals, "discount") : 0,
             Change: Json.Dec(d, "change"),
             ApproxTaxes: totals.ValueKind == JsonValueKind.Object ? Json.Dec(totals, "approx_taxes") : 0,
@@ -576,7 +576,7 @@ public sealed class ErpClient : IDisposable
             ConsultUrl: Json.Text(d, "consult_url"),
             ConsumerDoc: consumerDoc,
             ContingencyReason: Json.Str(d, "contingency_reason"),
-            StatusReason: Json.Str(d, "xmotivo"),
+            Message: Json.Str(d, "xmotivo"),
             Emitter: emitter, Items: items, Payments: payments,
             PosSaleId: Json.Str(d, "pos_sale_id"),
             SaleNumber: Json.Has(d, "sale_number") ? Json.Long(d, "sale_number") : null);

@@ -54,15 +54,3 @@ public sealed record ErpNfceDocument(
     /// </summary>
     public bool IsContingency => TpEmis == "9";
 }
-
-/// <summary>
-/// Emitter fields are plain strings; nothing in this record checks the document digits or the state
-/// code.
-/// </summary>
-public sealed record ErpNfceEmitter(
-    string Document,           // cpfCnpj
-    string LegalName,
-    string TaxProfile,         // RT_LUCRO_PRESUMIDO etc.
-    string ConfigurablePisCofins,
-    string State,
-    string City);

@@ -369,7 +369,7 @@ public sealed class ErpPdv : IDisposable
     /// The ID comes from the local database identity, so it stays the same across restarts and
     /// server changes.
     /// </summary>
-    public string DeviceId => "pc-" + database.Identity().deviceId.Replace("-", "");
+    public string DeviceId => "pc-" + database.Identity().DeviceKey.Replace("-", "");
     public string DeviceName => (Environment.MachineName ?? "").Trim();
 
     public Erp.ErpFrontState? Front { get; private set; }

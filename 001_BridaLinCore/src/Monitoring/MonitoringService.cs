@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using BridaLin.Core.Access;
+using BridaLin.Core.Finance;
 using BridaLin.Core.Storage;
 
 namespace BridaLin.Core.Monitoring;
@@ -75,7 +77,7 @@ public sealed class MonitoringService
             var sId = reader.IsDBNull(9) ? null : reader.GetString(9);
             // A terminal with no open shift gets NULL here from the LEFT JOIN, which reads as
             // closed.
-            var sOpen = !reader.IsDBNull(10) && reader.GetString(10) == CashShiftStatus.OPEN.ToString();
+            var sOpen = !reader.IsDBNull(10) && reader.GetString(10) == ShiftStatus.OPEN.ToString();
             // Terminals without a sync_metrics row report zero backlog, zero lag and zero
             // failures. That keeps them out of ALERT.
             var pend = reader.IsDBNull(11) ? 0 : reader.GetInt32(11);
@@ -120,6 +122,19 @@ public sealed class MonitoringService
                 transCount = reader.GetInt32(0);
                 totalSales = reader.GetInt64(1);
             }
+        }
+
+        int itemsSold = 0;
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = @"
+    SELECT COALESCE(SUM(si.quantity), 0)
+    FROM sale_items si
+    JOIN sales s ON s.id = si.sale_id
+    JOIN terminals t ON t.id = s.terminal_id
+    WHERE t.company_id = @cid;";
+            cmd.Parameters.AddWithValue("@cid", companyId);
+            itemsSold = (int)Convert.ToDecimal(cmd.ExecuteScalar());
         }
 
         long unsynced = 0;
@@ -195,15 +210,15 @@ public sealed class MonitoringService
         }
 
         return new CompanyFinancialOverview(
-            TotalSalesCents: totalSales,
-            UnsyncedSalesCents: unsynced,
-            TransactionCount: transCount,
-            AverageTicketCents: transCount > 0 ? totalSales / transCount : 0,
-            DiscountTotalCents: 0,
-            RefundedSalesCents: refunded,
-            MethodsBreakdown: methods,
-            CashShiftsOpen: openShifts,
-            ContingencyInvoices: contingency
+            ConfirmedSalesCents: totalSales,
+            PendingSalesCents: unsynced,
+            TotalSalesCount: transCount,
+            TotalItemsSold: itemsSold,
+            TotalDiscountsCents: 0,
+            TotalReturnsCents: refunded,
+            PaymentMethodsBreakdown: methods,
+            OpenShiftsCount: openShifts,
+            PendingFiscalCount: contingency
         );
     }
 
@@ -263,7 +278,7 @@ public sealed class MonitoringService
     UPDATE terminal_registrations
     SET activation_status = @act, updated_at = @now
     WHERE terminal_id = @t;";
-        cmd.Parameters.AddWithValue("@act", active ? TerminalStatus.ACTIVATED.ToString() : TerminalStatus.REVOKED.ToString());
+        cmd.Parameters.AddWithValue("@act", active ? ActivationStatus.ACTIVATED.ToString() : ActivationStatus.REVOKED.ToString());
         cmd.Parameters.AddWithValue("@now", Now);
         cmd.Parameters.AddWithValue("@t", terminalId);
         cmd.ExecuteNonQuery();

@@ -217,7 +217,7 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             Promotion? appliedPromo = null;
 
             // 1. Checa promoção "Leve N Pague M" (PASSO 5.3)
-            var nLevelPromo = nLevelPromos.FirstOrDefault(p => p.TargetType == PromotionTargetType.ITEM && p.TargetId == item.ProductId);
+            var nLevelPromo = nLevelPromos.FirstOrDefault(p => p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId);
             // The TakeN > PayM guard skips rules that would free zero or fewer units. It also
             // keeps TakeN at least 1 whenever PayM is not negative, so the division below never
             // divides by zero.
@@ -235,7 +235,7 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             {
                 // 2. Checa Promoção por Item ou Seção
                 var directPromo = allPromos.FirstOrDefault(p => 
-                    (p.TargetType == PromotionTargetType.ITEM && p.TargetId == item.ProductId) ||
+                    (p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId) ||
                     (p.TargetType == PromotionTargetType.SECTION && p.TargetId == item.Section));
 
                 if (directPromo is not null)

@@ -1,25 +1,5 @@
 namespace BridaLin.Core.Promotions;
 
-public enum PromotionType
-{
-    PERCENT_DISCOUNT,
-    AMOUNT_DISCOUNT,
-    FIXED_PRICE,
-    NXM_PROMO,
-    CART_PERCENT,
-    CART_AMOUNT
-}
-
-public enum PromotionTargetType
-{
-    ALL,
-    PRODUCT,
-    PRODUCT_GROUP,
-    CATEGORY,
-    FLAVOR,
-    COMPLEMENT_GROUP
-}
-
 /// <summary>
 /// Money fields are whole cents held in long. DaysOfWeekMask defaults to 127, binary 1111111, so
 /// all seven day bits are set.

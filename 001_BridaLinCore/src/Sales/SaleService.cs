@@ -358,7 +358,7 @@ public sealed class SaleService
         while (r.Read())
         {
             res.Add(new SuspendedSaleSummary(
-                SaleId: r.GetString(0),
+                Id: r.GetString(0),
                 TerminalId: r.GetString(1),
                 OperatorId: r.GetString(2),
                 CustomerDocument: r.IsDBNull(3) ? null : r.GetString(3),
@@ -452,7 +452,7 @@ public sealed class SaleService
             .Select(i => new BridaLin.Core.Offline.SaleLine(
                 ProductId: i.ProductId,
                 Quantity: (int)Math.Round(i.Quantity, MidpointRounding.AwayFromZero),
-                UnitPriceCents: i.UnitPriceCents
+                UnitCents: i.UnitPriceCents
             ))
             .ToArray();
 
@@ -462,7 +462,7 @@ public sealed class SaleService
             ShiftId: sale.ShiftId,
             OperatorId: sale.OperatorId,
             PaymentId: paymentId,
-            PaymentMethod: paymentMethod,
+            Method: paymentMethod,
             Items: offlineItems
         );
 

@@ -35,6 +35,7 @@ public sealed class CashPaymentAdapter : IPaymentAdapter
                 CardBrand: CardBrand.UNKNOWN,
                 MaskedCardNumber: null,
                 QrCodePayload: null,
+                QrCodeBase64Image: null,
                 ErrorMessage: $"Valor entregue (R$ {(decimal)received / 100m:N2}) é menor que o valor a pagar (R$ {(decimal)request.AmountCents / 100m:N2}).",
                 PaidAmountCents: 0,
                 ChangeCents: 0));
@@ -56,6 +57,7 @@ public sealed class CashPaymentAdapter : IPaymentAdapter
             CardBrand: CardBrand.UNKNOWN,
             MaskedCardNumber: null,
             QrCodePayload: null,
+            QrCodeBase64Image: null,
             ErrorMessage: null,
             PaidAmountCents: request.AmountCents,
             ChangeCents: change));
@@ -77,6 +79,7 @@ public sealed class CashPaymentAdapter : IPaymentAdapter
             CardBrand: CardBrand.UNKNOWN,
             MaskedCardNumber: null,
             QrCodePayload: null,
+            QrCodeBase64Image: null,
             ErrorMessage: null,
             PaidAmountCents: amountCents,
             ChangeCents: 0));

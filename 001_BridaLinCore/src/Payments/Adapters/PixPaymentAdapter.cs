@@ -37,6 +37,7 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
                 CardBrand: CardBrand.UNKNOWN,
                 MaskedCardNumber: null,
                 QrCodePayload: null,
+                QrCodeBase64Image: null,
                 ErrorMessage: "Transação Pix indisponível em modo offline. O Banco Central exige confirmação em tempo real.",
                 PaidAmountCents: 0,
                 ChangeCents: 0));
@@ -60,6 +61,7 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
             CardBrand: CardBrand.UNKNOWN,
             MaskedCardNumber: null,
             QrCodePayload: qrPayload,
+            QrCodeBase64Image: null,
             ErrorMessage: null,
             PaidAmountCents: request.AmountCents,
             ChangeCents: 0));
@@ -82,6 +84,7 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
                 CardBrand: CardBrand.UNKNOWN,
                 MaskedCardNumber: null,
                 QrCodePayload: null,
+                QrCodeBase64Image: null,
                 ErrorMessage: "Estorno Pix indisponível em modo offline.",
                 PaidAmountCents: 0,
                 ChangeCents: 0));
@@ -100,6 +103,7 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
             CardBrand: CardBrand.UNKNOWN,
             MaskedCardNumber: null,
             QrCodePayload: null,
+            QrCodeBase64Image: null,
             ErrorMessage: null,
             PaidAmountCents: amountCents,
             ChangeCents: 0));

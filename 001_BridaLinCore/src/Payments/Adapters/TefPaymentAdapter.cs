@@ -1,6 +1,3 @@
-using BridaLin.Core.Payments.Models;
-using BridaLin.Core.Payments.Interfaces;
-
 namespace BridaLin.Core.Payments.Adapters;
 
 /// <summary>
@@ -54,19 +51,19 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
             // Refusals are not stored under the key, so the same key can still be approved once
             // the terminal is back online.
             return Task.FromResult(new PaymentResponse(
-                Approved: false,
+                Success: false,
                 Status: PaymentStatus.REJECTED,
                 TransactionId: null,
                 Nsu: null,
                 AuthorizationCode: null,
-                TerminalSerial: "TEF_DEDICADO",
+                ProviderName: "TEF_DEDICADO",
                 AcquirerName: _defaultAcquirer,
                 CardBrand: CardBrand.UNKNOWN,
-                LastFourDigits: null,
-                CardHolder: null,
-                ReceiptText: null,
-                Message: "Transação TEF/Cartão indisponível em modo offline sem contingência pré-autorizada pelo adquirente.",
-                AmountCents: 0,
+                MaskedCardNumber: null,
+                QrCodePayload: null,
+                QrCodeBase64Image: null,
+                ErrorMessage: "Transação TEF/Cartão indisponível em modo offline sem contingência pré-autorizada pelo adquirente.",
+                PaidAmountCents: 0,
                 ChangeCents: 0));
         }
 
@@ -91,19 +88,19 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
         var transactionId = "TEF-" + nsu;
 
         var response = new PaymentResponse(
-            Approved: true,
+            Success: true,
             Status: PaymentStatus.CONFIRMED,
             TransactionId: transactionId,
             Nsu: nsu,
             AuthorizationCode: authCode,
-            TerminalSerial: "TEF_MODERNO",
+            ProviderName: "TEF_MODERNO",
             AcquirerName: _defaultAcquirer,
             CardBrand: brand,
-            LastFourDigits: cardHolder,
-            CardHolder: null,
-            ReceiptText: null,
-            Message: null,
-            AmountCents: request.AmountCents,
+            MaskedCardNumber: cardHolder,
+            QrCodePayload: null,
+            QrCodeBase64Image: null,
+            ErrorMessage: null,
+            PaidAmountCents: request.AmountCents,
             ChangeCents: 0);
 
         if (!string.IsNullOrWhiteSpace(request.IdempotencyKey))
@@ -126,19 +123,19 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
         if (!isOnlineProbe() && !_allowOfflineContingency)
         {
             return Task.FromResult(new PaymentResponse(
-                Approved: false,
+                Success: false,
                 Status: PaymentStatus.REJECTED,
                 TransactionId: transactionId,
                 Nsu: nsu,
                 AuthorizationCode: null,
-                TerminalSerial: "TEF_DEDICADO",
+                ProviderName: "TEF_DEDICADO",
                 AcquirerName: _defaultAcquirer,
                 CardBrand: CardBrand.UNKNOWN,
-                LastFourDigits: null,
-                CardHolder: null,
-                ReceiptText: null,
-                Message: "Cancelamento TEF indisponível em modo offline.",
-                AmountCents: 0,
+                MaskedCardNumber: null,
+                QrCodePayload: null,
+                QrCodeBase64Image: null,
+                ErrorMessage: "Cancelamento TEF indisponível em modo offline.",
+                PaidAmountCents: 0,
                 ChangeCents: 0));
         }
 
@@ -149,19 +146,19 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
         var cancelNsu = cancelNsuLong.ToString("D8");
 
         var response = new PaymentResponse(
-            Approved: true,
+            Success: true,
             Status: PaymentStatus.CANCELLED,
             TransactionId: "CNC-" + transactionId,
             Nsu: cancelNsu,
             AuthorizationCode: "CANC-" + nsu,
-            TerminalSerial: "TEF_MODERNO",
+            ProviderName: "TEF_MODERNO",
             AcquirerName: _defaultAcquirer,
             CardBrand: CardBrand.UNKNOWN,
-            LastFourDigits: null,
-            CardHolder: null,
-            ReceiptText: null,
-            Message: null,
-            AmountCents: amountCents,
+            MaskedCardNumber: null,
+            QrCodePayload: null,
+            QrCodeBase64Image: null,
+            ErrorMessage: null,
+            PaidAmountCents: amountCents,
             ChangeCents: 0);
 
         return Task.FromResult(response);
