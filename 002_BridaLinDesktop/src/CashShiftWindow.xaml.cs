@@ -74,7 +74,7 @@ public partial class CashShiftWindow : Window
 
     private System.ValueTuple<int, bool> Layout()
     {
-        var p = App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.Printer);
+        var p = App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER);
         // Widths from 1 to 47 are used as they are. Zero, negative, 48 or more, or no printer
         // config all give 48. Auto cut defaults to on.
         int cols = p?.PaperWidthCols is > 0 and < 48 ? p.PaperWidthCols : 48;
@@ -84,7 +84,7 @@ public partial class CashShiftWindow : Window
     // Envia a folha deste caixa para a impressora do PDV e devolve o aviso de falha, se houver.
     private string? Print(byte[] data, string description)
     {
-        var config = App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.Printer);
+        var config = App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER);
         // Null means the print succeeded.
         return App.Peripherals!.PrintRawBytes(config, data, description) ? null : App.Peripherals!.LastPrintError;
     }
@@ -100,7 +100,7 @@ public partial class CashShiftWindow : Window
             Say("Abrindo o seu caixa no Central Gestão...");
             await Pdv.OpenCashAsync(cents / 100m);
             // A drawer failure is ignored because the session is already open on the server.
-            try { App.Peripherals!.OpenCashDrawer(App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.CashDrawer), App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.Printer)); } catch { }
+            try { App.Peripherals!.OpenCashDrawer(App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.CASH_DRAWER), App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER)); } catch { }
             Show(Pdv.Front);
             Say("Seu caixa está aberto com fundo de troco de " + Ui.Money(cents) + ". Bom trabalho!");
         }
@@ -130,7 +130,7 @@ public partial class CashShiftWindow : Window
             // warning, and the movement stays recorded.
             var (cols, cut) = Layout();
             string? warning = Print(ErpReceipts.CashMovement(Pdv.CompanyName ?? "", Pdv.BranchName ?? "", Pdv.TerminalName ?? "", Pdv.UserName ?? "", withdrawal, cents / 100m, reason, authorizedBy, cols, cut), withdrawal ? "Sangria" : "Suprimento");
-            try { App.Peripherals!.OpenCashDrawer(App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.CashDrawer), App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.Printer)); } catch { }
+            try { App.Peripherals!.OpenCashDrawer(App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.CASH_DRAWER), App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER)); } catch { }
             MovementAmountBox.Clear(); MovementReasonBox.Clear();
             Say((withdrawal ? "Sangria" : "Suprimento") + " de " + Ui.Money(cents) + " registrado no Central Gestão." + (warning is null ? "" : " Impressão: " + warning), warning is not null);
         }

@@ -155,7 +155,10 @@ public partial class CheckoutWindow : Window
             var resolved = Pdv.ResolveItem(barcode, quantity);  // descobre se e de peso para perguntar/ler a balança
             if (resolved.IsWeighed && resolved.ScaleDetails == null && !weightTyped)
             {
-                var reading = Peripherals.ReadScaleWeight(Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.Scale), BridaLin.Core.Peripherals.ScaleProtocol.Auto);
+                // The scale is read with the protocol the Peripherals window saved in its Model.
+                var scale = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.SCALE);
+                Enum.TryParse(scale?.Model, out BridaLin.Core.Peripherals.ScaleProtocol protocol);
+                var reading = Peripherals.ReadScaleWeight(scale, protocol);
                 // A failed or zero reading falls back to typed weight. Cancelling or unparseable
                 // text aborts without adding the item.
                 if (reading.Success && reading.WeightKg > 0) quantity = reading.WeightKg;
@@ -181,7 +184,8 @@ public partial class CheckoutWindow : Window
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
-        switch (e.Key)
+        // F10 is the menu key, so WPF reports it as Key.System with the key in SystemKey.
+        switch (e.Key == Key.System && e.SystemKey == Key.F10 ? Key.F10 : e.Key)
         {
             case Key.F2: SearchClick(sender, e); break;
             case Key.F3: ChangeQtyClick(sender, e); break;
@@ -208,7 +212,7 @@ public partial class CheckoutWindow : Window
     {
         // No prompt while a payment is finishing, when nothing is active, or when the sale is no
         // longer Open.
-        if (finishing || sale.ActiveItemCount == 0 || sale.Status != SaleStatus.Open) return;
+        if (finishing || sale.ActiveItemCount == 0 || sale.Status != SaleStatus.OPEN) return;
         var choice = MessageBox.Show("Há uma venda em andamento.\n\nSim = suspender a venda (retoma depois com F6)\nNão = continuar vendendo", "Sair do caixa", MessageBoxButton.YesNo, MessageBoxImage.Question);
         // Yes suspends the sale and lets the window close. No keeps the checkout open.
         if (choice == MessageBoxResult.Yes) Pdv.Suspend(sale, customer, consumerDoc);
@@ -410,7 +414,9 @@ public partial class CheckoutWindow : Window
 
     private void ScaleCaptureClick(object sender, RoutedEventArgs e)
     {
-        var reading = Peripherals.ReadScaleWeight(Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.Scale), BridaLin.Core.Peripherals.ScaleProtocol.Auto);
+        var scale = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.SCALE);
+        Enum.TryParse(scale?.Model, out BridaLin.Core.Peripherals.ScaleProtocol protocol);
+        var reading = Peripherals.ReadScaleWeight(scale, protocol);
         if (reading.Success && reading.WeightKg > 0)
         {
             BarcodeInputBox.Text = reading.WeightKg.ToString("0.000", CultureInfo.InvariantCulture) + "*";
@@ -423,7 +429,7 @@ public partial class CheckoutWindow : Window
 
     private (int Cols, bool Cut) PrinterLayout()
     {
-        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.ThermalPrinter);
+        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.PRINTER);
         // Configured widths from 1 to 47 are used. Anything else, or no printer config, gives 48
         // columns. Auto-cut defaults to on.
         return (printer?.PaperWidthCols is { } cols && cols is > 0 and < 48 ? cols : 48, printer?.AutoCutPaper ?? true);
@@ -431,14 +437,14 @@ public partial class CheckoutWindow : Window
 
     private string? Print(byte[] data, string description)
     {
-        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.ThermalPrinter);
+        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.PRINTER);
         // Returns null on success, otherwise the peripheral's last print error text.
         return Peripherals.PrintRawBytes(printer, data, description) ? null : Peripherals.LastPrintError;
     }
 
     private bool DrawerByPrinter()
     {
-        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.ThermalPrinter);
+        var printer = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.PRINTER);
         // When this is true the receipt itself kicks the drawer. Otherwise the drawer is opened
         // separately after printing.
         return printer != null && printer.IsEnabled && printer.AutoOpenDrawerOnCash;
@@ -543,9 +549,9 @@ public partial class CheckoutWindow : Window
             // already open.
             if (hasCash && !drawer)
             {
-                try { Peripherals.OpenCashDrawer(Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.CashDrawer)); } catch { }
+                try { Peripherals.OpenCashDrawer(Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.CASH_DRAWER), Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.PRINTER)); } catch { }
             }
-            try { Peripherals.UpdateCustomerDisplay("OBRIGADO PELA PREFERÊNCIA!", "TROCO: " + change, Ui.Money(queued.TotalCents)); } catch { }
+            try { Peripherals.UpdateCustomerDisplay("OBRIGADO PELA PREFERÊNCIA!", "TROCO: " + change, Ui.Money(queued.TotalCents), change); } catch { }
             // StartNewSale writes its own greeting to the feedback area, so it must run before the
             // final Feedback or it would overwrite the outcome message.
             StartNewSale();

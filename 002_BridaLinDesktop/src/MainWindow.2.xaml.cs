@@ -107,7 +107,7 @@ public partial class MainWindow : Window
     private async Task<bool> EnsurePasswordAsync()
     {
         if (!Pdv.NeedsPassword) return true;
-        var login = new LoginWindow(passwordOnly: true) { Owner = this };
+        var login = new LoginWindow(reauthenticate: true) { Owner = this };
         var ok = login.ShowDialog() == true;
         RefreshHeader();
         // Sending is skipped while the password is expired, so the queue is flushed as soon as it

@@ -246,7 +246,7 @@ internal sealed class ProductSearchDialog
     private void Reload()
     {
         list.ItemsSource = App.Pdv.SearchProducts(query.Text, 60)
-            .Select(p => new Row(p.Id, p.Name, p.Unit, Ui.Money(p.Price), p.Code)).ToList();
+            .Select(p => new Row(p.id, p.desc, p.unit, Ui.Money(p.priceCents), p.barcode)).ToList();
         // The first hit is preselected so Enter launches it directly.
         if (list.Items.Count > 0) list.SelectedIndex = 0;
     }

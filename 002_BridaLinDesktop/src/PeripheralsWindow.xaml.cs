@@ -30,7 +30,7 @@ public partial class PeripheralsWindow : Window
     private void LoadConfigurations()
     {
         // Printer
-        var printerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.Printer);
+        var printerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.PRINTER);
         if (printerConfig != null)
         {
             SelectComboItem(CmbPrinterBrand, printerConfig.Brand);
@@ -46,7 +46,7 @@ public partial class PeripheralsWindow : Window
         }
 
         // Scale
-        var scaleConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.Scale);
+        var scaleConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.SCALE);
         if (scaleConfig != null)
         {
             SelectComboItem(CmbScaleProtocol, scaleConfig.Model);
@@ -85,8 +85,8 @@ public partial class PeripheralsWindow : Window
         var config = new PeripheralConfigRecord(
             Id: $"CFG-PRN-{_terminalId}",
             TerminalId: _terminalId,
-            Type: PeripheralType.Printer,
-            Name: $"Impressora {brand}",
+            Type: PeripheralType.PRINTER,
+            DeviceName: $"Impressora {brand}",
             Brand: brand,
             Model: brand,
             PortType: portType,
@@ -98,7 +98,7 @@ public partial class PeripheralsWindow : Window
             PaperWidthCols: cols,
             AutoCutPaper: ChkAutoCut.IsChecked ?? false,
             AutoOpenDrawerOnCash: ChkAutoDrawer.IsChecked ?? false,
-            IsActive: true
+            IsEnabled: true
         );
 
         _peripheralService.SaveConfig(config);
@@ -118,8 +118,8 @@ public partial class PeripheralsWindow : Window
         var config = new PeripheralConfigRecord(
             Id: $"CFG-PRN-{_terminalId}",
             TerminalId: _terminalId,
-            Type: PeripheralType.Printer,
-            Name: $"Impressora {brand}",
+            Type: PeripheralType.PRINTER,
+            DeviceName: $"Impressora {brand}",
             Brand: brand,
             Model: brand,
             PortType: portType,
@@ -131,7 +131,7 @@ public partial class PeripheralsWindow : Window
             PaperWidthCols: cols,
             AutoCutPaper: ChkAutoCut.IsChecked ?? false,
             AutoOpenDrawerOnCash: ChkAutoDrawer.IsChecked ?? false,
-            IsActive: true
+            IsEnabled: true
         );
 
         var rawBytes = EscPosPrinter.BuildHardwareTestReceipt(config, cols);
@@ -158,8 +158,8 @@ public partial class PeripheralsWindow : Window
         var config = new PeripheralConfigRecord(
             Id: $"CFG-SCL-{_terminalId}",
             TerminalId: _terminalId,
-            Type: PeripheralType.Scale,
-            Name: $"Balança {brand}",
+            Type: PeripheralType.SCALE,
+            DeviceName: $"Balança {brand}",
             Brand: brand.Split('_')[0],
             Model: brand,
             PortType: portType,
@@ -171,7 +171,7 @@ public partial class PeripheralsWindow : Window
             PaperWidthCols: 48,
             AutoCutPaper: true,
             AutoOpenDrawerOnCash: true,
-            IsActive: true
+            IsEnabled: true
         );
 
         _peripheralService.SaveConfig(config);
@@ -191,7 +191,7 @@ public partial class PeripheralsWindow : Window
         // The comma is swapped for a dot so that both "1,250" and "1.250" parse as 1.250 under the
         // invariant culture. Blank or unparsable input, or a non-simulator port, leaves the static
         // simulated weight at its earlier value.
-        if (portType == CommunicationPortType.Simulator && decimal.TryParse(TxtSimulatedWeight.Text.Replace(',', '.').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var simWeight))
+        if (portType == CommunicationPortType.SIMULATOR && decimal.TryParse(TxtSimulatedWeight.Text.Replace(',', '.').Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var simWeight))
         {
             // This is a static property, so the value is shared by every PeripheralService user,
             // not only this window.
@@ -201,8 +201,8 @@ public partial class PeripheralsWindow : Window
         var config = new PeripheralConfigRecord(
             Id: $"CFG-SCL-{_terminalId}",
             TerminalId: _terminalId,
-            Type: PeripheralType.Scale,
-            Name: $"Balança {brand}",
+            Type: PeripheralType.SCALE,
+            DeviceName: $"Balança {brand}",
             Brand: brand.Split('_')[0],
             Model: brand,
             PortType: portType,
@@ -214,7 +214,7 @@ public partial class PeripheralsWindow : Window
             PaperWidthCols: 48,
             AutoCutPaper: true,
             AutoOpenDrawerOnCash: true,
-            IsActive: true
+            IsEnabled: true
         );
 
         var reading = _peripheralService.ReadScaleWeight(config, protocol);
@@ -240,9 +240,9 @@ public partial class PeripheralsWindow : Window
 
     private void TestDrawerClick(object sender, RoutedEventArgs e)
     {
-        var printerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.Printer);
+        var printerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.PRINTER);
         // This window never saves a CashDrawer config, so this lookup can return null.
-        var drawerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.CashDrawer);
+        var drawerConfig = _peripheralService.GetConfig(_terminalId, PeripheralType.CASH_DRAWER);
 
         var success = _peripheralService.OpenCashDrawer(drawerConfig, printerConfig);
         if (success)

@@ -67,7 +67,7 @@ public partial class SalesWindow : Window
 
     private (int Width, bool AutoCut) Layout()
     {
-        var config = App.Peripherals.GetConfig(App.DeviceKey, PeripheralType.Printer);
+        var config = App.Peripherals.GetConfig(App.DeviceKey, PeripheralType.PRINTER);
         // Only a configured width from 1 to 47 columns is used; anything else, or no printer
         // config, falls back to 48. For example, 32 stays 32, while 0 or 80 becomes 48. With no
         // config, auto-cut defaults to on.
@@ -77,7 +77,7 @@ public partial class SalesWindow : Window
 
     private string? Print(byte[] data, string description)
     {
-        var config = App.Peripherals.GetConfig(App.DeviceKey, PeripheralType.Printer);
+        var config = App.Peripherals.GetConfig(App.DeviceKey, PeripheralType.PRINTER);
         return App.Peripherals.PrintRawBytes(config, data, description)
             ? null
             : App.Peripherals.LastPrintError;
@@ -125,7 +125,7 @@ public partial class SalesWindow : Window
                 var (width, cut) = Layout();
                 // The row still holds the state from before this issue. Any earlier NFC-e status
                 // means the document was already issued, so it prints as a reprint.
-                var problem = Print(ErpReceipts.Nfce(document, width, cut, false, reprint: row.Sale.NfceStatus != null),
+                var problem = Print(ErpReceipts.Nfce(document, width, cut, false, via2: row.Sale.NfceStatus != null),
                     $"NFC-e {document.Number}");
                 Say($"NFC-e nº {document.Number}: {document.StatusLabel}." +
                     (problem != null ? " Impressão: " + problem : ""), warn: problem != null);
@@ -246,7 +246,7 @@ public partial class SalesWindow : Window
         try
         {
             Say("Cancelando no Central Gestão...");
-            await Pdv.CancelSaleAsync(row.LocalId, input.InputText, refunded: refund, supervisorToken: supervisorToken);
+            await Pdv.CancelSaleAsync(row.LocalId, input.InputText, refundConfirmed: refund, token: supervisorToken);
             Say($"Venda nº {row.Number} cancelada no Central Gestão" + (needsFiscal ? " (NFC-e cancelada)." : "."));
         }
         catch (Exception ex)
