@@ -217,11 +217,9 @@ WHERE company_id=$c AND branch_id=$b",
 
             // Number comes from the caller's config, not from the stored counter. The UPDATE below
             // only adds one to the stored value, so each call needs a freshly read config or the
-            // same number is issued again. InvoiceId takes the first 20 characters of the access
-            // key, so the key must have at least 20 characters, and keys sharing that prefix map
-            // to the same id.
+            // same number is issued again. InvoiceId is made from the whole access key.
             var result = new FiscalInvoiceResult(
-                InvoiceId: "NFC-" + accessKey.Substring(0, 20),
+                InvoiceId: "NFC-" + accessKey,
                 AccessKey: accessKey,
                 Series: input.Config.AllocatedSeries,
                 Number: input.Config.NextInvoiceNumber,

@@ -308,10 +308,10 @@ public sealed class PeripheralService
         }
 
         // A missing, disabled or simulator drawer reports success without touching hardware.
-        // "TERM-LOCAL" is logged when there is no drawer config.
+        // With no drawer config it is logged under the local terminal (the identity's DeviceKey).
         if (drawerConfig == null || !drawerConfig.IsEnabled || drawerConfig.PortType == CommunicationPortType.SIMULATOR)
         {
-            LogAction(drawerConfig?.TerminalId ?? "TERM-LOCAL", PeripheralType.CASH_DRAWER, "DRAWER_OPEN_SIMULATED", true, "[SIMULADOR] Gaveta acionada.");
+            LogAction(drawerConfig?.TerminalId ?? _database.Identity().DeviceKey, PeripheralType.CASH_DRAWER, "DRAWER_OPEN_SIMULATED", true, "[SIMULADOR] Gaveta acionada.");
             return true;
         }
 

@@ -100,6 +100,9 @@ public sealed class SyncEngine
                 return new SyncBatchResult(0, 0, 0, 0, 0, null);
             }
 
+            oldestPendingTs = (long)Sql.Value(connection, tx,
+                "SELECT MIN(created_at) FROM sync_events WHERE state IN ('PENDENTE','ERRO','SINCRONIZANDO');")!;
+
             // Marcar como SINCRONIZANDO com lease curta (90s)
             foreach (var item in pendingItems)
             {
