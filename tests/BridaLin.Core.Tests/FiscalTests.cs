@@ -84,8 +84,10 @@ public class FiscalTests
         var bytes = EscPosPrinter.BuildDanfeEscPos(danfe);
         Assert.Equal(EscPosPrinter.CmdInit, bytes[..2]);
         Assert.Equal(EscPosPrinter.CmdCutPaper, bytes[^4..]);
-        var bold = Encoding.Latin1.GetString([.. EscPosPrinter.CmdBoldOn, .. Encoding.Latin1.GetBytes("VALOR TOTAL A PAGAR:")]);
-        Assert.Contains(bold, Encoding.Latin1.GetString(bytes));
+        // The centred title and the total are printed in bold.
+        var text = Encoding.Latin1.GetString(bytes);
+        Assert.Contains("\u001BE\u0001" + new string(' ', 18) + "DANFE NFC-e\n\u001BE\u0000", text);
+        Assert.Contains("\u001BE\u0001VALOR TOTAL A PAGAR:", text);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public static class EscPosPrinter
         while ((line = sr.ReadLine()) != null)
         {
             // Apply simple heuristic highlighting
-            if (line.StartsWith("DANFE NFC-e") || line.Contains("VALOR TOTAL A PAGAR") || line.Contains("EMITIDA EM CONTINGÊNCIA"))
+            if (line.TrimStart().StartsWith("DANFE NFC-e") || line.Contains("VALOR TOTAL A PAGAR") || line.Contains("EMITIDA EM CONTINGÊNCIA"))
             {
                 // Bold is turned off after every emphasised line so it does not spread into the
                 // lines that follow.
