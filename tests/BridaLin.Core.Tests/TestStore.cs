@@ -62,6 +62,10 @@ internal sealed class TestStore : IDisposable
 
     public UserSession Session() => new AccessService(Database).GetActiveSession(Terminal)!;
 
+    /// <summary>The supervisor's approval as the till builds it once SUP-1 has confirmed.</summary>
+    public static SupervisorAuthorization Approval(string action) => new("AUT-" + action, Terminal, Supervisor,
+        "Carlos Supervisor", Operator, action, "Autorizado no caixa", DateTimeOffset.UtcNow.ToUnixTimeSeconds(), "{}");
+
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

@@ -47,7 +47,7 @@ public sealed class OfflineStore
         if (Sql.Value(db, tx, "SELECT total_cents FROM sales WHERE id=$id", ("$id", request.Id)) is long stored)
             return new SaleResult(request.Id, stored, true);
 
-        long total = request.Items.Sum(i => i.Quantity * i.UnitCents);
+        long total = request.Items.Sum(i => (long)decimal.Round(i.Quantity * i.UnitCents, 0, MidpointRounding.AwayFromZero)) - request.DiscountCents;
         Sql.Run(db, tx, """
             INSERT INTO sales(id, terminal_id, shift_id, operator_id, total_cents, created_at)
             VALUES($id, $t, $s, $op, $total, $now)

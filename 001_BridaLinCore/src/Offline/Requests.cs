@@ -1,7 +1,7 @@
 namespace BridaLin.Core.Offline;
 
-public sealed record SaleLine(string ProductId, int Quantity, long UnitCents);
-public sealed record SaleRequest(string Id, string TerminalId, string ShiftId, string OperatorId, string PaymentId, string Method, SaleLine[] Items);
+public sealed record SaleLine(string ProductId, decimal Quantity, long UnitCents);
+public sealed record SaleRequest(string Id, string TerminalId, string ShiftId, string OperatorId, string PaymentId, string Method, SaleLine[] Items, long DiscountCents = 0);
 public sealed record SaleResult(string Id, long TotalCents, bool AlreadyRecorded);
 /// <summary>
 /// Id is sent both as the Idempotency-Key header and as eventId in the body.

@@ -451,7 +451,7 @@ public sealed class SaleService
             .Where(i => !i.IsCancelled)
             .Select(i => new BridaLin.Core.Offline.SaleLine(
                 ProductId: i.ProductId,
-                Quantity: (int)Math.Round(i.Quantity, MidpointRounding.AwayFromZero),
+                Quantity: i.Quantity,
                 UnitCents: i.UnitPriceCents
             ))
             .ToArray();
@@ -463,7 +463,8 @@ public sealed class SaleService
             OperatorId: sale.OperatorId,
             PaymentId: paymentId,
             Method: paymentMethod,
-            Items: offlineItems
+            Items: offlineItems,
+            DiscountCents: sale.TotalDiscountCents
         );
 
         // If RecordSale throws, the status below is never set and the sale stays OPEN.
