@@ -300,7 +300,7 @@ public sealed class ReturnService
     INSERT INTO cash_movements_v2(
         id, shift_id, terminal_id, operator_id, movement_type, payment_method, amount_cents, reason, supervisor_auth_id, created_at
     ) VALUES(
-        @id, @shift, @term, @op, 'SANGRIA', 'DINHEIRO', @amount, @reason, @sup, @now
+        @id, @shift, @term, @op, 'SANGRIA', 'CASH', @amount, @reason, @sup, @now
     );";
             // The movement id is derived from the return id, which ties exactly one cash outflow
             // to each cash return.

@@ -1,0 +1,63 @@
+using BridaLin.Core.Access;
+using BridaLin.Core.Catalog;
+using BridaLin.Core.Promotions;
+using BridaLin.Core.Sales;
+
+namespace BridaLin.Core.Tests;
+
+public class PromotionTests
+{
+    const string C = TestStore.Company, B = TestStore.Branch;
+
+    static Promotion Promo(string id, PromotionType type, PromotionTargetType target, string targetId, decimal pct = 0,
+        long amount = 0, long price = 0, int takeN = 0, int payM = 0, long validUntil = 0, bool active = true)
+        => new(id, C, B, "Promo " + id, "", type, target, targetId, pct, amount, price, takeN, payM, 0, 0, validUntil, IsActive: active);
+
+    [Fact]
+    public void EvaluatesEveryKindOfPromotion_CouponAndLoyalty()
+    {
+        using var store = new TestStore();
+        var catalog = new CatalogService(store.Database);
+        catalog.SyncCatalogSnapshot(CatalogTests.Snapshot());
+        catalog.SyncCatalogSnapshot(CatalogTests.Snapshot("2026.2") with
+        {
+            Products = [new("P6", C, B, "Sabao em Po 1kg", null, "Limpeza", "UN", false, false, false, false, 10),
+                        new("P7", C, B, "Pao de Forma", null, "Padaria", "UN", false, false, false, false, 10)],
+            Barcodes = [],
+            Prices = [new("PR6", "P6", C, B, "UN", 1500), new("PR7", "P7", C, B, "UN", 800)],
+        });
+        var engine = new PromotionEngine(store.Database);
+        engine.SavePromotion(Promo("LEVE3", PromotionType.TAKE_N_PAY_M, PromotionTargetType.PRODUCT, "P1", takeN: 3, payM: 2));
+        engine.SavePromotion(Promo("COLA10", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P3", pct: 10));
+        engine.SavePromotion(Promo("ACOUGUE", PromotionType.PROMOTIONAL_PRICE, PromotionTargetType.SECTION, "Acougue", price: 3990));
+        engine.SavePromotion(Promo("SABAO", PromotionType.DISCOUNT_AMOUNT, PromotionTargetType.PRODUCT, "P6", amount: 300));
+        engine.SavePromotion(Promo("PAO-OFF", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P7", pct: 50, active: false));
+        engine.SavePromotion(Promo("PAO-OLD", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P7", pct: 50, validUntil: 1_000_000));
+        engine.SaveCoupon(new Coupon("CUP-1", C, B, " bemvindo10 ", 10, 0, 5000, 1, 0, 0, 0));
+        engine.SaveCustomerLoyalty(new CustomerLoyalty("FID-1", C, "12345678909", "Maria Cliente", "OURO", 5, false, 0, 0));
+        Assert.Equal(["ACOUGUE", "COLA10", "LEVE3", "SABAO"], engine.GetActivePromotions(C, B).Select(p => p.Id).Order());
+
+        var sales = new SaleService(store.Database, catalog, new AccessService(store.Database));
+        var sale = sales.StartSale(TestStore.Terminal, "TURNO-1", TestStore.Operator, "123.456.789-09");
+        foreach (var code in new[] { "3*7891000100100", "2*7894900011517", "2001230024950", "2*P6", "P7" })
+            sales.AddItem(sale, code);
+
+        var result = engine.EvaluateSale(sale, "BemVindo10");
+        // Gross 7500 + 1798 + 2495 + 3000 + 800; leve 3 pague 2, 10%, R$ 39,90/kg, R$ 3,00 a unidade, fidelidade 5%.
+        Assert.Equal([2500L, 180, 500, 600, 40], sale.Items.Select(i => i.DiscountCents));
+        Assert.Equal(["LEVE3", "COLA10", "ACOUGUE", "SABAO", "LOYALTY-CLUB"], result.AppliedDiscounts.Select(d => d.PromotionId));
+        Assert.Equal((15593L, 3820L, 1177L, 10596L, "BEMVINDO10"),
+            (result.TotalOriginalSubtotalCents, result.TotalPromotionsDiscountCents, result.CouponDiscountCents, result.FinalPayableCents, result.AppliedCouponCode));
+        Assert.Equal(10596L, sale.FinalTotalCents);
+        Assert.Throws<InvalidOperationException>(() => engine.EvaluateSale(sale, attemptOfflineLoyaltyRedemption: true));
+
+        engine.RedeemCoupon("CUP-1", sale.Id, TestStore.Terminal, sale.CustomerDocument, result.CouponDiscountCents);
+        Assert.Equal(1, engine.FindCoupon(C, B, "bemvindo10")!.UsedCount);
+        Assert.Throws<InvalidOperationException>(() => engine.EvaluateSale(sale, "BEMVINDO10"));   // one use only
+
+        Assert.True(engine.ValidateManualDiscount(10, 10, false));
+        Assert.Throws<UnauthorizedAccessException>(() => engine.ValidateManualDiscount(15, 10, false));
+        Assert.True(engine.ValidateManualDiscount(15, 10, true));
+        Assert.Throws<ArgumentOutOfRangeException>(() => engine.ValidateManualDiscount(101, 10, true));
+    }
+}
