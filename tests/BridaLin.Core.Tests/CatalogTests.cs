@@ -71,4 +71,14 @@ public class CatalogTests
         Assert.Equal(("P3", 899L, "7894900011517"), (found.ProductId, found.PriceCents, found.MainBarcode));
         Assert.Equal("P1", Assert.Single(catalog.SearchProducts(C, B, "17891")).ProductId);
     }
+
+    [Fact]
+    public void ProductSentWithoutSection_IsFiledUnderGeral()
+    {
+        using var store = new TestStore();
+        var catalog = new CatalogService(store.Database);
+        catalog.SyncCatalogSnapshot(new CatalogSnapshot(C, B, "1", [new("P9", C, B, "Vela", null, null, "UN", false, false, false, false, 1)],
+            [], [new("PR9", "P9", C, B, "UN", 350)]));
+        Assert.Equal("Geral", catalog.ResolveItem(C, B, "P9").Section);
+    }
 }

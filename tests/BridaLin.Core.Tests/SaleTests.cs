@@ -1,3 +1,4 @@
+using System.Globalization;
 using BridaLin.Core.Access;
 using BridaLin.Core.Catalog;
 using BridaLin.Core.Finance;
@@ -76,5 +77,18 @@ public class SaleTests
         Assert.Equal("ITEM_CANCELLED,SALE_SUSPENDED,SALE_RESUMED,SALE_CANCELLED,SALE_COMPLETED,SALE_COMPLETED",
             store.Scalar("SELECT group_concat(event_type) FROM (SELECT event_type FROM security_audit_log WHERE event_type LIKE '%SALE%' OR event_type LIKE 'ITEM%' ORDER BY id)"));
         Assert.Equal(18495L, shifts.GetActiveShift("PDV-01")!.ExpectedCashInDrawerCents);
+    }
+
+    [Fact]
+    public void ScannerQuantity_ReadsTheDecimalCommaTypedAtABrazilianTill()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            Assert.Equal((1.5m, "789"), SaleService.ParseScannerInput("1,5*789"));
+            Assert.Equal((1.5m, "789"), SaleService.ParseScannerInput("1.5*789"));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }

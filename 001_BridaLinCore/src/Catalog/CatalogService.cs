@@ -99,7 +99,7 @@ ON CONFLICT(id, company_id, branch_id) DO UPDATE SET
     requires_batch_expiry=$batch, info_stock_quantity=$stock, updated_at=$now",
                 ("$id", p.Id), ("$c", snapshot.CompanyId), ("$b", snapshot.BranchId),
                 ("$desc", p.Description), ("$sdesc", (object?)p.ShortDescription ?? DBNull.Value),
-                ("$sec", p.Section), ("$unit", p.PrimaryUnit), ("$weigh", p.IsWeighed ? 1 : 0),
+                ("$sec", p.Section ?? "Geral"), ("$unit", p.PrimaryUnit), ("$weigh", p.IsWeighed ? 1 : 0),
                 ("$frac", p.AllowFractional ? 1 : 0), ("$block", p.IsBlocked ? 1 : 0),
                 ("$batch", p.RequiresBatchExpiry ? 1 : 0), ("$stock", (double)p.InfoStockQuantity),
                 ("$now", Now));

@@ -59,8 +59,9 @@ public sealed class SaleService
             var codeStr = trim[(starIndex + 1)..].Trim();
             
             // Invariant culture is tried before the current culture, so "1.5*789" gives (1.5,
-            // "789") whatever the machine locale is.
-            if (decimal.TryParse(qStr, System.Globalization.NumberStyles.Any, 
+            // "789") whatever the machine locale is. It takes no thousands separator, so "1,5"
+            // reaches the current culture (1.5 in pt-BR) instead of reading as 15.
+            if (decimal.TryParse(qStr, System.Globalization.NumberStyles.Float, 
                 System.Globalization.CultureInfo.InvariantCulture, out var qtd) ||
                 decimal.TryParse(qStr, System.Globalization.NumberStyles.Any, 
                 System.Globalization.CultureInfo.CurrentCulture, out qtd))
