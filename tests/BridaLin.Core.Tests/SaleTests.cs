@@ -4,6 +4,7 @@ using BridaLin.Core.Catalog;
 using BridaLin.Core.Finance;
 using BridaLin.Core.Offline;
 using BridaLin.Core.Sales;
+using BridaLin.Core.Storage;
 
 namespace BridaLin.Core.Tests;
 
@@ -12,12 +13,16 @@ public class SaleTests
     [Fact]
     public void SellsFromScanToRecordedSale_AsTheReadmeWiresIt()
     {
+        // TestStore has migrated central.db in its folder and put the Central's rows in place.
         using var store = new TestStore();
-        var database = store.Database;
-        var vault = store.Vault;
+        var folder = store.Folder;
         var snapshot = CatalogTests.Snapshot();
 
         // The README's example, statement for statement, with the sale's other steps in between.
+        var database = new LocalDatabase(Path.Combine(folder, "central.db"));
+        database.Migrate();
+        var vault = new WindowsVault();
+
         var catalog = new CatalogService(database);
         catalog.SyncCatalogSnapshot(snapshot);
         var access = new AccessService(database);
@@ -61,7 +66,6 @@ public class SaleTests
         var offline = new OfflineStore(database, vault);
         Assert.Throws<UnauthorizedAccessException>(() => sales.CompleteSale(sale, offline, operatorPin: "0000"));
         Assert.Equal(SaleStatus.OPEN, sale.Status);
-
         var result = sales.CompleteSale(sale, offline, operatorPin: "1234", paymentMethod: "cash");
         shifts.RecordSalePayment(shift.Id, "PDV-01", session.UserId, PaymentMethodGroup.CASH, result.TotalCents, result.Id);
 
