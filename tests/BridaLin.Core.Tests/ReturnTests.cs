@@ -67,5 +67,6 @@ public class ReturnTests
         Assert.Equal("EXHAUSTED", returns.GetCustomerCredit(voucher.CreditVoucherCode)!.Status);
 
         Assert.Equal([3m, 0m], returns.FindOriginalSale(sale.Id)!.Items.Select(i => i.AvailableQuantity));
+        Assert.Equal(2L, store.Scalar("SELECT COUNT(*) FROM outbox WHERE kind='sale_return' AND company_id=$c", ("$c", TestStore.Company)));
     }
 }

@@ -347,7 +347,7 @@ public sealed class ReturnService
         cmdOutbox.Transaction = transaction;
         cmdOutbox.CommandText = @"
     INSERT INTO outbox(id, company_id, branch_id, terminal_id, kind, payload, state, attempts, created_at)
-    VALUES(@oid, 'C1', @branch, @term, 'sale_return', @payload, 'pending', 0, @nowStr);";
+    VALUES(@oid, (SELECT company_id FROM branches WHERE id=@branch), @branch, @term, 'sale_return', @payload, 'pending', 0, @nowStr);";
         cmdOutbox.Parameters.AddWithValue("@oid", $"OUT-{returnId}");
         cmdOutbox.Parameters.AddWithValue("@branch", input.BranchId);
         cmdOutbox.Parameters.AddWithValue("@term", input.TerminalId);
