@@ -61,8 +61,6 @@ public sealed class Central
     private readonly Dictionary<string, (string Hash, object Receipt)> events = [];
     private readonly Dictionary<string, long> saleNumbers = [], nfceNumbers = [];
 
-    public TimeProvider Clock { get; init; } = TimeProvider.System;
-
     public Central(Semente seed)
     {
         this.seed = seed;
@@ -78,7 +76,7 @@ public sealed class Central
     // ------------------------------------------------------------------ helpers
 
     public static IResult Ok(object? body, int status = 200) => Results.Json(body, Plain, statusCode: status);
-    private DateTime Now => Clock.GetUtcNow().UtcDateTime;
+    private static DateTime Now => DateTime.UtcNow;
     private static string Utc(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
     private static string Iso(DateTime t) => new DateTimeOffset(t, TimeSpan.Zero).ToOffset(TimeSpan.FromHours(-3)).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
     private static string NewId(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
@@ -136,7 +134,7 @@ public sealed class Central
         if (user.SegredoTotp is { } secret)
         {
             var otp = Str(b, "otp_code")?.Trim();
-            if (!Tools.TotpOk(secret, otp, Clock.GetUtcNow()))
+            if (!Tools.TotpOk(secret, otp, DateTimeOffset.UtcNow))
                 return Ok(new
                 {
                     success = false, otp_required = true, otp_invalid = otp is not null,

@@ -135,7 +135,7 @@ public class ErpPdvTests
         pdv.AddItem(sale, Till.Milk, 2);
         var id = pdv.RecordSale(sale, Cash50, null, null, false);
         Assert.Equal(SaleStatus.COMPLETED, sale.Status);
-        Assert.Equal(12.12m, JsonDocument.Parse(pdv.QueuedSale(id)!.ReceiptJson).RootElement.GetProperty("change").GetDecimal());
+        Assert.Equal(12.12m, JsonDocument.Parse(pdv.QueuedSale(id)!.ReceiptJson!).RootElement.GetProperty("change").GetDecimal());
 
         var sent = await pdv.SendSaleAsync(id);
         Assert.True(sent.Sent);
