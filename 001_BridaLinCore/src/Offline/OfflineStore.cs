@@ -41,7 +41,7 @@ public sealed class OfflineStore
         string? pin;
         try { pin = credential is null ? null : _protector.Unprotect(credential); }
         catch { pin = null; }
-        if (pin is null || pin != operatorPin)
+        if (pin != operatorPin)
             throw new UnauthorizedAccessException("PIN do operador invalido.");
 
         if (Sql.Value(db, tx, "SELECT total_cents FROM sales WHERE id=$id", ("$id", request.Id)) is long stored)

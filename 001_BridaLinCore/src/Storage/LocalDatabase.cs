@@ -14,7 +14,7 @@ using BridaLin.Core.Sync;
 namespace BridaLin.Core.Storage;
 
 /// <summary>Identidade deste computador, criada uma vez pelo Migrate.</summary>
-public sealed record LocalIdentity(string DeviceKey, long CreatedAt);
+public sealed record LocalIdentity(string DeviceKey);
 
 /// <summary>
 /// Banco SQLite local do PDV. Open devolve uma conexao ja aberta que o chamador descarta.
@@ -183,9 +183,8 @@ public sealed class LocalDatabase
     public LocalIdentity Identity()
     {
         using var db = Open();
-        using var cmd = Offline.Sql.Cmd(db, null, "SELECT device_key, created_at FROM local_identity WHERE id=1");
-        using var reader = cmd.ExecuteReader();
-        if (!reader.Read()) throw new InvalidOperationException("Banco local sem identidade: execute Migrate.");
-        return new LocalIdentity(reader.GetString(0), reader.GetInt64(1));
+        return Offline.Sql.Value(db, null, "SELECT device_key FROM local_identity WHERE id=1") is string key
+            ? new LocalIdentity(key)
+            : throw new InvalidOperationException("Banco local sem identidade: execute Migrate.");
     }
 }
