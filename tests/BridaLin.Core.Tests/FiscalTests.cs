@@ -119,4 +119,29 @@ public class FiscalTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => fiscal.CancelInvoiceAsync(invoice.AccessKey, "Cliente desistiu da compra", TestStore.Terminal, TestStore.Company, TestStore.Branch));
         Assert.Equal("AUTHORIZED", store.Scalar("SELECT status FROM fiscal_invoices"));
     }
+
+    [Fact]
+    public void Fiscal_Profile_KeepsEmitterAddress()
+    {
+        using var store = new TestStore();
+        var fiscal = new FiscalService(store.Database, store.Vault);
+        var profile = Profile() with { MunicipalRegistration = "1234567", District = "Vila Nova", PostalCode = "04567-890" };
+        fiscal.SaveFiscalProfile(profile);
+        Assert.Equal(profile, fiscal.GetFiscalConfig(TestStore.Company, TestStore.Branch));
+    }
+
+    [Fact]
+    public void Fiscal_QrCode_OnlineAndContingency()
+    {
+        var key = new string('3', 44);
+        var day = new DateTimeOffset(2025, 3, 7, 15, 0, 0, TimeSpan.Zero);
+        static string Sha1(string text) => Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+        string Url(FiscalIssueMode mode) => NfceGenerator.GenerateQrCodeUrl(key, FiscalEnvironment.HOMOLOGACAO, mode, day, 1800, "ab+/=", "000001", "CSC-SEGREDO", "SP");
+
+        var online = $"{key}|2|2|1";
+        Assert.Equal($"https://www.homologacao.nfce.fazenda.sp.gov.br/qrcode?p={online}|{Sha1(online + "CSC-SEGREDO")}", Url(FiscalIssueMode.NORMAL));
+        // digVal is the hex of the digest's characters: "ab+/=" is 61 62 2b 2f 3d.
+        var offline = $"{key}|2|2|07|18.00|61622b2f3d|1";
+        Assert.Equal($"https://www.homologacao.nfce.fazenda.sp.gov.br/qrcode?p={offline}|{Sha1(offline + "CSC-SEGREDO")}", Url(FiscalIssueMode.CONTINGENCY_OFFLINE));
+    }
 }

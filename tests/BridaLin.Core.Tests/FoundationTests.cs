@@ -34,6 +34,14 @@ public class FoundationTests
     }
 
     [Fact]
+    public void Identity_OnUnmigratedFile_AsksForMigrate()
+    {
+        using var store = new TestStore();
+        var fresh = new LocalDatabase(Path.Combine(store.Folder, "nova.db"));
+        Assert.Equal("Banco local sem identidade: execute Migrate.", Assert.Throws<InvalidOperationException>(fresh.Identity).Message);
+    }
+
+    [Fact]
     public void WindowsVault_RoundTrips_AndRefusesForeignText()
     {
         var vault = new WindowsVault();

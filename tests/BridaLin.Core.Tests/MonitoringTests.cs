@@ -71,4 +71,13 @@ public class MonitoringTests
         Assert.Equal($"# Turnos de caixa\n# Gerado em: 01/03/2025 18:00\nTurno;Diferença\n\"{report.ShiftId}\";\"-0,50\"\n\"Nota \"\"A\"\"\";\"1;2\"\n\n# 2 linhas\n",
             csv.ReplaceLineEndings("\n"));
     }
+
+    [Fact]
+    public void CashShiftsReport_NamesTheOperator()
+    {
+        using var store = new TestStore();
+        store.Exec("INSERT INTO cash_shifts_v2(id, terminal_id, company_id, branch_id, operator_id, opened_at, initial_fund_cents, status) VALUES('T-1', $t, $c, $b, $o, 2, 0, 'OPEN'), ('T-2', $t, $c, $b, 'OP-9', 1, 0, 'CLOSED')",
+            ("$t", TestStore.Terminal), ("$c", TestStore.Company), ("$b", TestStore.Branch), ("$o", TestStore.Operator));
+        Assert.Equal(["Ana Operadora", "OP-9"], new MonitoringService(store.Database).GetCashShiftsReport(TestStore.Company).Select(r => r.OperatorName));
+    }
 }

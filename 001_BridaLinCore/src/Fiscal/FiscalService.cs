@@ -56,17 +56,20 @@ namespace BridaLin.Core.Fiscal
             Sql.Run(con, tx,
                 @"INSERT INTO fiscal_profiles(
     id, company_id, branch_id, terminal_id, legal_name, trade_name, cnpj,
-    state_registration, state_uf, state_code_ibge, city_code_ibge,
+    state_registration, municipal_registration, state_uf, state_code_ibge, city_code_ibge,
+    street, number, district, postal_code,
     tax_regime_crt, environment, csc_token_id, csc_token_value,
     allocated_series, next_invoice_number, created_at)
 VALUES(
     $id, $cid, $bid, $tid, $legal, $trade, $cnpj,
-    $ie, $uf, $scod, $ccod,
+    $ie, $im, $uf, $scod, $ccod,
+    $street, $nro, $district, $cep,
     $crt, $env, $cscId, $cscVal,
     $ser, $next, $now)
 ON CONFLICT(id) DO UPDATE SET
-    legal_name=$legal, trade_name=$trade, cnpj=$cnpj, state_registration=$ie,
+    legal_name=$legal, trade_name=$trade, cnpj=$cnpj, state_registration=$ie, municipal_registration=$im,
     state_uf=$uf, state_code_ibge=$scod, city_code_ibge=$ccod,
+    street=$street, number=$nro, district=$district, postal_code=$cep,
     tax_regime_crt=$crt, environment=$env, csc_token_id=$cscId,
     csc_token_value=$cscVal, allocated_series=$ser, next_invoice_number=$next",
                 ("$id", $"PROF-{config.CompanyId}-{config.BranchId}"),
@@ -80,6 +83,11 @@ ON CONFLICT(id) DO UPDATE SET
                 ("$uf", config.StateUf.Trim().ToUpperInvariant()),
                 ("$scod", config.StateCodeIbge),
                 ("$ccod", config.CityCodeIbge),
+                ("$im", config.MunicipalRegistration),
+                ("$street", config.Street),
+                ("$nro", config.Number),
+                ("$district", config.District),
+                ("$cep", config.PostalCode),
                 ("$crt", config.TaxRegimeCrt),
                 ("$env", (int)config.Environment),
                 ("$cscId", config.CscTokenId),
@@ -100,7 +108,8 @@ ON CONFLICT(id) DO UPDATE SET
             using var cmd = Sql.Cmd(con, null,
                 @"SELECT company_id, branch_id, legal_name, trade_name, cnpj, state_registration,
        state_uf, state_code_ibge, city_code_ibge, tax_regime_crt, environment,
-       csc_token_id, csc_token_value, allocated_series, next_invoice_number
+       csc_token_id, csc_token_value, allocated_series, next_invoice_number,
+       municipal_registration, street, number, district, postal_code
 FROM fiscal_profiles
 WHERE company_id=$c AND branch_id=$b",
                 ("$c", companyId), ("$b", branchId));
@@ -110,7 +119,7 @@ WHERE company_id=$c AND branch_id=$b",
             if (!reader.Read()) return null;
 
             // Arguments are positional and must follow the FiscalCompanyConfig constructor order.
-            // Literal values sit between reader columns, so a parameter's position does not match
+            // The address columns come last in the SELECT, so a parameter's position does not match
             // its column index.
             return new FiscalCompanyConfig(
                 reader.GetString(0),
@@ -119,15 +128,14 @@ WHERE company_id=$c AND branch_id=$b",
                 reader.GetString(3),
                 reader.GetString(4),
                 reader.GetString(5),
-                "ISENTO",
+                reader.IsDBNull(15) ? null : reader.GetString(15),
                 reader.GetString(6),
                 reader.GetInt32(7),
                 reader.GetInt32(8),
-                // Mockup parameters for addresses filling in XML because FiscalCompanyConfig legacy
-                "Avenida Principal",
-                "1000",
-                "Centro",
-                "01001-000",
+                reader.GetString(16),
+                reader.GetString(17),
+                reader.IsDBNull(18) ? null : reader.GetString(18),
+                reader.GetString(19),
                 reader.GetInt32(9),
                 (FiscalEnvironment)reader.GetInt32(10),
                 reader.GetString(11),

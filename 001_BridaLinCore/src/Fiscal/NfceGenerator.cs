@@ -78,12 +78,15 @@ public static class NfceGenerator
         var envCode = (int)environment;
         var paddedCsc = cscTokenId.PadLeft(6, '0');
 
-        Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(digestValue)).ToLowerInvariant();
+        var digestHex = Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(digestValue)).ToLowerInvariant();
 
         // int.Parse strips the zeros PadLeft added, so id "000001" appears as 1. A non-numeric id
-        // throws FormatException.
-        var hashPayload = $"{accessKey}|2|{envCode}|{int.Parse(paddedCsc)}|{cscTokenValue}";
-        var hashBytes = System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(hashPayload));
+        // throws FormatException. Contingency adds the day of emission, vNF and digVal before the id.
+        var hashPayload = issueMode == FiscalIssueMode.CONTINGENCY_OFFLINE
+            ? $"{accessKey}|2|{envCode}|{emissionDate:dd}|{F2(totalCents)}|{digestHex}|{int.Parse(paddedCsc)}"
+            : $"{accessKey}|2|{envCode}|{int.Parse(paddedCsc)}";
+        // The CSC follows the last field directly, with no '|' before it.
+        var hashBytes = System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(hashPayload + cscTokenValue));
         var hashHex = Convert.ToHexString(hashBytes).ToLowerInvariant();
 
         // Any UF other than SP, including an empty one, gets the RS addresses.
@@ -92,7 +95,7 @@ public static class NfceGenerator
             : (environment == FiscalEnvironment.PRODUCAO ? "https://www.sefaz.rs.gov.br/NFCE/NFCE-COM.aspx" : "https://www.sefaz.rs.gov.br/NFCE/NFCE-COM-HML.aspx");
 
         // Parâmetros separados por pipe '|'
-        return $"{baseUrl}?p={accessKey}|2|{envCode}|{int.Parse(paddedCsc)}|{hashHex}";
+        return $"{baseUrl}?p={hashPayload}|{hashHex}";
     }
 
     /// <summary>

@@ -229,11 +229,12 @@ public sealed class MonitoringService
         // Only the cash (CASH) declaration is joined. A shift without one, such as a still-open
         // shift, shows 0 for expected, declared and difference.
         cmd.CommandText = @"
-    SELECT cs.id, cs.terminal_id, cs.operator_id, cs.opened_at, cs.closed_at,
+    SELECT cs.id, cs.terminal_id, COALESCE(u.name, cs.operator_id), cs.opened_at, cs.closed_at,
            cs.initial_fund_cents, cs.status,
            COALESCE(cld.expected_cents, 0), COALESCE(cld.declared_cents, 0), COALESCE(cld.difference_cents, 0)
     FROM cash_shifts_v2 cs
     LEFT JOIN cash_closing_declarations cld ON cld.shift_id = cs.id AND cld.payment_method = 'CASH'
+    LEFT JOIN users u ON u.id = cs.operator_id AND u.company_id = cs.company_id AND u.branch_id = cs.branch_id
     WHERE cs.company_id = @cid
     ORDER BY cs.opened_at DESC
     LIMIT @limit;";

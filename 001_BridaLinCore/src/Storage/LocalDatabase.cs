@@ -183,7 +183,8 @@ public sealed class LocalDatabase
     public LocalIdentity Identity()
     {
         using var db = Open();
-        return Offline.Sql.Value(db, null, "SELECT device_key FROM local_identity WHERE id=1") is string key
+        return Offline.Sql.Value(db, null, "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='local_identity'") is 1L
+            && Offline.Sql.Value(db, null, "SELECT device_key FROM local_identity WHERE id=1") is string key
             ? new LocalIdentity(key)
             : throw new InvalidOperationException("Banco local sem identidade: execute Migrate.");
     }
