@@ -1,4 +1,5 @@
 using BridaLin.Core.Offline;
+using BridaLin.Core.Payments;
 using BridaLin.Core.Sync;
 
 namespace BridaLin.Core.Tests;
@@ -92,5 +93,21 @@ public class SyncTests
         Assert.Equal([null, "c1"], transport.CursorsAsked);
         Assert.Equal(["""[{"id":"P1"}]"""], applied);
         Assert.Equal("c2", store.Scalar("SELECT cursor FROM sync_cursor WHERE resource='products'"));
+    }
+
+    [Fact]
+    public async Task Sync_Upstream_SendsOutboxEvent_AndConfirmsItsRowOnAck()
+    {
+        using var store = new TestStore();
+        var total = FiscalTests.RecordSale(store, "VENDA-1");
+        var paid = await new PaymentService(store.Database, store.Vault).ProcessPaymentAsync(new SplitPaymentSession("VENDA-1", total, []),
+            new PaymentRequest("VENDA-1", TestStore.Company, TestStore.Branch, TestStore.Terminal, TestStore.Operator, PaymentMethod.CASH, total, total, 1));
+        var transport = new TestTransport();
+
+        await new SyncEngine(store.Database, store.Vault, transport).SyncUpstreamBatchAsync(TestStore.Terminal, TestStore.Company, TestStore.Branch);
+        var sent = Assert.Single(Assert.Single(transport.Batches).Events, e => e.Kind == "payment.confirmed");
+        Assert.Equal(("PAY-" + paid.Id, OfflineStore.Hash(sent.PayloadJson)), (sent.EventId, sent.Hash));
+        Assert.Contains(paid.Id, sent.PayloadJson);
+        Assert.Equal("confirmed", store.Scalar("SELECT state FROM outbox WHERE id=$id", ("$id", "OUT-PAY-" + paid.Id)));
     }
 }

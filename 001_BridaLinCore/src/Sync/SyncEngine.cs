@@ -56,6 +56,21 @@ public sealed class SyncEngine
                 "UPDATE sync_events SET state='PENDENTE', lease_until=0 WHERE state='SINCRONIZANDO' AND lease_until <= $n;",
                 ("$n", Now));
 
+            // Pending outbox rows (payments, fiscal, returns) get their twin event under the id the
+            // ack step confirms them by: the outbox id without its "OUT-" prefix, hashed over the plain payload.
+            using (var outboxCmd = Sql.Cmd(connection, tx,
+                "SELECT substr(id, 5), kind, payload FROM outbox o WHERE state='pending' AND NOT EXISTS(SELECT 1 FROM sync_events e WHERE e.id = substr(o.id, 5));"))
+            using (var outbox = outboxCmd.ExecuteReader())
+                while (outbox.Read())
+                {
+                    string plain;
+                    try { plain = _protector.Unprotect(outbox.GetString(2)); }
+                    catch { plain = outbox.GetString(2); }
+                    Sql.Run(connection, tx,
+                        "INSERT OR IGNORE INTO sync_events(id, sale_id, kind, protected_payload, payload_hash, state, created_at) VALUES($id, $id, $k, $p, $h, 'PENDENTE', $n);",
+                        ("$id", outbox.GetString(0)), ("$k", outbox.GetString(1)), ("$p", _protector.Protect(plain)), ("$h", OfflineStore.Hash(plain)), ("$n", Now));
+                }
+
             // Rows come in sequence order. A row whose depends_on parent is not yet CONFIRMADO is
             // held back, even when the parent is in this same batch, so a child is sent only on a
             // later cycle.
