@@ -11,6 +11,16 @@ public class CustomerTests
     const string C = TestStore.Company, B = TestStore.Branch;
 
     [Fact]
+    public void FindsACustomerSavedWithAFormattedDocument_ByEitherForm()
+    {
+        using var store = new TestStore();
+        var customers = new CustomerService(store.Database);
+        customers.SaveCustomer(new CustomerRecord("CLI-3", C, B, "Jose Formatado", "111.444.777-35", null, null, null, 0, 0, false, null, 0, 0));
+        Assert.Equal("CLI-3", Assert.Single(customers.SearchCustomers("111.444.777-35")).Id);
+        Assert.Equal("CLI-3", Assert.Single(customers.SearchCustomers("11144477735")).Id);
+    }
+
+    [Fact]
     public void BillsACustomersOrderOnce_AndSplitsItIntoACarnet()
     {
         using var store = new TestStore();

@@ -60,4 +60,30 @@ public class PromotionTests
         Assert.True(engine.ValidateManualDiscount(15, 10, true));
         Assert.Throws<ArgumentOutOfRangeException>(() => engine.ValidateManualDiscount(101, 10, true));
     }
+
+    [Fact]
+    public void CartRuleAppliesOnceTheCartReachesItsMinimum()
+    {
+        using var store = new TestStore();
+        var catalog = new CatalogService(store.Database);
+        catalog.SyncCatalogSnapshot(CatalogTests.Snapshot());
+        var engine = new PromotionEngine(store.Database);
+        engine.SavePromotion(Promo("CARRINHO5", PromotionType.CART_DISCOUNT, PromotionTargetType.CART, null!, pct: 5) with { MinCartTotalCents = 10000 });
+        engine.SavePromotion(Promo("CARRINHO10", PromotionType.CART_DISCOUNT, PromotionTargetType.CART, null!, amount: 1000) with { MinCartTotalCents = 20000, Priority = 1 });
+
+        var sales = new SaleService(store.Database, catalog, new AccessService(store.Database));
+        var sale = sales.StartSale(TestStore.Terminal, "TURNO-1", TestStore.Operator);
+        sales.AddItem(sale, "4*7891000100100");
+        sales.AddItem(sale, "7894900011517");
+        // 10899 reaches R$ 100,00 but not R$ 200,00: 5% = 544.95, spread 500 + 45 over the lines.
+        var result = engine.EvaluateSale(sale);
+        Assert.Equal((10899L, 545L, 10354L), (result.TotalOriginalSubtotalCents, result.TotalPromotionsDiscountCents, result.FinalPayableCents));
+        Assert.Equal([("CARRINHO5", 500L), ("CARRINHO5", 45L)], result.AppliedDiscounts.Select(d => (d.PromotionId, d.DiscountCents)));
+        Assert.Equal(10354L, sale.FinalTotalCents);
+
+        sales.AddItem(sale, "4*7891000100100");
+        result = engine.EvaluateSale(sale);
+        Assert.Equal((1000L, 19899L), (result.TotalPromotionsDiscountCents, result.FinalPayableCents));
+        Assert.All(result.AppliedDiscounts, d => Assert.Equal("CARRINHO10", d.PromotionId));
+    }
 }

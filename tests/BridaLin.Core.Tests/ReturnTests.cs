@@ -69,4 +69,19 @@ public class ReturnTests
         Assert.Equal([3m, 0m], returns.FindOriginalSale(sale.Id)!.Items.Select(i => i.AvailableQuantity));
         Assert.Equal(2L, store.Scalar("SELECT COUNT(*) FROM outbox WHERE kind='sale_return' AND company_id=$c", ("$c", TestStore.Company)));
     }
+
+    [Fact]
+    public void AFullReturnOfADiscountedSaleRefundsWhatWasPaid()
+    {
+        using var store = new TestStore();
+        // R$ 149,35 less R$ 5,00: R$ 144,35 paid, the discount spread as 251 + 90 + 159 over the lines.
+        var recorded = new OfflineStore(store.Database, store.Vault).RecordSale(new("VENDA-DESC", T, "TURNO-1", TestStore.Operator, "PAG-1", "CASH",
+            [new("P1", 3, 2500), new("P3", 3, 899), new("P2", 0.9495m, 4990)], DiscountCents: 500), TestStore.OperatorPin);
+        var returns = new ReturnService(store.Database);
+        var items = returns.FindOriginalSale("VENDA-DESC")!.Items;
+        Assert.Equal([251L, 90, 159], items.Select(i => i.DiscountCents));
+        var result = returns.ProcessReturn(new("VENDA-DESC", TestStore.Branch, T, "TURNO-1", TestStore.Operator, TestStore.Supervisor, ReturnType.FULL_RETURN,
+            RefundMethod.CUSTOMER_CREDIT_VOUCHER, "Cliente desistiu", [.. items.Select(i => new ReturnItemInput(i.SaleItemId, i.ProductId, i.OriginalQuantity))]));
+        Assert.Equal((14435L, 14435L), (recorded.TotalCents, result.TotalRefundCents));
+    }
 }

@@ -73,8 +73,8 @@ namespace BridaLin.Core.Customers
 
         public List<CustomerRecord> SearchCustomers(string query)
         {
-            // Separators are stripped so a formatted CPF/CNPJ can match a document stored as bare
-            // digits. A stored value that keeps its separators won't match this branch.
+            // Separators are stripped from the query and from the stored document alike, so a CPF/CNPJ
+            // matches whether it was saved or typed formatted or as bare digits.
             var cleanDoc = query.Trim().Replace(".", "").Replace("-", "").Replace("/", "").Replace(" ", "");
             using var conn = _database.Open();
             using var command = conn.CreateCommand();
@@ -83,7 +83,7 @@ namespace BridaLin.Core.Customers
     SELECT id, company_id, branch_id, name, document_cpf_cnpj, phone, email, address,
            credit_limit_cents, used_credit_cents, is_blocked, block_reason, loyalty_points, updated_at
     FROM customers
-    WHERE name LIKE @q OR document_cpf_cnpj = @clean OR phone LIKE @q OR id = @raw
+    WHERE name LIKE @q OR REPLACE(REPLACE(REPLACE(REPLACE(document_cpf_cnpj, '.', ''), '-', ''), '/', ''), ' ', '') = @clean OR phone LIKE @q OR id = @raw
     ORDER BY name
     LIMIT 25;";
 

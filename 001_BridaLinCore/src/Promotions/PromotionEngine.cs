@@ -295,6 +295,31 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             sale.Items[i] = updated;
         }
 
+        // --- Regra de carrinho (CART_DISCOUNT) ---
+        // The first active cart rule whose minimum the cart, net of the line discounts, reaches. A
+        // percent takes precedence over the amount, as on coupons, and the discount is spread over
+        // the active lines in proportion to their totals; the cumulative split adds up exactly.
+        long cartBase = gross - totalItemDiscount;
+        var cartPromo = allPromos.FirstOrDefault(p => p.Type == PromotionType.CART_DISCOUNT && p.TargetType == PromotionTargetType.CART && cartBase > 0 && cartBase >= p.MinCartTotalCents);
+        if (cartPromo is not null)
+        {
+            long cartDiscount = Math.Min(cartBase, cartPromo.DiscountPercent > 0m
+                ? (long)decimal.Round(cartBase * (cartPromo.DiscountPercent / 100m), 0, MidpointRounding.AwayFromZero) : cartPromo.DiscountAmountCents);
+            long seen = 0, spread = 0;
+            for (int i = 0; i < sale.Items.Count; i++)
+            {
+                var item = sale.Items[i];
+                if (item.IsCancelled) continue;
+                seen += item.TotalCents;
+                long share = cartDiscount * seen / cartBase - spread;
+                spread += share;
+                if (share == 0) continue;
+                discountDetails.Add(new AppliedDiscountDetail(item.Sequence, item.ProductId, cartPromo.Id, cartPromo.Name, cartPromo.Type, item.TotalCents, share, item.TotalCents - share));
+                sale.Items[i] = item with { DiscountCents = item.DiscountCents + share, TotalCents = item.TotalCents - share };
+            }
+            totalItemDiscount += cartDiscount;
+        }
+
         // --- Avaliação do Cupom Geral da Venda ---
         long generalDiscount = 0;
         string? appliedCoupon = null;

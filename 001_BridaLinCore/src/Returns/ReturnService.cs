@@ -83,8 +83,9 @@ public sealed class ReturnService
         // 1. Fetch original sale items
         using var itemsCmd = db.CreateCommand();
         itemsCmd.CommandText = @"
-    SELECT si.line, si.product_id, COALESCE(cp.description, 'Produto ' || si.product_id), si.quantity, si.unit_cents
+    SELECT si.line, si.product_id, COALESCE(cp.description, 'Produto ' || si.product_id), si.quantity, si.unit_cents, s.total_cents
     FROM sale_items si
+    JOIN sales s ON s.id = si.sale_id
     LEFT JOIN catalog_products cp ON cp.id = si.product_id
     WHERE si.sale_id = @sid
     ORDER BY si.line;";
@@ -92,6 +93,7 @@ public sealed class ReturnService
 
         using var itemsReader = itemsCmd.ExecuteReader();
         var rawItems = new List<(string SaleItemId, int Line, string ProductId, string Description, decimal OriginalQty, long UnitCents, long TotalCents)>();
+        long saleTotal = 0;
         while (itemsReader.Read())
         {
             var line = itemsReader.GetInt32(0);
@@ -99,6 +101,7 @@ public sealed class ReturnService
             var desc = itemsReader.GetString(2);
             var qty = Convert.ToDecimal(itemsReader.GetDouble(3));
             var unit = itemsReader.GetInt64(4);
+            saleTotal = itemsReader.GetInt64(5);
             // The line total is rounded to whole cents, for example 1.5 x 333 = 499.5, which
             // becomes 500.
             var total = (long)Math.Round(qty * unit, MidpointRounding.AwayFromZero);
@@ -127,6 +130,10 @@ public sealed class ReturnService
         returnsReader.Close();
 
         // 3. Merge
+        // sales.total_cents is net of the sale's discount, so that discount (the lines' sum less the
+        // total) is spread over the lines in proportion to their totals. The split is cumulative, so
+        // the line shares add up to it exactly.
+        long grossSum = rawItems.Sum(i => i.TotalCents), saleDiscount = grossSum - saleTotal, seen = 0, spread = 0;
         var eligible = new List<EligibleReturnItem>();
         foreach (var ri in rawItems)
         {
@@ -136,14 +143,15 @@ public sealed class ReturnService
             // going negative.
             if (avail < 0) avail = 0; // safety clamps
 
-            // Net refund per unit derived from the line total
+            // Net refund per unit derived from the line total less its share of the sale's discount
             var grossUnit = ri.UnitCents;
-            // The net unit value is the rounded line total divided back by the quantity, for
+            seen += ri.TotalCents;
+            var discountTotal = grossSum > 0 ? saleDiscount * seen / grossSum - spread : 0L;
+            spread += discountTotal;
+            // The net unit value is the rounded net line total divided back by the quantity, for
             // example 500 / 1.5 = 333.33, which becomes 333. A zero quantity falls back to the
             // gross unit price so there is no division by zero.
-            var discUnit = ri.OriginalQty > 0 ? (long)Math.Round(ri.TotalCents / ri.OriginalQty, MidpointRounding.AwayFromZero) : ri.UnitCents;
-            // No discount is read from the sale, so this is always zero.
-            var discountTotal = 0L;
+            var discUnit = ri.OriginalQty > 0 ? (long)Math.Round((ri.TotalCents - discountTotal) / ri.OriginalQty, MidpointRounding.AwayFromZero) : ri.UnitCents;
 
             eligible.Add(new EligibleReturnItem(
                 ri.SaleItemId,
@@ -198,9 +206,12 @@ public sealed class ReturnService
             if (inItem.QuantityToReturn > eligible.AvailableQuantity)
                 throw new InvalidOperationException($"Quantidade solicitada ({inItem.QuantityToReturn}) excede o saldo disponível ({eligible.AvailableQuantity}) do item '{eligible.Description}'.");
 
-            // The refund is quantity times net unit value, rounded per line. For example, 0.5 x
-            // 333 = 166.5 gives 167, and the total is the sum of the rounded lines.
-            var refundLineCents = (long)Math.Round(inItem.QuantityToReturn * eligible.NetUnitRefundCents, MidpointRounding.AwayFromZero);
+            // The refund is the quantity's share of what was paid for the line (its total less its
+            // share of the sale's discount), taken cumulatively over the line's returns so that the
+            // whole line, returned at once or in parts, refunds exactly that net.
+            var lineNet = (long)Math.Round(eligible.OriginalQuantity * eligible.UnitPriceCents, MidpointRounding.AwayFromZero) - eligible.DiscountCents;
+            var refundLineCents = (long)Math.Round((eligible.AlreadyReturnedQuantity + inItem.QuantityToReturn) * lineNet / eligible.OriginalQuantity, MidpointRounding.AwayFromZero)
+                - (long)Math.Round(eligible.AlreadyReturnedQuantity * lineNet / eligible.OriginalQuantity, MidpointRounding.AwayFromZero);
             totalRefundCents += refundLineCents;
             
             validatedItems.Add((inItem, eligible, refundLineCents));
