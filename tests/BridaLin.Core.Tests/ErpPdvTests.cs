@@ -100,6 +100,38 @@ public class ErpPdvTests
     }
 
     [Fact]
+    public async Task ProductSearch_AWeighedProductChosenByItsIdIsResolved()
+    {
+        await using var till = await Till.StartAsync();
+        await till.LoginAsync();
+        await till.Pdv.SyncCatalogAsync();
+        // The search shows no code for a weighed product, so the dialog hands back its id.
+        var cheese = Assert.Single(till.Pdv.SearchProducts("queijo"));
+        var chosen = till.Pdv.ResolveItem(cheese.barcode ?? cheese.id);
+        Assert.Equal(("PRD-QUEIJO", true, (string?)null), (chosen.ProductId, chosen.IsWeighed, chosen.ScaleDetails));
+    }
+
+    [Fact]
+    public async Task WeighedSale_TotalDiscountAndReceiptAddUpFromTheRoundedLines()
+    {
+        await using var till = await Till.StartAsync();
+        await till.ReadyAsync();
+        var pdv = till.Pdv;
+        var sale = pdv.StartSale();
+        // Three labels of 1,250 kg at R$ 49,90 (62,375 each, shown as 62,38) and 5 g (0,2495, shown as 0,25).
+        for (var i = 0; i < 3; i++) pdv.AddItem(sale, "2001230012502");
+        pdv.AddItem(sale, "00123", 0.005m);
+        Assert.Equal((18739L, 18739L), (sale.Items.Sum(i => i.TotalCents), ErpPdv.TotalCents(sale)));
+
+        pdv.SetGeneralDiscount(sale, 18737);
+        Assert.Equal((2L, 18737L), (ErpPdv.TotalCents(sale), ErpPdv.DiscountCents(sale)));
+        var id = pdv.RecordSale(sale, [new("DINHEIRO", 2)], null, null, false);
+        var receipt = JsonDocument.Parse(pdv.QueuedSale(id)!.ReceiptJson!).RootElement;
+        Assert.Equal((0.02m, 0.02m), (receipt.GetProperty("total").GetDecimal(),
+            receipt.GetProperty("items").EnumerateArray().Sum(i => i.GetProperty("total").GetDecimal())));
+    }
+
+    [Fact]
     public async Task Cash_OpensAndTakesAWithdrawalAuthorizedByTheManager()
     {
         await using var till = await Till.StartAsync();

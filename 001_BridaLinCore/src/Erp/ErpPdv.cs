@@ -733,7 +733,7 @@ public sealed class ErpPdv : IDisposable
         }
 
         // Lookup order is an exact barcode first, then a scale label, then "COD:" and "BAL:"
-        // codes.
+        // codes, then the product id (handed back by the product search when it shows no code).
         var productId = CatalogByBarcode(code, out var factor);
         string? scaleInfo = null;
         // Códigos por código de barras vendem a EMBALAGEM: o multiplicador converte em
@@ -786,7 +786,8 @@ public sealed class ErpPdv : IDisposable
             // The internal code is matched exactly as typed, uppercased. The scale code has
             // leading zeros stripped, matching how it was stored.
             productId = CatalogByBarcode("COD:" + code.ToUpperInvariant(), out _)
-                ?? CatalogByBarcode("BAL:" + (trimmed.Length > 0 ? trimmed : "0"), out _);
+                ?? CatalogByBarcode("BAL:" + (trimmed.Length > 0 ? trimmed : "0"), out _)
+                ?? Product(db, code)?.id;
         }
 
         if (productId is null) throw new KeyNotFoundException($"Produto com o código {code} não encontrado. Confira o código ou atualize os produtos.");
@@ -914,9 +915,8 @@ public sealed class ErpPdv : IDisposable
         var actives = sale.Items.Where(i => !i.IsCancelled).ToList();
         if (actives.Count == 0) return [];
 
-        // Values are in reais and stay unrounded here. Rounding to cents happens once, in
-        // TotalCents, DiscountCents and the payload.
-        var issued = actives.Select(l => l.Quantity * l.UnitPriceCents / 100m).ToList();
+        // Values are in reais, each line's gross rounded to cents as the screen and receipt show it.
+        var issued = actives.Select(l => LineGrossCents(l.Quantity, l.UnitPriceCents) / 100m).ToList();
         var proportional = actives.Select(l => l.DiscountCents / 100m).ToList();
         var general = sale.GeneralDiscountCents / 100m;
         var totalProportional = issued.Zip(proportional, (g, d) => g - d).Sum();
@@ -927,10 +927,10 @@ public sealed class ErpPdv : IDisposable
         {
             var share = 0m;
             if (general > 0 && totalProportional > 0)
-                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (issued[i] - proportional[i]) / totalProportional, 2, MidpointRounding.AwayFromZero);
-            // A share never exceeds what is left of its own line. A clamped amount is not passed
-            // on to later lines, so it leaves allocated short and triggers the throw below.
-            share = Math.Min(share, issued[i] - proportional[i]);
+                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (issued[i] - proportional[i]) / totalProportional, 2, MidpointRounding.ToPositiveInfinity);
+            // Shares round up and never exceed what is left of their line or of the discount, so the
+            // last line's rest fits it; only a discount over the lines leaves allocated short.
+            share = Math.Min(share, Math.Min(issued[i] - proportional[i], general - allocated));
             allocated += share;
             lines.Add((actives[i], proportional[i] + share));
         }
@@ -941,9 +941,9 @@ public sealed class ErpPdv : IDisposable
     public static long TotalCents(CurrentSale sale)
     {
         var lines = ErpLines(sale);
-        // The total is the gross of the active lines minus all line and general discounts, rounded
-        // once to cents.
-        return (long)decimal.Round((lines.Sum(l => l.line.Quantity * l.line.UnitPriceCents / 100m) - lines.Sum(l => l.net)) * 100, 0, MidpointRounding.AwayFromZero);
+        // The total is the gross of the active lines, each rounded to cents, minus all line and
+        // general discounts.
+        return (long)decimal.Round((lines.Sum(l => LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m) - lines.Sum(l => l.net)) * 100, 0, MidpointRounding.AwayFromZero);
     }
 
     public static long DiscountCents(CurrentSale sale)
@@ -1043,7 +1043,7 @@ public sealed class ErpPdv : IDisposable
                 unit = l.line.Unit,
                 unit_price = l.line.UnitPriceCents / 100m,
                 discount = l.net,
-                total = decimal.Round(l.line.Quantity * l.line.UnitPriceCents / 100m - l.net, 2, MidpointRounding.AwayFromZero),
+                total = LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m - l.net,
             }),
             payments = payments.Select(p => new
             {
