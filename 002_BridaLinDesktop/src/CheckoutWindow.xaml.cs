@@ -155,10 +155,7 @@ public partial class CheckoutWindow : Window
             var resolved = Pdv.ResolveItem(barcode, quantity);  // descobre se e de peso para perguntar/ler a balança
             if (resolved.IsWeighed && resolved.ScaleDetails == null && !weightTyped)
             {
-                // The scale is read with the protocol the Peripherals window saved in its Model.
-                var scale = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.SCALE);
-                Enum.TryParse(scale?.Model, out BridaLin.Core.Peripherals.ScaleProtocol protocol);
-                var reading = Peripherals.ReadScaleWeight(scale, protocol);
+                var reading = ReadScale();
                 // A failed or zero reading falls back to typed weight. Cancelling or unparseable
                 // text aborts without adding the item.
                 if (reading.Success && reading.WeightKg > 0) quantity = reading.WeightKg;
@@ -412,11 +409,17 @@ public partial class CheckoutWindow : Window
         KeepFocus();
     }
 
-    private void ScaleCaptureClick(object sender, RoutedEventArgs e)
+    /// <summary>Reads the scale with the protocol the Peripherals window saved in its Model.</summary>
+    private BridaLin.Core.Peripherals.ScaleReading ReadScale()
     {
         var scale = Peripherals.GetConfig(App.DeviceKey, BridaLin.Core.Peripherals.PeripheralType.SCALE);
         Enum.TryParse(scale?.Model, out BridaLin.Core.Peripherals.ScaleProtocol protocol);
-        var reading = Peripherals.ReadScaleWeight(scale, protocol);
+        return Peripherals.ReadScaleWeight(scale, protocol);
+    }
+
+    private void ScaleCaptureClick(object sender, RoutedEventArgs e)
+    {
+        var reading = ReadScale();
         if (reading.Success && reading.WeightKg > 0)
         {
             BarcodeInputBox.Text = reading.WeightKg.ToString("0.000", CultureInfo.InvariantCulture) + "*";
