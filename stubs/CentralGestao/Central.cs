@@ -30,7 +30,7 @@ public sealed class Central
         public DateTime? ClosedAt; public string? ClosedBy, CloseKey, Notes, Message; public List<Tender>? Tenders; public object? Report;
     }
     private sealed record Movement(string Id, string SessionId, string Type, decimal Amount, string Reason, string? Key, string UserId, DateTime CreatedAt);
-    private sealed record Line(Produto Product, decimal Quantity, decimal UnitPrice, decimal Discount);
+    private sealed record Line(Produto Product, decimal Quantity, decimal UnitPrice, decimal Discount) { public decimal Amount => Round(Quantity * UnitPrice); }
     private sealed record Pay(string Method, decimal Amount, string? PixChargeId);
     private sealed class Sale
     {
@@ -483,7 +483,7 @@ public sealed class Central
         if (lines.Count == 0) throw new Fail(422, "A venda não tem itens.");
         if (lines.Any(l => l.Discount > 0) && !c.Can("pos.discount"))
             throw new Fail(403, "Desconto exige a autorização do gerente (permissão pos.discount).");
-        var total = Round(lines.Sum(l => l.Quantity * l.UnitPrice) - lines.Sum(l => l.Discount));
+        var total = Round(lines.Sum(l => l.Amount) - lines.Sum(l => l.Discount));
 
         var pays = Arr(b, "payments").Select(p => new Pay(Str(p, "payment_method") ?? "", Dec(p, "amount") ?? 0, Str(p, "pix_charge_id"))).ToList();
         if (pays.Count == 0 || pays.Any(p => p.Amount <= 0 || !Methods.Contains(p.Method))) throw new Fail(422, "Formas de pagamento inválidas.");
@@ -597,7 +597,7 @@ public sealed class Central
             status = "AUTHORIZED", status_label = "Autorizada", environment = cfg.Ambiente, series = cfg.Serie, number,
             access_key = key, protocol = $"1{cfg.CodigoUf}{local:yy}{number:0000000000}", authorized_at = Iso(now), issued_at = Iso(now),
             tp_emis = "1", total = sale.Total, change = sale.Change,
-            totals = new { products = Round(sale.Lines.Sum(l => l.Quantity * l.UnitPrice)), discount = sale.Lines.Sum(l => l.Discount), approx_taxes = 0m },
+            totals = new { products = sale.Lines.Sum(l => l.Amount), discount = sale.Lines.Sum(l => l.Discount), approx_taxes = 0m },
             qr_code = $"{cfg.UrlConsulta}?p={key}|2|{cfg.Ambiente}|{cfg.CscId}|{hash}", consult_url = cfg.UrlConsulta,
             consumer_doc = consumer, xmotivo = "Autorizado o uso da NF-e",
             emitter = new { name = e.RazaoSocial, trade_name = e.NomeFantasia, cnpj = e.Cnpj, ie = e.Ie, street = e.Logradouro, number = e.Numero, district = e.Bairro, city = e.Cidade, uf = e.Uf },
@@ -605,7 +605,7 @@ public sealed class Central
             {
                 code = l.Product.CodigoInterno ?? l.Product.CodigosDeBarras.FirstOrDefault()?.Codigo ?? l.Product.Id, description = l.Product.Descricao,
                 quantity = l.Quantity.ToString("0.000", Tools.Inv), unit = l.Product.Unidade, unit_price = l.UnitPrice.ToString("0.00", Tools.Inv),
-                discount = l.Discount.ToString("0.00", Tools.Inv), total = Round(l.Quantity * l.UnitPrice - l.Discount).ToString("0.00", Tools.Inv)
+                discount = l.Discount.ToString("0.00", Tools.Inv), total = Round(l.Amount - l.Discount).ToString("0.00", Tools.Inv)
             }),
             payments = sale.Payments.Select(p => new { tPag = TPag(p.Method), vPag = p.Amount }),
             pos_sale_id = sale.Id, sale_number = sale.Number

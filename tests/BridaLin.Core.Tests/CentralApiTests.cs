@@ -97,6 +97,27 @@ public class CentralApiTests
     }
 
     [Fact]
+    public async Task WeighedSale_IsRecordedAndInvoicedAtTheTillsTotal()
+    {
+        await using var till = await Till.StartAsync();
+        await till.ReadyAsync();
+        var pdv = till.Pdv;
+        var sale = pdv.StartSale();
+        // Queijo at R$ 49,90: 42,415 + 22,455 + 36,6765 are shown as 42,42 + 22,46 + 36,68 = 101,56.
+        foreach (var kg in new[] { 0.850m, 0.450m, 0.735m }) pdv.AddItem(sale, "00123", kg);
+        pdv.SetGeneralDiscount(sale, 1016);
+        var total = ErpPdv.TotalCents(sale) / 100m;
+        var token = await pdv.AuthorizeSupervisorAsync(Till.Manager, Till.ManagerPassword, null, "pos.discount");
+        var id = pdv.RecordSale(sale, [new("DINHEIRO", 11000)], null, null, true, token);
+        Assert.True((await pdv.SendSaleAsync(id)).Sent);
+        Assert.Equal(total, Assert.Single(await pdv.Client.RecentSalesAsync(pdv.TerminalId!)).Total);
+
+        var doc = await pdv.IssueNfceAsync(id);
+        Assert.Equal((91.40m, 101.56m, 10.16m, 18.60m), (doc.Total, doc.ProductsTotal, doc.Discount, doc.Change));
+        Assert.Equal(total, doc.Items!.Sum(i => decimal.Parse(i.Total, System.Globalization.CultureInfo.InvariantCulture)));
+    }
+
+    [Fact]
     public async Task EventTransport_GetsADurableReceipt_OncePerEvent()
     {
         await using var central = await StandIn.StartAsync();
