@@ -476,7 +476,7 @@ public sealed class Central
             var product = seed.Produtos.FirstOrDefault(p => p.Id == Str(i, "product_id") && p.EmpresaId == c.Company!.Id)
                           ?? throw new Fail(422, $"Produto {Str(i, "product_id")} não encontrado no Central Gestão.");
             var line = new Line(product, Dec(i, "quantity") ?? 0, Dec(i, "unit_price") ?? -1, Dec(i, "discount_amount") ?? 0);
-            if (line.Quantity <= 0 || line.UnitPrice < 0 || line.Discount < 0 || line.Discount > Round(line.Quantity * line.UnitPrice))
+            if (line.Quantity <= 0 || line.UnitPrice < 0 || line.Discount < 0 || line.Discount > line.Amount)
                 throw new Fail(422, $"Item inválido na venda: {product.Descricao}.");
             return line;
         }).ToList();
