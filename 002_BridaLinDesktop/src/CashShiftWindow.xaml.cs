@@ -170,7 +170,7 @@ public partial class CashShiftWindow : Window
             var (message, report) = await Pdv.CloseCashAsync(counted, string.IsNullOrWhiteSpace(CloseNotesBox.Text) ? null : CloseNotesBox.Text.Trim(), null);
             // The sheet is printed before the message box so it is ready when the till is handed
             // over.
-            PrintReport(report, reprint: false);
+            var warning = PrintReport(report, reprint: false);
             ReprintButton.IsEnabled = true;
             MessageBox.Show(
                 message + "\n\nEntregue a folha de fechamento, o dinheiro e os comprovantes ao responsável.",
@@ -178,6 +178,8 @@ public partial class CashShiftWindow : Window
             // Shows the till as closed using a copy of Front with the session cleared, without
             // asking the server again.
             Show(Pdv.Front is { } front ? front with { SessionId = null, SessionIsMine = false } : null);
+            // Show replaces the status line, so a failed sheet is told again after it.
+            if (warning is not null) Say("Impressão da folha de fechamento: " + warning, true);
         }
         catch (Exception ex) { Say(App.Friendly(ex), true); }
     }
@@ -185,11 +187,11 @@ public partial class CashShiftWindow : Window
     private void ReprintClick(object? sender, RoutedEventArgs e)
     {
         if (Pdv.LastCloseReport is not { } report) { Say("Ainda não houve fechamento neste computador.", true); return; }
-        PrintReport(report, reprint: true);
-        Say("Folha do último fechamento reimpressa.");
+        if (PrintReport(report, reprint: true) is null) Say("Folha do último fechamento reimpressa.");
     }
 
-    private void PrintReport(JsonElement report, bool reprint)
+    /// <summary>Returns the printing warning, or null when every copy was printed.</summary>
+    private string? PrintReport(JsonElement report, bool reprint)
     {
         var (cols, cut) = Layout();
         // Copies are clamped to 1–3, so 5 prints 3 and 0 prints 1.
@@ -203,6 +205,7 @@ public partial class CashShiftWindow : Window
             warning = Print(ErpReceipts.CashReport(report, Pdv.CompanyName ?? "", Pdv.BranchName ?? "", cols, cut, note), "Folha de fechamento");
         }
         if (warning is not null) Say("Impressão da folha de fechamento: " + warning, true);
+        return warning;
     }
 
     private void Window_KeyDown(object sender, KeyEventArgs e)

@@ -167,7 +167,7 @@ public partial class CheckoutWindow : Window
             }
             var line = Pdv.AddItem(sale, barcode, quantity);
             LastItemNameText.Text = line.Description;
-            LastItemDetailText.Text = $"{line.Quantity.ToString(line.IsWeighed ? "N3" : "N0", Ui.Br)} {line.Unit} x {Ui.Money(line.UnitPriceCents)}" + (resolved.ScaleDetails != null ? "  |  " + resolved.ScaleDetails : "");
+            LastItemDetailText.Text = $"{line.Quantity.ToString(line.IsWeighed || line.Quantity != decimal.Truncate(line.Quantity) ? "N3" : "N0", Ui.Br)} {line.Unit} x {Ui.Money(line.UnitPriceCents)}" + (resolved.ScaleDetails != null ? "  |  " + resolved.ScaleDetails : "");
             LastItemPriceText.Text = Ui.Money(line.TotalCents);
             Feedback($"Item {line.Sequence} registrado: {line.Description}.");
             BarcodeInputBox.Clear();
@@ -245,7 +245,7 @@ public partial class CheckoutWindow : Window
         var target = selected is { IsCancelled: false } ? selected.Sequence : sale.Items.LastOrDefault(i => !i.IsCancelled)?.Sequence;
         if (target == null) { Feedback("Nenhum item para alterar.", true); KeepFocus(); return; }
         var line = sale.Items.First(i => i.Sequence == target);
-        var dialog = new InputDialog("Alterar quantidade [F3]", $"Nova quantidade de {line.Description}:", line.Quantity.ToString(line.IsWeighed ? "0.000" : "0", Ui.Br));
+        var dialog = new InputDialog("Alterar quantidade [F3]", $"Nova quantidade de {line.Description}:", line.Quantity.ToString(line.IsWeighed ? "0.000" : "0.###", Ui.Br));
         if (dialog.ShowDialog() == true)
         {
             try

@@ -44,7 +44,7 @@ public partial class LoginWindow : Window
     /// <summary>Reautenticação em segundo plano: ao confirmar, fecha com sucesso (a tela de venda segue).</summary>
     public bool Reauthenticate { get; }
 
-    private void FieldKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) LoginClick(sender, e); }
+    private void FieldKeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter && LoginButton.IsEnabled) LoginClick(sender, e); }
 
     private void SaveServerClick(object sender, RoutedEventArgs e)
     {

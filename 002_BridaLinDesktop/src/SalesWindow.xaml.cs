@@ -123,9 +123,9 @@ public partial class SalesWindow : Window
             if (document.IsAuthorized || document.IsContingency)
             {
                 var (width, cut) = Layout();
-                // The row still holds the state from before this issue. Any earlier NFC-e status
-                // means the document was already issued, so it prints as a reprint.
-                var problem = Print(ErpReceipts.Nfce(document, width, cut, false, via2: row.Sale.NfceStatus != null),
+                // The row still holds the state from before this issue. An earlier authorized or
+                // contingency NFC-e means the document was already issued, so it prints as a reprint.
+                var problem = Print(ErpReceipts.Nfce(document, width, cut, false, via2: row.Sale.NfceStatus is "AUTHORIZED" or "CONTINGENCY"),
                     $"NFC-e {document.Number}");
                 Say($"NFC-e nº {document.Number}: {document.StatusLabel}." +
                     (problem != null ? " Impressão: " + problem : ""), warn: problem != null);
