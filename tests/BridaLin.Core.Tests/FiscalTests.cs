@@ -131,6 +131,16 @@ public class FiscalTests
     }
 
     [Fact]
+    public void Fiscal_Xml_RegimeNormal_TotalsSumItemIcms()
+    {
+        var input = Input("VENDA-1", Profile() with { TaxRegimeCrt = 3 });
+        input = input with { Items = input.Items.Select(i => i with { IcmsAliquot = 18 }).ToList() };
+        var (xml, _) = NfceGenerator.BuildNfceXml(input, new string('3', 44), DateTimeOffset.UtcNow);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Count(xml, "<vBC>9.00</vBC><pICMS>18.00</pICMS><vICMS>1.62</vICMS>"));
+        Assert.Contains("<ICMSTot><vBC>18.00</vBC><vICMS>3.24</vICMS>", xml);
+    }
+
+    [Fact]
     public void Fiscal_QrCode_OnlineAndContingency()
     {
         var key = new string('3', 44);

@@ -119,5 +119,8 @@ public class PeripheralTests
         Assert.False(service.OpenCashDrawer(null, printer));
         Assert.False(service.PrintRawBytes(printer with { IsEnabled = false }, [0x1B, 0x40], "CUPOM"));
         Assert.Equal(2L, store.Scalar("SELECT COUNT(*) FROM peripheral_logs WHERE action='PRINT_ERROR'"));
+        // A drawer on a port type it cannot drive, with no printer, does not report success.
+        Assert.False(service.OpenCashDrawer(Config("GAV-REDE", TestStore.Terminal, PeripheralType.CASH_DRAWER, CommunicationPortType.TCP_ETHERNET, $"127.0.0.1:{port}"), null));
+        Assert.Equal(0L, store.Scalar("SELECT COUNT(*) FROM peripheral_logs WHERE action='DRAWER_OPEN_SUCCESS'"));
     }
 }

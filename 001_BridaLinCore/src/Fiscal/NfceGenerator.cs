@@ -214,6 +214,8 @@ public static class NfceGenerator
 
         long totalPagDisplayCents = 0;
         long totalDescontoCents = 0;
+        long totalBcCents = 0;
+        long totalIcmsCents = 0;
 
         foreach (var item in input.Items)
         {
@@ -270,6 +272,8 @@ public static class NfceGenerator
                 var vIcms = (long)decimal.Round((decimal)item.TotalCents * (item.IcmsAliquot / 100m), 0, MidpointRounding.AwayFromZero);
                 sb.Append($"<vICMS>{F2(vIcms)}</vICMS>");
                 sb.Append("</ICMS00>");
+                totalBcCents += item.TotalCents;
+                totalIcmsCents += vIcms;
             }
 
             sb.Append("</ICMS>");
@@ -284,8 +288,8 @@ public static class NfceGenerator
 
         sb.Append("<total>");
         sb.Append("<ICMSTot>");
-        sb.Append("<vBC>0.00</vBC>");
-        sb.Append("<vICMS>0.00</vICMS>");
+        sb.Append($"<vBC>{F2(totalBcCents)}</vBC>");
+        sb.Append($"<vICMS>{F2(totalIcmsCents)}</vICMS>");
         sb.Append("<vICMSDeson>0.00</vICMSDeson>");
         sb.Append("<vFCP>0.00</vFCP>");
         sb.Append("<vBCST>0.00</vBCST>");

@@ -193,9 +193,8 @@ public sealed class PeripheralService
         {
             if (config.PortType == CommunicationPortType.SERIAL_COM)
             {
-                // Parity and stop bits are fixed here; only port name, baud rate and data bits
-                // come from the config.
-                using var port = new SerialPort(config.PortName, config.BaudRate, Parity.None, config.DataBits, StopBits.One);
+                // Port name, baud rate, data bits, parity (by name) and stop bits come from the config.
+                using var port = new SerialPort(config.PortName, config.BaudRate, Enum.Parse<Parity>(config.Parity, true), config.DataBits, (StopBits)config.StopBits);
                 // If no data arrives, Read throws TimeoutException after 1.2 s, which lands in the
                 // catch below.
                 port.ReadTimeout = 1200;
@@ -251,7 +250,7 @@ public sealed class PeripheralService
             switch (config.PortType)
             {
                 case CommunicationPortType.SERIAL_COM:
-                    using (var port = new SerialPort(config.PortName, config.BaudRate, Parity.None, config.DataBits, StopBits.One))
+                    using (var port = new SerialPort(config.PortName, config.BaudRate, Enum.Parse<Parity>(config.Parity, true), config.DataBits, (StopBits)config.StopBits))
                     {
                         // The write blocks for at most 3 s before throwing.
                         port.WriteTimeout = 3000;
@@ -327,6 +326,11 @@ public sealed class PeripheralService
                 port.DtrEnable = true;
                 Thread.Sleep(100);
                 port.DtrEnable = false;
+            }
+            else
+            {
+                // Only a serial drawer is pulsed here; any other port type reaches no device.
+                throw new NotSupportedException($"Porta {drawerConfig.PortType} não suportada para gaveta.");
             }
 
             LogAction(drawerConfig.TerminalId, PeripheralType.CASH_DRAWER, "DRAWER_OPEN_SUCCESS", true, "Gaveta acionada via serial.");
