@@ -73,6 +73,15 @@ public class CatalogTests
     }
 
     [Fact]
+    public void LegacyTerminalPrice_IsTheActiveBasePrice_WhateverTheRowOrder()
+    {
+        using var store = new TestStore();
+        new CatalogService(store.Database).SyncCatalogSnapshot(new CatalogSnapshot(C, B, "1", [new("P1", C, B, "Arroz", null, null, "UN", false, false, false, false, 1)],
+            [], [new("PR1", "P1", C, B, "UN", 2500), new("PR1-ATACADO", "P1", C, B, "UN", 2300, MinQuantity: 12m), new("PR1-OLD", "P1", C, B, "UN", 1900, IsActive: false)]));
+        Assert.Equal(2500L, store.Scalar("SELECT cents FROM prices WHERE product_id='P1' AND terminal_id=$t", ("$t", TestStore.Terminal)));
+    }
+
+    [Fact]
     public void ProductSentWithoutSection_IsFiledUnderGeral()
     {
         using var store = new TestStore();

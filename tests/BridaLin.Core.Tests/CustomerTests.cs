@@ -53,9 +53,12 @@ public class CustomerTests
         Assert.Throws<InvalidOperationException>(() => customers.BillOrderToSale(order.Id, "OUTRA-VENDA"));
         Assert.Equal(("BILLED", sale.Id), (customers.FindApprovedOrder("PED-1")!.Status, customers.FindApprovedOrder("PED-1")!.BilledSaleId));
 
+        var loaded = customers.GetCustomerById("CLI-1")!;
         var titles = customers.CreateInstallmentTitles("CLI-1", sale.Id, recorded.TotalCents, 3);
         Assert.Equal([3334L, 3333, 3333], titles.Select(t => t.AmountCents));
         Assert.Equal(titles, customers.ListTitlesBySale(sale.Id));
+        // Saving the record loaded before the credit sale keeps the financed amount in use.
+        customers.SaveCustomer(loaded with { Phone = "11 98888-0000" });
         Assert.Equal(40000L, customers.GetCustomerById("CLI-1")!.AvailableCreditCents);
         Assert.Throws<InvalidOperationException>(() => customers.CreateInstallmentTitles("CLI-2", sale.Id, 100, 1));
 

@@ -138,11 +138,14 @@ ON CONFLICT(id) DO UPDATE SET
                 ("$minq", (double)pr.MinQuantity), ("$vfrom", pr.ValidFrom),
                 ("$vuntil", pr.ValidUntil), ("$ver", pr.PriceTableVersion), ("$act", pr.IsActive ? 1 : 0));
 
+            // Only the active base price (no wholesale tier) goes to the legacy tables.
+            if (!pr.IsActive || pr.MinQuantity > 1.0m) continue;
+
             // Tambem sincroniza para as tabelas legadas "prices" e "products" de cada terminal
             using SqliteCommand terminalsCmd = Sql.Cmd(db, tx,
                 @"SELECT id FROM terminals WHERE company_id=$c AND branch_id=$b",
                 ("$c", snapshot.CompanyId), ("$b", snapshot.BranchId));
-            // The terminal list is read once per price row, before that price's writes.
+            // The terminal list is read once per base price row, before that price's writes.
             using var readerT = terminalsCmd.ExecuteReader();
             var terminals = new List<string>();
             while (readerT.Read()) terminals.Add(readerT.GetString(0));

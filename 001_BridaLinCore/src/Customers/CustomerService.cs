@@ -26,9 +26,9 @@ namespace BridaLin.Core.Customers
             using var command = conn.CreateCommand();
             command.Transaction = transaction;
 
-            // Company, branch and document are set only on the first insert; the update branch
-            // leaves them as they are. used_credit_cents is overwritten with the record's value,
-            // so saving a record read before CreateInstallmentTitles ran drops that increase.
+            // Company, branch, document and used credit are set only on the first insert; the update
+            // branch leaves them as they are, so a record read before CreateInstallmentTitles ran
+            // keeps that increase.
             command.CommandText = @"
     INSERT INTO customers(
         id, company_id, branch_id, name, document_cpf_cnpj, phone, email, address,
@@ -43,7 +43,6 @@ namespace BridaLin.Core.Customers
         email = excluded.email,
         address = excluded.address,
         credit_limit_cents = excluded.credit_limit_cents,
-        used_credit_cents = excluded.used_credit_cents,
         is_blocked = excluded.is_blocked,
         block_reason = excluded.block_reason,
         loyalty_points = excluded.loyalty_points,
@@ -408,8 +407,8 @@ namespace BridaLin.Core.Customers
 
         public static string FormatCarnetReceipt(CustomerRecord customer, string saleId, List<ReceivableTitleRecord> titles, int widthCols = 48)
         {
-            var divider = new string('=', 48);
-            var div2 = new string('-', 48);
+            var divider = new string('=', widthCols);
+            var div2 = new string('-', widthCols);
             var sb = new System.Text.StringBuilder();
             sb.AppendLine(divider);
             sb.AppendLine("CARNÊ DE CREDIÁRIO / CONFISSÃO DE DÍVIDA");
@@ -432,7 +431,7 @@ namespace BridaLin.Core.Customers
                 sb.AppendLine($"PARCELA {title.InstallmentNumber:D2}/{title.TotalInstallments:D2} — VENCIMENTO: {DateTime.Parse(title.DueDate):dd/MM/yyyy}");
                 sb.AppendLine($"VALOR: R$ {title.AmountCents / 100m:N2}   | TÍTULO: {title.Id}");
                 sb.AppendLine("Linha Digitável: 00000.00000 00000.000000 00000.000000 1 0000000000");
-                sb.AppendLine("- - - - - - - - - - - - - - - - - - - - - - - - ");
+                sb.AppendLine(string.Concat(Enumerable.Repeat("- ", widthCols / 2)));
             }
             sb.AppendLine("Reconheço e pagarei a quantia acima nas datas");
             sb.AppendLine("de seus respectivos vencimentos.");
