@@ -63,6 +63,9 @@ public class SyncTests
         Assert.Equal((1, "DEGRADED", 0), (metrics.PendingCount, metrics.HealthStatus, metrics.FailureCount));
         // The oldest sale still waiting was recorded 15 minutes before this cycle.
         Assert.Equal(900L, metrics.ReplicationLagSeconds);
+        // The conflicted sale waits its backoff like any failure rather than going out (and logging a conflict) every cycle.
+        Assert.Equal(0, (await sync.SyncUpstreamBatchAsync(TestStore.Terminal, TestStore.Company, TestStore.Branch)).SentCount);
+        clock.Now += TimeSpan.FromSeconds(6);
 
         // Transport failure: the batch goes to ERRO with backoff (5 s after the first attempt, 10 s after the second).
         offline.RecordSale(new SaleRequest("VENDA-4", TestStore.Terminal, "TURNO-1", TestStore.Operator, "PAG-VENDA-4", "cash", [new SaleLine("P1", 1, 450)]), TestStore.OperatorPin);
@@ -109,5 +112,24 @@ public class SyncTests
         Assert.Equal(("PAY-" + paid.Id, OfflineStore.Hash(sent.PayloadJson)), (sent.EventId, sent.Hash));
         Assert.Contains(paid.Id, sent.PayloadJson);
         Assert.Equal("confirmed", store.Scalar("SELECT state FROM outbox WHERE id=$id", ("$id", "OUT-PAY-" + paid.Id)));
+    }
+
+    [Fact]
+    public async Task Sync_Upstream_HoldsEventsWhosePayloadCannotBeRead()
+    {
+        using var store = new TestStore();
+        var total = FiscalTests.RecordSale(store, "VENDA-1");
+        await new PaymentService(store.Database, store.Vault).ProcessPaymentAsync(new SplitPaymentSession("VENDA-1", total, []),
+            new PaymentRequest("VENDA-1", TestStore.Company, TestStore.Branch, TestStore.Terminal, TestStore.Operator, PaymentMethod.CASH, total, total, 1));
+        store.Exec("UPDATE sync_events SET protected_payload = 'x' || protected_payload");
+        store.Exec("UPDATE outbox SET payload = 'x' || payload");
+        var transport = new TestTransport();
+
+        var result = await new SyncEngine(store.Database, store.Vault, transport).SyncUpstreamBatchAsync(TestStore.Terminal, TestStore.Company, TestStore.Branch);
+        // Nothing goes out as an empty payload or as ciphertext: the sale waits in ERRO with backoff, the payment stays pending.
+        Assert.Empty(transport.Batches);
+        Assert.Equal(1, result.FailedCount);
+        Assert.Equal("ERRO:1", store.Scalar("SELECT group_concat(state || ':' || attempts) FROM sync_events WHERE next_attempt > 0"));
+        Assert.Equal("pending", store.Scalar("SELECT state FROM outbox"));
     }
 }

@@ -215,14 +215,15 @@ public sealed class SaleService
         if (requires && supervisorAuth == null)
             throw new UnauthorizedAccessException("Cancelamento de item exige autorizacao expressa de supervisor.");
 
-        // This stores the supervisor's name when one approved, otherwise the operator's user name.
+        // The audit names the supervisor when one approved, otherwise the operator; the line keeps
+        // that user's id.
         var cancelledBy = supervisorAuth?.SupervisorName ?? session.UserName;
 
         var cancelled = existing with 
         { 
             IsCancelled = true, 
             CancelReason = reason.Trim(), 
-            CancelledByUserId = cancelledBy 
+            CancelledByUserId = supervisorAuth?.SupervisorId ?? session.UserId 
         };
 
         var idx = sale.Items.IndexOf(existing);

@@ -42,6 +42,7 @@ public sealed class SyncEngine
         // Each batch runs in three steps: claim rows in one transaction, send them in a single
         // request outside any transaction, then record the outcome in a new transaction.
         var pendingItems = new List<(long Sequence, string Id, string SaleId, string Kind, string Payload, string PayloadHash, int Attempts)>();
+        var unreadable = new List<(string Id, int Attempts)>();
         var oldestPendingTs = Now;
 
         // 1. Coletar pendencias validas respeitando dependencias e retry backoff
@@ -58,6 +59,7 @@ public sealed class SyncEngine
 
             // Pending outbox rows (payments, fiscal, returns) get their twin event under the id the
             // ack step confirms them by: the outbox id without its "OUT-" prefix, hashed over the plain payload.
+            // Only a plain JSON payload is taken as it is; a protected one that can't be read stays pending in the outbox.
             using (var outboxCmd = Sql.Cmd(connection, tx,
                 "SELECT substr(id, 5), kind, payload FROM outbox o WHERE state='pending' AND NOT EXISTS(SELECT 1 FROM sync_events e WHERE e.id = substr(o.id, 5));"))
             using (var outbox = outboxCmd.ExecuteReader())
@@ -65,7 +67,7 @@ public sealed class SyncEngine
                 {
                     string plain;
                     try { plain = _protector.Unprotect(outbox.GetString(2)); }
-                    catch { plain = outbox.GetString(2); }
+                    catch { plain = outbox.GetString(2); if (!plain.StartsWith('{')) continue; }
                     Sql.Run(connection, tx,
                         "INSERT OR IGNORE INTO sync_events(id, sale_id, kind, protected_payload, payload_hash, state, created_at) VALUES($id, $id, $k, $p, $h, 'PENDENTE', $n);",
                         ("$id", outbox.GetString(0)), ("$k", outbox.GetString(1)), ("$p", _protector.Protect(plain)), ("$h", OfflineStore.Hash(plain)), ("$n", Now));
@@ -101,18 +103,26 @@ public sealed class SyncEngine
                 }
                 catch
                 {
-                    plain = "{}";
+                    // A payload that can't be read is not sent; the event waits in ERRO with backoff.
+                    unreadable.Add((id, attempts));
+                    continue;
                 }
 
                 pendingItems.Add((seq, id, saleId, kind, plain, payloadHash, attempts));
             }
 
-            // An empty queue still writes HEALTHY metrics and resets failure_count to 0.
+            foreach (var item in unreadable)
+                Sql.Run(connection, tx,
+                    "UPDATE sync_events SET state='ERRO', attempts=attempts+1, next_attempt=$next, lease_until=0 WHERE id=$id;",
+                    ("$next", Now + Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)))), ("$id", item.Id));
+
+            // With nothing to send, metrics are still written (DEGRADED when a payload was unreadable,
+            // else HEALTHY) and failure_count resets to 0.
             if (pendingItems.Count == 0)
             {
-                UpdateMetrics(connection, tx, terminalId, 0, 0, "HEALTHY");
+                UpdateMetrics(connection, tx, terminalId, 0, 0, unreadable.Count > 0 ? "DEGRADED" : "HEALTHY");
                 tx.Commit();
-                return new SyncBatchResult(0, 0, 0, 0, 0, null);
+                return new SyncBatchResult(0, 0, unreadable.Count, 0, 0, null);
             }
 
             oldestPendingTs = (long)Sql.Value(connection, tx,
@@ -136,7 +146,7 @@ public sealed class SyncEngine
 
         int confirmed = 0;
         int duplicates = 0;
-        int failed = 0;
+        int failed = unreadable.Count;
 
         try
         {
@@ -183,9 +193,10 @@ public sealed class SyncEngine
                                 ("$id", Guid.NewGuid().ToString()), ("$type", item.Kind),
                                 ("$eid", item.Id), ("$det", ack.Message ?? "Conflito detectado pelo ERP"), ("$now", Now));
 
+                            var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
                             Sql.Run(connection, tx,
-                                "UPDATE sync_events SET state='ERRO', lease_until=0 WHERE id=$id;",
-                                ("$id", item.Id));
+                                "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id;",
+                                ("$next", Now + backoff), ("$id", item.Id));
                         }
                         else
                         {
@@ -201,9 +212,10 @@ public sealed class SyncEngine
                     {
                         // Nao retornado pelo servidor
                         failed++;
+                        var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
                         Sql.Run(connection, tx,
-                            "UPDATE sync_events SET state='ERRO', lease_until=0 WHERE id=$id;",
-                            ("$id", item.Id));
+                            "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id;",
+                            ("$next", Now + backoff), ("$id", item.Id));
                     }
                 }
 
@@ -247,7 +259,7 @@ public sealed class SyncEngine
                 UpdateMetrics(connection, tx, terminalId, totalPending, lag, "OFFLINE", false);
                 tx.Commit();
 
-                return new SyncBatchResult(pendingItems.Count, 0, pendingItems.Count, 0, lag, ex.Message);
+                return new SyncBatchResult(pendingItems.Count, 0, pendingItems.Count + unreadable.Count, 0, lag, ex.Message);
             }
         }
     }
