@@ -76,9 +76,10 @@ public sealed class ErpClient : IDisposable
             try
             {
                 // Clone detaches the element from the parsed document so it can outlive this
-                // method. An empty or whitespace body yields a default element (ValueKind
-                // Undefined), not an exception.
-                document = string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
+                // method and the document can be disposed. An empty or whitespace body yields a
+                // default element (ValueKind Undefined), not an exception.
+                using var parsed = string.IsNullOrWhiteSpace(text) ? null : JsonDocument.Parse(text);
+                document = parsed is null ? default : parsed.RootElement.Clone();
             }
             catch (JsonException)
             {
@@ -530,6 +531,10 @@ public sealed class ErpClient : IDisposable
         catch (HttpRequestException ex)
         {
             throw new ErpOfflineException("Sem conexão com o Central Gestão.", ex);
+        }
+        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            throw new ErpOfflineException("O Central Gestão não respondeu a tempo.", ex);
         }
     }
 

@@ -288,7 +288,8 @@ public static class ErpReceipts
         int cols = 48, bool cut = true, bool openDrawer = false, bool copy = false)
     {
         // receiptJson must be valid JSON, since JsonDocument.Parse throws otherwise.
-        var r = JsonDocument.Parse(receiptJson).RootElement;
+        using var json = JsonDocument.Parse(receiptJson);
+        var r = json.RootElement;
         var doc = new Doc(cols);
         doc.Raw(Init);
         if (openDrawer) doc.Raw(Drawer);

@@ -44,18 +44,20 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
         }
 
         // Gera ou usa Idempotency Key do request
-        var txId = request.IdempotencyKey ?? $"PIX{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{request.SaleId}_{request.AmountCents}_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"))).Substring(0, 24)}";
+        var txId = !string.IsNullOrWhiteSpace(request.IdempotencyKey) ? request.IdempotencyKey : $"PIX{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{request.SaleId}_{request.AmountCents}_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"))).Substring(0, 24)}";
 
-        var qrPayload = $"00020126580014br.gov.bcb.pix0136{Guid.NewGuid()}520400005303986540{(decimal)request.AmountCents / 100m:N2}5802BR5913SUPERMERCADO6009SAO PAULO62070503***6304{txId[..4]}";
+        // EMV field 54 carries the amount as "0.00" with a dot, preceded by its own length.
+        var amount = ((decimal)request.AmountCents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        var qrPayload = $"00020126580014br.gov.bcb.pix0136{Guid.NewGuid()}52040000530398654{amount.Length:D2}{amount}5802BR5912SUPERMERCADO6009SAO PAULO62070503***6304{txId[..Math.Min(4, txId.Length)]}";
 
-        // Nsu and AuthorizationCode are sliced from txId, so a supplied idempotency key must be at
-        // least 12 characters.
+        // Nsu and AuthorizationCode are sliced from txId; a supplied key shorter than 12 characters
+        // is used whole.
         return Task.FromResult(new PaymentResponse(
             Success: true,
             Status: PaymentStatus.CONFIRMED,
             TransactionId: txId,
-            Nsu: txId[..12],
-            AuthorizationCode: "PIX-OK-" + txId[..6],
+            Nsu: txId[..Math.Min(12, txId.Length)],
+            AuthorizationCode: "PIX-OK-" + txId[..Math.Min(6, txId.Length)],
             ProviderName: "PIX_DINAMICO",
             AcquirerName: "BANCO_CENTRAL",
             CardBrand: CardBrand.UNKNOWN,
