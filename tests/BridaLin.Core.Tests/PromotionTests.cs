@@ -86,4 +86,29 @@ public class PromotionTests
         Assert.Equal((1000L, 19899L), (result.TotalPromotionsDiscountCents, result.FinalPayableCents));
         Assert.All(result.AppliedDiscounts, d => Assert.Equal("CARRINHO10", d.PromotionId));
     }
+
+    [Fact]
+    public void ItemRulesKeepToTheirDaysAndMinimum_FallBackToTheNextRule_AndCouponsWaitForTheirStart()
+    {
+        using var store = new TestStore();
+        var catalog = new CatalogService(store.Database);
+        catalog.SyncCatalogSnapshot(CatalogTests.Snapshot());
+        var engine = new PromotionEngine(store.Database);
+        int today = 1 << (int)TimeProvider.System.GetLocalNow().DayOfWeek;
+        engine.SavePromotion(Promo("LEVE3", PromotionType.TAKE_N_PAY_M, PromotionTargetType.PRODUCT, "P1", takeN: 3, payM: 2) with { Priority = 1 });
+        engine.SavePromotion(Promo("ARROZ5", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P1", pct: 5));
+        engine.SavePromotion(Promo("OUTRO-DIA", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P3", pct: 50) with { DaysOfWeekMask = 127 & ~today, Priority = 2 });
+        engine.SavePromotion(Promo("COLA-MIN", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.PRODUCT, "P3", pct: 20) with { MinCartTotalCents = 100000, Priority = 1 });
+        engine.SavePromotion(Promo("BEBIDAS10", PromotionType.DISCOUNT_PERCENT, PromotionTargetType.SECTION, "Bebidas", pct: 10) with { DaysOfWeekMask = today });
+        engine.SaveCoupon(new Coupon("CUP-F", C, B, "FUTURO", 10, 0, 0, 1, 0, 4_102_444_800, 0));
+
+        var sales = new SaleService(store.Database, catalog, new AccessService(store.Database));
+        var sale = sales.StartSale(TestStore.Terminal, "TURNO-1", TestStore.Operator);
+        sales.AddItem(sale, "2*7891000100100");
+        sales.AddItem(sale, "7894900011517");
+        // Two units don't reach leve 3: 5% of 5000. Not today's rule nor the R$ 1000 minimum: 10% of 899.
+        var result = engine.EvaluateSale(sale);
+        Assert.Equal([("ARROZ5", 250L), ("BEBIDAS10", 90L)], result.AppliedDiscounts.Select(d => (d.PromotionId, d.DiscountCents)));
+        Assert.Throws<InvalidOperationException>(() => engine.EvaluateSale(sale, "FUTURO"));
+    }
 }

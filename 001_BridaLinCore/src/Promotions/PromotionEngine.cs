@@ -97,9 +97,10 @@ ON CONFLICT(id) DO UPDATE SET
     public List<Promotion> GetActivePromotions(string companyId, string branchId)
     {
         using var db = _db.Open();
-        // A zero valid_from or valid_until means no bound on that side. The ordering puts the
-        // highest priority first and the newest first within a priority, so FirstOrDefault picks
-        // in that order.
+        // A zero valid_from or valid_until means no bound on that side. days_of_week_mask holds
+        // one bit per local weekday, bit 0 Sunday to bit 6 Saturday (127 = every day). The ordering
+        // puts the highest priority first and the newest first within a priority, so
+        // FirstOrDefault picks in that order.
         using var cmd = Sql.Cmd(db, null, @"SELECT id, company_id, branch_id, name, description, promotion_type, target_type, target_id,
        discount_percent, discount_amount_cents, promotional_price_cents, take_n, pay_m,
        min_cart_total_cents, valid_from, valid_until, days_of_week_mask, priority, is_cumulative, is_active
@@ -107,8 +108,9 @@ FROM promotions
 WHERE company_id=$c AND branch_id=$b AND is_active=1
   AND (valid_from=0 OR valid_from<=$now)
   AND (valid_until=0 OR valid_until>=$now)
+  AND (days_of_week_mask & $day)<>0
 ORDER BY priority DESC, created_at DESC",
-            ("$c", companyId), ("$b", branchId), ("$now", Now));
+            ("$c", companyId), ("$b", branchId), ("$now", Now), ("$day", 1 << (int)_clock.GetLocalNow().DayOfWeek));
 
         using var r = cmd.ExecuteReader();
         var list = new List<Promotion>();
@@ -200,7 +202,9 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
         long totalItemDiscount = 0;
 
         // --- Avaliação item a item ---
-        var nLevelPromos = allPromos.Where(p => p.Type == PromotionType.TAKE_N_PAY_M).ToList();
+        // Item rules with a minimum cart total count only once the cart's gross reaches it.
+        long cartGross = sale.SubtotalCents;
+        var nLevelPromos = allPromos.Where(p => p.Type == PromotionType.TAKE_N_PAY_M && cartGross >= p.MinCartTotalCents).ToList();
 
         for (int i = 0; i < sale.Items.Count; i++)
         {
@@ -233,10 +237,11 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
 
             if (calculatedItemDiscount == 0)
             {
-                // 2. Checa Promoção por Item ou Seção
+                // 2. Checa Promoção por Item ou Seção (só os tipos tratados abaixo)
                 var directPromo = allPromos.FirstOrDefault(p => 
-                    (p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId) ||
-                    (p.TargetType == PromotionTargetType.SECTION && p.TargetId == item.Section));
+                    p.Type is PromotionType.DISCOUNT_PERCENT or PromotionType.DISCOUNT_AMOUNT or PromotionType.PROMOTIONAL_PRICE && cartGross >= p.MinCartTotalCents &&
+                    ((p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId) ||
+                    (p.TargetType == PromotionTargetType.SECTION && p.TargetId == item.Section)));
 
                 if (directPromo is not null)
                 {
@@ -271,16 +276,17 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             }
 
             // 3. Sem promoção aplicada, usa o desconto de Cliente Especial
-            if (calculatedItemDiscount == 0 && customer is not null && customer.SpecialDiscountPercent > 0m)
+            if (calculatedItemDiscount == 0 && customer is not null && customer.SpecialDiscountPercent > 0m && (customer.ExpiresAt == 0 || Now <= customer.ExpiresAt))
             {
                 // The member discount is used only when no promotion produced a discount for this
-                // line. It is a percent of the line gross, e.g. 5% of 1499 = 74.95, which rounds
-                // to 75.
+                // line and the membership has not expired (an ExpiresAt of zero never expires). It
+                // is a percent of the line gross, e.g. 5% of 1499 = 74.95, which rounds to 75.
                 calculatedItemDiscount = (long)decimal.Round(itemGrossTotal * (customer.SpecialDiscountPercent / 100m), 0, MidpointRounding.AwayFromZero);
                 discountDetails.Add(new AppliedDiscountDetail(item.Sequence, item.ProductId, "LOYALTY-CLUB", $"Clube Fidelidade ({customer.LoyaltyTier})", PromotionType.SPECIAL_CUSTOMER, itemGrossTotal, calculatedItemDiscount, itemGrossTotal - calculatedItemDiscount));
             }
             else if (appliedPromo is not null && calculatedItemDiscount > 0)
             {
+                calculatedItemDiscount = Math.Min(itemGrossTotal, calculatedItemDiscount);
                 discountDetails.Add(new AppliedDiscountDetail(item.Sequence, item.ProductId, appliedPromo.Id, appliedPromo.Name, appliedPromo.Type, itemGrossTotal, calculatedItemDiscount, itemGrossTotal - calculatedItemDiscount));
             }
 
@@ -335,8 +341,10 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             if (!coupon.IsActive)
                 throw new InvalidOperationException($"Cupom '{couponCode}' esta inativo.");
             
-            // A ValidUntil of zero means the coupon never expires. Times are compared in Unix
-            // seconds.
+            // A ValidFrom or ValidUntil of zero means no bound on that side. Times are compared in
+            // Unix seconds.
+            if (coupon.ValidFrom > 0 && Now < coupon.ValidFrom)
+                throw new InvalidOperationException($"Cupom '{couponCode}' valido somente a partir de {DateTimeOffset.FromUnixTimeSeconds(coupon.ValidFrom):dd/MM/yyyy}.");
             if (coupon.ValidUntil > 0 && Now > coupon.ValidUntil)
                 throw new InvalidOperationException($"Cupom '{couponCode}' expirou em {DateTimeOffset.FromUnixTimeSeconds(coupon.ValidUntil):dd/MM/yyyy}.");
             
