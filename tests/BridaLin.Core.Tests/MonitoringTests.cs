@@ -80,4 +80,42 @@ public class MonitoringTests
             ("$t", TestStore.Terminal), ("$c", TestStore.Company), ("$b", TestStore.Branch), ("$o", TestStore.Operator));
         Assert.Equal(["Ana Operadora", "OP-9"], new MonitoringService(store.Database).GetCashShiftsReport(TestStore.Company).Select(r => r.OperatorName));
     }
+
+    [Fact]
+    public void Monitoring_OfTwoBranches_KeepsEachBranchApart()
+    {
+        using var store = new TestStore();
+        FiscalTests.RecordSale(store, "VENDA-1");
+        store.Exec("INSERT INTO branches VALUES('FIL-2', $c, '002', 'Loja Norte', '12345678000276', 'SP', 1, 0)", ("$c", TestStore.Company));
+        store.Exec("INSERT INTO terminals(id, company_id, branch_id) VALUES('PDV-09', $c, 'FIL-2')", ("$c", TestStore.Company));
+        store.Exec("INSERT INTO terminal_registrations VALUES('PDV-09', $c, 'FIL-2', 9, 'Caixa 09', 'PC', 'uuid', 'ACTIVATED', NULL, 4102444800, 0, '{}', 0, 0)", ("$c", TestStore.Company));
+        store.Exec("INSERT INTO sales(id, terminal_id, shift_id, operator_id, total_cents, created_at) VALUES('VENDA-9', 'PDV-09', 'T-9', 'OP-9', 500, 0)");
+        store.Exec("INSERT INTO sale_items(sale_id, line, product_id, quantity, unit_cents) VALUES('VENDA-9', 1, 'P1', 5, 100)");
+        store.Exec("INSERT INTO cash_shifts_v2(id, terminal_id, company_id, branch_id, operator_id, opened_at, initial_fund_cents, status) VALUES('T-9', 'PDV-09', $c, 'FIL-2', 'OP-9', 1, 0, 'REOPENED')",
+            ("$c", TestStore.Company));
+        store.Exec("INSERT INTO users(id, company_id, branch_id, login, name, role, permissions_json, protected_credentials, expires_at) " +
+            "SELECT id, company_id, 'FIL-2', login, name, role, permissions_json, protected_credentials, expires_at FROM users WHERE id = $o", ("$o", TestStore.Operator));
+        var monitoring = new MonitoringService(store.Database);
+        Assert.Equal(["PDV-01", "PDV-09"], monitoring.GetTerminalsOverview(TestStore.Company).Select(t => t.TerminalId));
+        var branch = monitoring.GetFinancialOverview(TestStore.Company, TestStore.Branch);
+        Assert.Equal((1900L, 1, 3, 0), (branch.ConfirmedSalesCents, branch.TotalSalesCount, branch.TotalItemsSold, branch.OpenShiftsCount));
+        var other = monitoring.GetFinancialOverview(TestStore.Company, "FIL-2");
+        Assert.Equal((500L, 1, 5, 1), (other.ConfirmedSalesCents, other.TotalSalesCount, other.TotalItemsSold, other.OpenShiftsCount));
+        var till = Assert.Single(monitoring.GetTerminalsOverview(TestStore.Company, "FIL-2"));
+        Assert.Equal(("T-9", true), (till.ShiftId, till.IsShiftOpen));
+    }
+
+    [Fact]
+    public void SetTerminalActiveState_LeavesAnotherCompanysTerminal()
+    {
+        using var store = new TestStore();
+        store.Exec("INSERT INTO companies VALUES('EMP-2', 'Outra Ltda', 'Outra', '98765432000198', 'SP', 1, 0)");
+        store.Exec("INSERT INTO branches VALUES('FIL-9', 'EMP-2', '001', 'Loja Outra', '98765432000198', 'SP', 1, 0)");
+        store.Exec("INSERT INTO terminals(id, company_id, branch_id) VALUES('PDV-X', 'EMP-2', 'FIL-9')");
+        store.Exec("INSERT INTO terminal_registrations VALUES('PDV-X', 'EMP-2', 'FIL-9', 1, 'Caixa X', 'PC', 'uuid', 'ACTIVATED', NULL, 4102444800, 0, '{}', 0, 0)");
+        Assert.Throws<InvalidOperationException>(() => new MonitoringService(store.Database)
+            .SetTerminalActiveState("PDV-X", TestStore.Company, TestStore.Branch, false, "Engano", TestStore.Supervisor));
+        Assert.Equal("ACTIVATED", store.Scalar("SELECT activation_status FROM terminal_registrations WHERE terminal_id='PDV-X'"));
+        Assert.Equal(0L, store.Scalar("SELECT COUNT(*) FROM security_audit_log WHERE terminal_id='PDV-X'"));
+    }
 }

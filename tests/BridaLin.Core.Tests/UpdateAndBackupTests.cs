@@ -41,9 +41,11 @@ public class UpdateAndBackupTests
         Assert.StartsWith("backup_v1.0.0_", Path.GetFileName(backup));
         File.WriteAllText(Path.Combine(data, "config.json"), "{\"v\":2}");
         File.Delete(Path.Combine(data, "logs", "caixa.log"));
+        File.WriteAllText(Path.Combine(data, "central.db-journal"), "diário novo");
         UpdateManager.RollbackFromBackup(backup, data);
         Assert.Equal("{\"v\":1}", File.ReadAllText(Path.Combine(data, "config.json")));
         Assert.Equal("abertura", File.ReadAllText(Path.Combine(data, "logs", "caixa.log")));
+        Assert.False(File.Exists(Path.Combine(data, "central.db-journal")));
         Assert.Throws<DirectoryNotFoundException>(() => UpdateManager.CreateBackup(Path.Combine(store.Folder, "nada"), backup, "1.0.0"));
     }
 

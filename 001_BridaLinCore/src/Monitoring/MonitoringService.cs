@@ -44,8 +44,8 @@ public sealed class MonitoringService
     FROM terminal_registrations tr
     JOIN branches b ON b.id = tr.branch_id
     LEFT JOIN user_sessions s ON s.terminal_id = tr.terminal_id AND s.status = 'ACTIVE'
-    LEFT JOIN users u ON u.id = s.user_id AND u.company_id = tr.company_id
-    LEFT JOIN cash_shifts_v2 cs ON cs.terminal_id = tr.terminal_id AND cs.status = 'OPEN'
+    LEFT JOIN users u ON u.id = s.user_id AND u.company_id = s.company_id AND u.branch_id = s.branch_id
+    LEFT JOIN cash_shifts_v2 cs ON cs.terminal_id = tr.terminal_id AND cs.status IN ('OPEN', 'REOPENED')
     LEFT JOIN sync_metrics sm ON sm.terminal_id = tr.terminal_id
     WHERE tr.company_id = @cid";
 
@@ -75,9 +75,9 @@ public sealed class MonitoringService
             var appV = reader.GetString(7);
             var uName = reader.IsDBNull(8) ? null : reader.GetString(8);
             var sId = reader.IsDBNull(9) ? null : reader.GetString(9);
-            // A terminal with no open shift gets NULL here from the LEFT JOIN, which reads as
-            // closed.
-            var sOpen = !reader.IsDBNull(10) && reader.GetString(10) == ShiftStatus.OPEN.ToString();
+            // A terminal with no open or reopened shift gets NULL here from the LEFT JOIN, which
+            // reads as closed.
+            var sOpen = !reader.IsDBNull(10) && reader.GetString(10) != ShiftStatus.CLOSED.ToString();
             // Terminals without a sync_metrics row report zero backlog, zero lag and zero
             // failures. That keeps them out of ALERT.
             var pend = reader.IsDBNull(11) ? 0 : reader.GetInt32(11);
@@ -105,6 +105,8 @@ public sealed class MonitoringService
     public CompanyFinancialOverview GetFinancialOverview(string companyId, string? branchId = null)
     {
         using var conn = _database.Open();
+        // A blank branchId gives the figures of the whole company, as in GetTerminalsOverview.
+        object bid = string.IsNullOrWhiteSpace(branchId) ? DBNull.Value : branchId;
 
         long totalSales = 0;
         int transCount = 0;
@@ -114,8 +116,9 @@ public sealed class MonitoringService
     SELECT COUNT(*), COALESCE(SUM(total_cents), 0)
     FROM sales s
     JOIN terminals t ON t.id = s.terminal_id
-    WHERE t.company_id = @cid;";
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid);";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
@@ -132,8 +135,9 @@ public sealed class MonitoringService
     FROM sale_items si
     JOIN sales s ON s.id = si.sale_id
     JOIN terminals t ON t.id = s.terminal_id
-    WHERE t.company_id = @cid;";
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid);";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             itemsSold = (int)Convert.ToDecimal(cmd.ExecuteScalar());
         }
 
@@ -147,8 +151,9 @@ public sealed class MonitoringService
     FROM sync_events se
     JOIN sales s ON s.id = se.sale_id
     JOIN terminals t ON t.id = s.terminal_id
-    WHERE t.company_id = @cid AND se.state IN ('PENDENTE', 'SINCRONIZANDO', 'ERRO') AND se.kind = 'sale_created';";
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid) AND se.state IN ('PENDENTE', 'SINCRONIZANDO', 'ERRO') AND se.kind = 'sale_created';";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             using var reader = cmd.ExecuteReader();
             if (reader.Read())
             {
@@ -163,8 +168,9 @@ public sealed class MonitoringService
     SELECT COALESCE(SUM(total_returned_cents), 0)
     FROM sale_returns sr
     JOIN terminals t ON t.id = sr.terminal_id
-    WHERE t.company_id = @cid;";
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid);";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             // COALESCE makes the sum 0 when there are no returns, so the scalar is never NULL
             // here.
             refunded = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
@@ -179,9 +185,10 @@ public sealed class MonitoringService
     SELECT method, COALESCE(SUM(amount_cents), 0)
     FROM sale_payments_v2 sp
     JOIN terminals t ON t.id = sp.terminal_id
-    WHERE t.company_id = @cid AND sp.status = 'CONFIRMED'
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid) AND sp.status = 'CONFIRMED'
     GROUP BY method;";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
@@ -193,8 +200,9 @@ public sealed class MonitoringService
         using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = @"
-    SELECT COUNT(*) FROM cash_shifts_v2 WHERE company_id = @cid AND status = 'OPEN';";
+    SELECT COUNT(*) FROM cash_shifts_v2 WHERE company_id = @cid AND (@bid IS NULL OR branch_id = @bid) AND status IN ('OPEN', 'REOPENED');";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             openShifts = Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
         }
 
@@ -204,8 +212,9 @@ public sealed class MonitoringService
             cmd.CommandText = @"
     SELECT COUNT(*) FROM fiscal_invoices fi
     JOIN terminals t ON t.id = fi.terminal_id
-    WHERE t.company_id = @cid AND fi.status = 'CONTINGENCY_PENDING';";
+    WHERE t.company_id = @cid AND (@bid IS NULL OR t.branch_id = @bid) AND fi.status = 'CONTINGENCY_PENDING';";
             cmd.Parameters.AddWithValue("@cid", companyId);
+            cmd.Parameters.AddWithValue("@bid", bid);
             contingency = Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
         }
 
@@ -278,11 +287,13 @@ public sealed class MonitoringService
         cmd.CommandText = @"
     UPDATE terminal_registrations
     SET activation_status = @act, updated_at = @now
-    WHERE terminal_id = @t;";
+    WHERE terminal_id = @t AND company_id = @c;";
         cmd.Parameters.AddWithValue("@act", active ? ActivationStatus.ACTIVATED.ToString() : ActivationStatus.REVOKED.ToString());
         cmd.Parameters.AddWithValue("@now", Now);
         cmd.Parameters.AddWithValue("@t", terminalId);
-        cmd.ExecuteNonQuery();
+        cmd.Parameters.AddWithValue("@c", companyId);
+        // A terminal of another company, or none, changes nothing and logs nothing.
+        if (cmd.ExecuteNonQuery() == 0) throw new InvalidOperationException($"Terminal '{terminalId}' não está registrado nesta empresa.");
 
         var eventType = active ? AuditEventType.TERMINAL_ACTIVATED.ToString() : AuditEventType.TERMINAL_REVOKED.ToString();
         using (var audit = conn.CreateCommand())

@@ -69,15 +69,19 @@ public sealed class UpdateManager
         // Every leading v or V is removed, so "vV2.0" becomes "2.0".
         var cleanCandidate = candidateVersion.TrimStart('v', 'V');
 
-        // Version.TryParse needs two to four numeric parts, so "2" or "1.0.1-beta" fall through to
-        // the text comparison. Parts left out count as lower than zero: "1.0" against "1.0.0"
-        // reports the candidate as newer.
-        if (Version.TryParse(cleanCurrent, out var cur) && Version.TryParse(cleanCandidate, out var cand))
+        // Version.TryParse needs two to four numeric parts, so "2" falls through to the text
+        // comparison. A pre-release suffix ("-beta") is set aside for the numeric comparison; with
+        // equal numbers a release is newer than its pre-release. Parts left out count as lower than
+        // zero: "1.0" against "1.0.0" reports the candidate as newer.
+        var curCore = cleanCurrent.Split('-')[0];
+        var candCore = cleanCandidate.Split('-')[0];
+        if (Version.TryParse(curCore, out var cur) && Version.TryParse(candCore, out var cand))
         {
-            return cand > cur;
+            if (cand != cur) return cand > cur;
+            if (candCore == cleanCandidate || curCore == cleanCurrent) return curCore != cleanCurrent;
         }
 
-        // Se os formatos de versão não são compatíveis, comparar textualmente
+        // Se os formatos de versão não são compatíveis (ou são duas pré-versões do mesmo número), comparar textualmente
         return string.Compare(cleanCandidate, cleanCurrent, StringComparison.OrdinalIgnoreCase) > 0;
     }
 
@@ -213,8 +217,19 @@ public sealed class UpdateManager
 
         Directory.CreateDirectory(targetDataDirectory);
 
-        // Restoring only copies files over the target. Files that are missing from the backup stay
-        // in the data folder.
+        // Files the backup lacks (written since it was taken, such as a database journal) are removed
+        // first, so the data folder holds exactly the backed-up state. Files inside the backup folder
+        // itself are kept.
+        var backupFolder = Path.GetFullPath(backupDirectory) + Path.DirectorySeparatorChar;
+        foreach (var file in Directory.GetFiles(targetDataDirectory, "*.*", SearchOption.AllDirectories))
+        {
+            var relativePath = Path.GetRelativePath(targetDataDirectory, file);
+            if (!Path.GetFullPath(file).StartsWith(backupFolder) && !File.Exists(Path.Combine(backupDirectory, relativePath)))
+            {
+                File.Delete(file);
+            }
+        }
+
         foreach (var file in Directory.GetFiles(backupDirectory, "*.*", SearchOption.AllDirectories))
         {
             var relativePath = Path.GetRelativePath(backupDirectory, file);
