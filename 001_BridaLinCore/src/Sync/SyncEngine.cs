@@ -114,7 +114,7 @@ public sealed class SyncEngine
             foreach (var item in unreadable)
                 Sql.Run(connection, tx,
                     "UPDATE sync_events SET state='ERRO', attempts=attempts+1, next_attempt=$next, lease_until=0 WHERE id=$id;",
-                    ("$next", Now + Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)))), ("$id", item.Id));
+                    ("$next", Now + Backoff(item.Attempts)), ("$id", item.Id));
 
             // With nothing to send, metrics are still written (DEGRADED when a payload was unreadable,
             // else HEALTHY) and failure_count resets to 0.
@@ -193,7 +193,7 @@ public sealed class SyncEngine
                                 ("$id", Guid.NewGuid().ToString()), ("$type", item.Kind),
                                 ("$eid", item.Id), ("$det", ack.Message ?? "Conflito detectado pelo ERP"), ("$now", Now));
 
-                            var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
+                            var backoff = Backoff(item.Attempts);
                             Sql.Run(connection, tx,
                                 "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id;",
                                 ("$next", Now + backoff), ("$id", item.Id));
@@ -202,7 +202,7 @@ public sealed class SyncEngine
                         {
                             failed++;
                             // Erro transiente: ajustar proxima tentativa com backoff exponencial
-                            var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
+                            var backoff = Backoff(item.Attempts);
                             Sql.Run(connection, tx,
                                 "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id;",
                                 ("$next", Now + backoff), ("$id", item.Id));
@@ -212,7 +212,7 @@ public sealed class SyncEngine
                     {
                         // Nao retornado pelo servidor
                         failed++;
-                        var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
+                        var backoff = Backoff(item.Attempts);
                         Sql.Run(connection, tx,
                             "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id;",
                             ("$next", Now + backoff), ("$id", item.Id));
@@ -245,7 +245,7 @@ public sealed class SyncEngine
 
                 foreach (var item in pendingItems)
                 {
-                    var backoff = Math.Min(3_600, 5 * (1 << Math.Min(item.Attempts, 8)));
+                    var backoff = Backoff(item.Attempts);
                     // The state guard leaves alone any row that is no longer SINCRONIZANDO.
                     Sql.Run(connection, tx,
                         "UPDATE sync_events SET state='ERRO', next_attempt=$next, lease_until=0 WHERE id=$id AND state='SINCRONIZANDO';",
@@ -342,6 +342,9 @@ public sealed class SyncEngine
     /// <summary>
     /// Counts PENDENTE, ERRO and in-flight SINCRONIZANDO rows.
     /// </summary>
+    /// <summary>Seconds until a failed event is tried again: 5 s doubled per attempt, at most an hour.</summary>
+    private static int Backoff(int attempts) => Math.Min(3_600, 5 * (1 << Math.Min(attempts, 8)));
+
     private static int GetPendingCount(SqliteConnection db, SqliteTransaction? tx)
     {
         using var cmd = db.CreateCommand();
