@@ -339,12 +339,12 @@ public sealed class SyncEngine
         );
     }
 
-    /// <summary>
-    /// Counts PENDENTE, ERRO and in-flight SINCRONIZANDO rows.
-    /// </summary>
     /// <summary>Seconds until a failed event is tried again: 5 s doubled per attempt, at most an hour.</summary>
     private static int Backoff(int attempts) => Math.Min(3_600, 5 * (1 << Math.Min(attempts, 8)));
 
+    /// <summary>
+    /// Counts PENDENTE, ERRO and in-flight SINCRONIZANDO rows.
+    /// </summary>
     private static int GetPendingCount(SqliteConnection db, SqliteTransaction? tx)
     {
         using var cmd = db.CreateCommand();
