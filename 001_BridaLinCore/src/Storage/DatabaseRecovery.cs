@@ -52,8 +52,8 @@ public static class DatabaseRecovery
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(newPath))!);
         var sourceBuilder = new SqliteConnectionStringBuilder { DataSource = backup, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
         using var source = new SqliteConnection(sourceBuilder.ToString());
-        var dest = new SqliteConnectionStringBuilder { DataSource = newPath, Pooling = false };
-        using var destination = new SqliteConnection(dest.ToString());
+        var destinationBuilder = new SqliteConnectionStringBuilder { DataSource = newPath, Pooling = false };
+        using var destination = new SqliteConnection(destinationBuilder.ToString());
         source.Open();
         destination.Open();
         source.BackupDatabase(destination);
