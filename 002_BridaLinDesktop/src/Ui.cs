@@ -175,9 +175,8 @@ internal sealed class SupervisorDialog
             try
             {
                 // A blank authenticator field is sent as null.
-                var result = await App.Pdv.AuthorizeSupervisorAsync(
+                Token = await App.Pdv.AuthorizeSupervisorAsync(
                     email.Text, password.Password, string.IsNullOrWhiteSpace(otp.Text) ? null : otp.Text, permission);
-                Token = result;
                 SupervisorEmail = email.Text.Trim();
                 window.DialogResult = true;
             }
