@@ -69,7 +69,7 @@ public partial class CheckoutWindow : Window
     private void Feedback(string text, bool warn = false)
     {
         FeedbackMessageText.Text = text;
-        FeedbackMessageText.Foreground = warn ? new SolidColorBrush(Color.FromRgb(252, 165, 165)) : new SolidColorBrush(Color.FromRgb(56, 189, 248));
+        FeedbackMessageText.Foreground = warn ? Ui.Red : new SolidColorBrush(Color.FromRgb(56, 189, 248));
         if (warn) SystemSounds.Beep.Play();
     }
 

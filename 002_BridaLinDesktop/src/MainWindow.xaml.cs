@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     private void Say(string text, bool error = false)
     {
         StatusText.Foreground = error
-            ? new SolidColorBrush(Color.FromRgb(252, 165, 165))
+            ? Ui.Red
             : new SolidColorBrush(Color.FromRgb(56, 189, 248));
         StatusText.Text = $"{DateTime.Now:HH:mm}  {text}";
     }
