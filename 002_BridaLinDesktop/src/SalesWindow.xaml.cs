@@ -71,7 +71,7 @@ public partial class SalesWindow : Window
         // Only a configured width from 1 to 47 columns is used; anything else, or no printer
         // config, falls back to 48. For example, 32 stays 32, while 0 or 80 becomes 48. With no
         // config, auto-cut defaults to on.
-        var width = config?.PaperWidthCols is > 0 and < 48 ? config.PaperWidthCols! : 48;
+        var width = config?.PaperWidthCols is > 0 and < 48 ? config.PaperWidthCols : 48;
         return (width, config?.AutoCutPaper ?? true);
     }
 
