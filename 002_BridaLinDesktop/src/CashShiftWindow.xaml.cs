@@ -34,12 +34,12 @@ public partial class CashShiftWindow : Window
         ReprintButton.IsEnabled = Pdv.LastCloseReport is not null;
         // When offline, the cached front state is shown with the offline notice. Other errors show
         // the cached state plus the error message.
-        try { Show(await Pdv.RefreshCashSessionAsync()); }
-        catch (ErpOfflineException) { Show(Pdv.Front, offline: true); }
-        catch (Exception ex) { Show(Pdv.Front); Say(App.Friendly(ex), true); }
+        try { ShowSession(await Pdv.RefreshCashSessionAsync()); }
+        catch (ErpOfflineException) { ShowSession(Pdv.Front, offline: true); }
+        catch (Exception ex) { ShowSession(Pdv.Front); Say(App.Friendly(ex), true); }
     }
 
-    private void Show(ErpFrontState? f, bool offline = false)
+    private void ShowSession(ErpFrontState? f, bool offline = false)
     {
         // "Mine" comes from the local session id and "other" from the server state. The open panel
         // shows only when neither applies.
@@ -72,7 +72,7 @@ public partial class CashShiftWindow : Window
         Dispatcher.BeginInvoke(() => (mine ? MovementAmountBox : OpeningBox).Focus());
     }
 
-    private System.ValueTuple<int, bool> Layout()
+    private (int, bool) Layout()
     {
         var p = App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER);
         // Widths from 1 to 47 are used as they are. Zero, negative, 48 or more, or no printer
@@ -101,7 +101,7 @@ public partial class CashShiftWindow : Window
             await Pdv.OpenCashAsync(cents / 100m);
             // A drawer failure is ignored because the session is already open on the server.
             try { App.Peripherals!.OpenCashDrawer(App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.CASH_DRAWER), App.Peripherals!.GetConfig(App.DeviceKey, PeripheralType.PRINTER)); } catch { }
-            Show(Pdv.Front);
+            ShowSession(Pdv.Front);
             Say("Seu caixa está aberto com fundo de troco de " + Ui.Money(cents) + ". Bom trabalho!");
         }
         catch (Exception ex) { Say(App.Friendly(ex), true); }
@@ -177,8 +177,8 @@ public partial class CashShiftWindow : Window
                 "Caixa fechado", MessageBoxButton.OK, MessageBoxImage.Information);
             // Shows the till as closed using a copy of Front with the session cleared, without
             // asking the server again.
-            Show(Pdv.Front is { } front ? front with { SessionId = null, SessionIsMine = false } : null);
-            // Show replaces the status line, so a failed sheet is told again after it.
+            ShowSession(Pdv.Front is { } front ? front with { SessionId = null, SessionIsMine = false } : null);
+            // ShowSession replaces the status line, so a failed sheet is told again after it.
             if (warning is not null) Say("Impressão da folha de fechamento: " + warning, true);
         }
         catch (Exception ex) { Say(App.Friendly(ex), true); }
