@@ -151,7 +151,7 @@ public partial class PeripheralsWindow : Window
 
     private void SaveScaleClick(object sender, RoutedEventArgs e)
     {
-        var brand = (CmbScaleProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TOLEDO_P03";
+        var protocolName = (CmbScaleProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TOLEDO_P03";
         var portTypeStr = (CmbScalePortType.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "SIMULATOR";
         var portType = Enum.Parse<CommunicationPortType>(portTypeStr);
 
@@ -159,9 +159,9 @@ public partial class PeripheralsWindow : Window
             Id: $"CFG-SCL-{_terminalId}",
             TerminalId: _terminalId,
             Type: PeripheralType.SCALE,
-            DeviceName: $"Balança {brand}",
-            Brand: brand.Split('_')[0],
-            Model: brand,
+            DeviceName: $"Balança {protocolName}",
+            Brand: protocolName.Split('_')[0],
+            Model: protocolName,
             PortType: portType,
             PortName: TxtScalePortName.Text.Trim(),
             BaudRate: 9600,
@@ -175,15 +175,15 @@ public partial class PeripheralsWindow : Window
         );
 
         _peripheralService.SaveConfig(config);
-        TxtStatus.Text = $"Configuração de Balança salva ({brand} na porta {config.PortName})!";
+        TxtStatus.Text = $"Configuração de Balança salva ({protocolName} na porta {config.PortName})!";
         RefreshLogs();
     }
 
     private void ReadScaleClick(object sender, RoutedEventArgs e)
     {
-        var brand = (CmbScaleProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TOLEDO_P03";
+        var protocolName = (CmbScaleProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "TOLEDO_P03";
         // The protocol item text must be a ScaleProtocol member name, or Enum.Parse throws.
-        var protocol = Enum.Parse<ScaleProtocol>(brand);
+        var protocol = Enum.Parse<ScaleProtocol>(protocolName);
 
         var portTypeStr = (CmbScalePortType.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "SIMULATOR";
         var portType = Enum.Parse<CommunicationPortType>(portTypeStr);
@@ -202,9 +202,9 @@ public partial class PeripheralsWindow : Window
             Id: $"CFG-SCL-{_terminalId}",
             TerminalId: _terminalId,
             Type: PeripheralType.SCALE,
-            DeviceName: $"Balança {brand}",
-            Brand: brand.Split('_')[0],
-            Model: brand,
+            DeviceName: $"Balança {protocolName}",
+            Brand: protocolName.Split('_')[0],
+            Model: protocolName,
             PortType: portType,
             PortName: TxtScalePortName.Text.Trim(),
             BaudRate: 9600,
