@@ -270,8 +270,8 @@ public partial class CheckoutWindow : Window
         if (auth == null) { Feedback("Desconto não autorizado.", true); KeepFocus(); return; }
         // This is net of line discounts but before the general discount, and it is the base for a
         // percentage discount.
-        var grossSum = sale.Items.Where(i => !i.IsCancelled).Sum(i => ErpPdv.LineGrossCents(i.Quantity, i.UnitPriceCents) - i.DiscountCents);
-        var dialog = new InputDialog("Desconto na venda [F4]", $"Total dos itens: {Ui.Money(grossSum)}\nDigite o desconto em reais (ex.: 5,00) ou em % (ex.: 10%). Zero tira o desconto:", "");
+        var itemsTotal = sale.Items.Where(i => !i.IsCancelled).Sum(i => ErpPdv.LineGrossCents(i.Quantity, i.UnitPriceCents) - i.DiscountCents);
+        var dialog = new InputDialog("Desconto na venda [F4]", $"Total dos itens: {Ui.Money(itemsTotal)}\nDigite o desconto em reais (ex.: 5,00) ou em % (ex.: 10%). Zero tira o desconto:", "");
         if (dialog.ShowDialog() == true)
         {
             try
@@ -283,7 +283,7 @@ public partial class CheckoutWindow : Window
                     // Rates must be below 100. A percentage is rounded half away from zero: 10% of
                     // 12345 cents is 1234.5, giving 1235.
                     if (!Ui.TryQuantity(text.TrimEnd('%'), out var rate) || rate >= 100) throw new ArgumentException("Percentual inválido.");
-                    discount = (long)decimal.Round(grossSum * rate / 100m, 0, MidpointRounding.AwayFromZero);
+                    discount = (long)decimal.Round(itemsTotal * rate / 100m, 0, MidpointRounding.AwayFromZero);
                 }
                 else if (!Ui.TryCents(text, out discount)) throw new ArgumentException("Valor inválido.");
                 Pdv.SetGeneralDiscount(sale, discount);
@@ -485,7 +485,7 @@ public partial class CheckoutWindow : Window
         try
         {
             var hasCash = payments.Any(p => p.Method == "DINHEIRO");
-            string? print;
+            string? printWarning;
             var (cols, cut) = PrinterLayout();
             var drawer = hasCash && DrawerByPrinter();
 
@@ -525,26 +525,26 @@ public partial class CheckoutWindow : Window
                         var nfce = await Pdv.IssueNfceAsync(localId);
                         if (nfce.IsAuthorized || nfce.IsContingency)
                         {
-                            print = Print(ErpReceipts.Nfce(nfce, cols, cut, drawer), $"NFC-e {nfce.Number}");
+                            printWarning = Print(ErpReceipts.Nfce(nfce, cols, cut, drawer), $"NFC-e {nfce.Number}");
                             message += nfce.IsAuthorized ? $" NFC-e nº {nfce.Number} autorizada." : $" NFC-e nº {nfce.Number} em contingência (será transmitida pelo sistema).";
                         }
                         else
                         {
-                            print = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "NFC-E NAO AUTORIZADA - CONSULTE O CAIXA", cols, cut, drawer), "Cupom da venda");
+                            printWarning = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "NFC-E NAO AUTORIZADA - CONSULTE O CAIXA", cols, cut, drawer), "Cupom da venda");
                             message += " NFC-e NÃO autorizada: " + nfce.Message + ". Tente de novo em VENDAS [F3] no menu.";
                         }
                     }
                     catch (Exception ex)
                     {
-                        print = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "NFC-E PENDENTE", cols, cut, drawer), "Cupom da venda");
+                        printWarning = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "NFC-E PENDENTE", cols, cut, drawer), "Cupom da venda");
                         message += " A NFC-e não foi emitida agora: " + App.Friendly(ex) + " Emita em VENDAS [F3].";
                     }
                 }
-                else print = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "Obrigado pela preferencia!", cols, cut, drawer), "Cupom da venda");
+                else printWarning = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, outcome.SaleNumber?.ToString(), "Obrigado pela preferencia!", cols, cut, drawer), "Cupom da venda");
             }
             else
             {
-                print = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, null, "SEM INTERNET: VENDA GUARDADA" + (wantNfce ? " - NFC-E SERA EMITIDA AO RECONECTAR" : ""), cols, cut, drawer), "Cupom da venda");
+                printWarning = Print(ErpReceipts.SaleReceipt(queued.ReceiptJson, null, "SEM INTERNET: VENDA GUARDADA" + (wantNfce ? " - NFC-E SERA EMITIDA AO RECONECTAR" : ""), cols, cut, drawer), "Cupom da venda");
                 message = "Sem conexão com o Central Gestão: a venda ficou guardada neste computador e será enviada sozinha quando a internet voltar." + (wantNfce ? " A NFC-e será emitida nesse momento (reimpressão em VENDAS [F3])." : "");
             }
 
@@ -560,7 +560,7 @@ public partial class CheckoutWindow : Window
             StartNewSale();
             // The message is shown as a warning when printing failed or when the sale only went to
             // the offline queue.
-            Feedback(message + (change != Ui.Money(0) ? " TROCO: " + change + "." : "") + (print != null ? " Impressão: " + print : ""), print != null || !outcome.Sent);
+            Feedback(message + (change != Ui.Money(0) ? " TROCO: " + change + "." : "") + (printWarning != null ? " Impressão: " + printWarning : ""), printWarning != null || !outcome.Sent);
         }
         finally
         {
