@@ -1,264 +1,330 @@
+using System.Globalization;
+using System.Threading.Tasks;
+using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
+using BridaLin.Core;
+using BridaLin.Core.Erp;
 
 namespace BridaLin.Desktop;
 
-/// <summary>Formatações e componentes de tela compartilhados pelas janelas do PDV.</summary>
-internal static class Ui
+public partial class MainWindow : Window
 {
-    public static readonly System.Globalization.CultureInfo Br = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
-    public static readonly Brush Back = new SolidColorBrush(Color.FromRgb(7, 22, 44));
-    public static readonly Brush Panel = new SolidColorBrush(Color.FromRgb(12, 35, 64));
-    public static readonly Brush Field = new SolidColorBrush(Color.FromRgb(5, 21, 40));
-    public static readonly Brush Text = new SolidColorBrush(Color.FromRgb(226, 232, 240));
-    public static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(148, 163, 184));
-    public static readonly Brush Green = new SolidColorBrush(Color.FromRgb(16, 185, 129));
-    public static readonly Brush Gray = new SolidColorBrush(Color.FromRgb(51, 65, 85));
-    public static readonly Brush Red = new SolidColorBrush(Color.FromRgb(252, 165, 165));
-    /// <summary>
-    /// Cents are divided by 100 before formatting, so 1550 shows as "R$ 15,50" in pt-BR.
-    /// </summary>
-    public static string Money(long cents) => (cents / 100m).ToString("C2", Br);
-    public static string Money(decimal value) => value.ToString("C2", Br);
+    private bool busy;
+    private CustomerDisplayWindow? customerDisplay;
+    private readonly DispatcherTimer syncTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly DispatcherTimer catalogTimer = new() { Interval = TimeSpan.FromMinutes(15) };
+    private ErpPdv Pdv => App.Pdv;
 
-    /// <summary>Converte digitação livre ("1500", "15,00", "R$ 15" ou "15.00") para centavos.</summary>
-    public static bool TryCents(string text, out long cents)
+    public MainWindow()
     {
-        // cents is 0 whenever the method returns false.
-        cents = 0;
-        var cleaned = (text ?? "").Replace("R$", "").Replace(" ", "").Trim();
-        if (cleaned.Length == 0) return false;
-        // With both separators present, dots are thousands separators: "1.500,00" becomes
-        // "1500,00" and then 150000 cents.
-        if (cleaned.Contains(',') && cleaned.Contains('.')) cleaned = cleaned.Replace(".", "");
-        // A lone comma is the decimal mark, so "15,00" gives 1500 cents. A lone dot stays a
-        // decimal mark, so "15.00" also gives 1500. Plain digits are reais, so "1500" gives 150000
-        // cents.
-        cleaned = cleaned.Replace(',', '.');
-        // Negative amounts fail, as does anything left after removing "R$" and spaces that is not
-        // a number.
-        if (!decimal.TryParse(cleaned, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var value) || value < 0)
-            return false;
-        // Rounds to whole cents, halves away from zero: "0,005" gives 1 cent.
-        cents = (long)decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero);
-        return true;
-    }
-
-    /// <summary>
-    /// Accepts comma or dot as the decimal mark, so "1,5" gives 1.5. Zero and negative quantities
-    /// fail.
-    /// </summary>
-    public static bool TryQuantity(string text, out decimal quantity)
-        => decimal.TryParse((text ?? "").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out quantity)
-           && quantity > 0;
-
-    public static Window Frame(string title, double width, UIElement content)
-    {
-        var window = new Window { Title = title, Width = width, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Back };
-        window.Content = new Border { Margin = new Thickness(14), Padding = new Thickness(18), Background = Panel, CornerRadius = new CornerRadius(8), Child = content };
-        // O owner precisa ser uma janela viva — owner morto faz ShowDialog modal
-        // bloquear todo o executável em app de WPF puro, sem dialog retornando.
-        var owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive && x != window)
-                    ?? Application.Current?.MainWindow;
-        // Only a loaded window other than this one becomes owner; otherwise the dialog opens
-        // without one.
-        if (owner is not null && owner.IsLoaded && owner != window) window.Owner = owner;
-        return window;
-    }
-
-    public static TextBlock Label(string text, Brush? color = null, double size = 12, bool bold = true) => new()
-    {
-        Text = text,
-        Foreground = color ?? Muted,
-        FontSize = size,
-        FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
-        Margin = new Thickness(0, 0, 0, 5),
-        TextWrapping = TextWrapping.Wrap
-    };
-
-    public static TextBox Box(string value = "", double size = 16) => new()
-    {
-        Text = value,
-        FontSize = size,
-        Padding = new Thickness(8, 6, 8, 6),
-        Background = Field,
-        Foreground = Text,
-        BorderBrush = Gray,
-        Margin = new Thickness(0, 0, 0, 12)
-    };
-
-    public static Button Button(string text, Brush back, RoutedEventHandler click) => MakeButton(text, back, click);
-
-    private static Button MakeButton(string text, Brush back, RoutedEventHandler click)
-    {
-        var button = new Button { Content = text, Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(6, 0, 0, 0), Background = back, Foreground = Brushes.White, FontWeight = FontWeights.Bold };
-        button.Click += click;
-        return button;
-    }
-
-    public static StackPanel Buttons(params Button[] buttons)
-    {
-        var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 0) };
-        foreach (var button in buttons) panel.Children.Add(button);
-        return panel;
-    }
-}
-
-/// <summary>Diálogo simples de texto (busca de cliente, chave de crédito...).</summary>
-internal sealed class InputDialog
-{
-    private readonly Window window;
-    private readonly TextBox box;
-    public string InputText => box.Text;
-
-    public InputDialog(string title, string prompt, string initialValue = "")
-    {
-        var stack = new StackPanel();
-        stack.Children.Add(Ui.Label(prompt, Ui.Text, 14, true));
-        box = Ui.Box(initialValue, 18);
-        stack.Children.Add(box);
-        window = Ui.Frame(title, 460, stack);
-        var ok = Ui.Button("CONFIRMAR [ENTER]", Ui.Green, (_, _) => { window.DialogResult = true; });
-        // IsDefault makes Enter confirm and IsCancel makes Esc cancel. Setting DialogResult closes
-        // the window.
-        ok.IsDefault = true;
-        var cancel = Ui.Button("CANCELAR [ESC]", Ui.Gray, (_, _) => { window.DialogResult = false; });
-        cancel.IsCancel = true;
-        stack.Children.Add(Ui.Buttons(ok, cancel));
-        // Selecting the whole initial value lets the first keystroke replace it.
-        window.Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
-    }
-
-    /// <summary>
-    /// A Window can be shown only once, so each dialog instance serves a single use.
-    /// </summary>
-    public bool? ShowDialog() => window.ShowDialog();
-}
-
-/// <summary>Login rápido de supervisor para liberar cancelamentos, sangria, suprimento ou inclusão de produto.</summary>
-internal sealed class SupervisorDialog
-{
-    private readonly Window window;
-    /// <summary>
-    /// Token and SupervisorEmail stay null unless authorization succeeded.
-    /// </summary>
-    public string? Token { get; private set; }
-    public string? SupervisorEmail { get; private set; }
-
-    public SupervisorDialog(string operation, string permission)
-    {
-        var stack = new StackPanel();
-        stack.Children.Add(Ui.Label("AUTORIZAÇÃO DO GERENTE", new SolidColorBrush(Color.FromRgb(252, 211, 77)), 14, true));
-        stack.Children.Add(Ui.Label($"Seu usuário não pode {operation}. O gerente entra com o usuário dele do Central Gestão para autorizar.", Ui.Text, 13, false));
-        stack.Children.Add(Ui.Label("E-MAIL DO GERENTE"));
-        var email = Ui.Box();
-        stack.Children.Add(email);
-        stack.Children.Add(Ui.Label("SENHA"));
-        var password = new PasswordBox { FontSize = 16, Padding = new Thickness(8, 6, 8, 6), Background = Ui.Field, Foreground = Ui.Text, BorderBrush = Ui.Gray, Margin = new Thickness(0, 0, 0, 12) };
-        stack.Children.Add(password);
-        var otpLabel = Ui.Label("CÓDIGO DO APLICATIVO AUTENTICADOR (se o gerente usar)");
-        var otp = Ui.Box();
-        stack.Children.Add(otpLabel);
-        stack.Children.Add(otp);
-        var status = Ui.Label("", Ui.Red, 13, false);
-        stack.Children.Add(status);
-        window = Ui.Frame("Autorização do gerente", 460, stack);
-        // Declared first so the click handler can refer to its own button.
-        System.Windows.Controls.Button? ok = null;
-        ok = Ui.Button("AUTORIZAR", Ui.Green, async (_, _) =>
+        InitializeComponent();
+        syncTimer.Tick += async (_, _) => await BackgroundSendAsync();
+        catalogTimer.Tick += async (_, _) => await SyncCatalogAsync(silent: true);
+        Loaded += async (_, _) =>
         {
-            // Disabled while the await runs, so a second Enter or click cannot send another
-            // authorization.
-            ok!.IsEnabled = false; status.Text = "Conferindo no Central Gestão...";
-            try
-            {
-                // A blank authenticator field is sent as null.
-                var result = await App.Pdv.AuthorizeSupervisorAsync(
-                    email.Text, password.Password, string.IsNullOrWhiteSpace(otp.Text) ? null : otp.Text, permission);
-                Token = result;
-                SupervisorEmail = email.Text.Trim();
-                window.DialogResult = true;
-            }
-            catch (Exception ex) { status.Text = App.Friendly(ex); password.Clear(); }
-            finally { ok.IsEnabled = true; }
-        });
-        ok.IsDefault = true;
-        var cancel = Ui.Button("CANCELAR", Ui.Gray, (_, _) => { window.DialogResult = false; });
-        cancel.IsCancel = true;
-        stack.Children.Add(Ui.Buttons(ok, cancel));
-        window.Loaded += (_, _) => email.Focus();
-    }
-
-    public bool? ShowDialog() => window.ShowDialog();
-}
-
-/// <summary>Busca rápida de produto por nome, código, referência ou SKU.</summary>
-internal sealed class ProductSearchDialog
-{
-    private readonly Window window;
-    private readonly ListView list;
-    private readonly TextBox query;
-
-    public string? SelectedCode { get; private set; }
-
-    public ProductSearchDialog()
-    {
-        var stack = new StackPanel();
-        stack.Children.Add(Ui.Label("DIGITE PARTE DO NOME OU DO CÓDIGO", Ui.Muted, 12, true));
-        query = Ui.Box();
-        stack.Children.Add(query);
-        list = new ListView { Height = 380, Background = Brushes.White, FontSize = 14 };
-        var grid = new GridView();
-        grid.Columns.Add(new GridViewColumn { Header = "Produto", Width = 420, DisplayMemberBinding = new System.Windows.Data.Binding("Name") });
-        grid.Columns.Add(new GridViewColumn { Header = "Un", Width = 50, DisplayMemberBinding = new System.Windows.Data.Binding("Unit") });
-        grid.Columns.Add(new GridViewColumn { Header = "Preço", Width = 110, DisplayMemberBinding = new System.Windows.Data.Binding("Price") });
-        list.View = grid;
-        stack.Children.Add(list);
-        // Every keystroke re-runs the search, capped at 60 results.
-        query.TextChanged += (_, _) => Reload();
-        window = Ui.Frame("Pesquisar produto [F2]", 680, stack);
-        // Arrow keys move the list selection while focus stays in the search box, and marking them
-        // handled keeps the caret still. Enter is handled here because the confirm button is not
-        // the default.
-        query.PreviewKeyDown += (_, e) =>
-        {
-            // With nothing selected, Down picks the first row; at the last row it stays there.
-            if (e.Key == Key.Down && list.Items.Count > 0) { list.SelectedIndex = Math.Min(list.SelectedIndex + 1, list.Items.Count - 1); list.ScrollIntoView(list.SelectedItem); e.Handled = true; }
-            else if (e.Key == Key.Up && list.SelectedIndex > 0) { list.SelectedIndex--; list.ScrollIntoView(list.SelectedItem); e.Handled = true; }
-            else if (e.Key == Key.Enter) { Choose(); e.Handled = true; }
+            RefreshHeader();
+            syncTimer.Start();
+            catalogTimer.Start();
+            await StartupAsync();
         };
-        list.MouseDoubleClick += (_, _) => Choose();
-        var ok = Ui.Button("LANÇAR [ENTER]", Ui.Green, (_, _) => Choose());
-        var cancel = Ui.Button("FECHAR [ESC]", Ui.Gray, (_, _) => { window.DialogResult = false; });
-        cancel.IsCancel = true;
-        stack.Children.Add(Ui.Buttons(ok, cancel));
-        // Runs the search once with the current query when the window loads.
-        window.Loaded += (_, _) => { query.Focus(); Reload(); };
+        Closing += (_, e) =>
+        {
+            if (!switching && Pdv.PendingCount() > 0 && MessageBox.Show(
+                    "Há vendas guardadas que ainda não chegaram ao Central Gestão. Elas serão enviadas quando você abrir o PDV de novo com internet.\n\nSair mesmo assim?",
+                    "Sair", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                e.Cancel = true;
+        };
+        Closed += (_, _) =>
+        {
+            syncTimer.Stop();
+            catalogTimer.Stop();
+            // The customer display is created without an Owner, so it does not close with this
+            // window on its own.
+            customerDisplay?.Close();
+            if (!switching) Application.Current.Shutdown();
+        };
     }
 
-    /// <summary>
-    /// Price is already formatted in reais for display.
-    /// </summary>
-    private sealed record Row(string Id, string Name, string Unit, string Price, string Code);
-
-    private void Reload()
+    private void Say(string text, bool error = false)
     {
-        list.ItemsSource = App.Pdv.SearchProducts(query.Text, 60)
-            .Select(p => new Row(p.id, p.desc, p.unit, Ui.Money(p.priceCents), p.barcode)).ToList();
-        // The first hit is preselected so Enter launches it directly.
-        if (list.Items.Count > 0) list.SelectedIndex = 0;
+        StatusText.Foreground = error
+            ? Ui.Red
+            : new SolidColorBrush(Color.FromRgb(56, 189, 248));
+        StatusText.Text = $"{DateTime.Now:HH:mm}  {text}";
     }
 
-    private void Choose()
+    private async Task StartupAsync()
     {
-        // With nothing selected the dialog stays open.
-        if (list.SelectedItem is not Row row) return;
-        // The product code is preferred; the id is used only when the code is null.
-        SelectedCode = row.Code ?? row.Id;
-        window.DialogResult = true;
+        var local = Pdv.LocalCatalogInfo();
+        // 900 seconds matches the 15-minute catalog timer. A missing, empty or older catalog is
+        // downloaded before the cash state is read and the queue is sent.
+        if (Pdv.Online && (local == null || local.Products == 0
+            || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - local.SyncedAt > 900))
+            await SyncCatalogAsync(silent: false);
+        await RefreshCashAsync();
+        await BackgroundSendAsync();
+        RefreshHeader();
     }
 
-    public bool? ShowDialog() => window.ShowDialog();
+    /// <summary>Atualiza cabeçalho, conexão e fila. Sempre chamado na thread da interface.</summary>
+    public void RefreshHeader()
+    {
+        EstablishmentText.Text = $"{Pdv.CompanyName} — {Pdv.BranchName}";
+        TerminalText.Text = $"Terminal: {Pdv.TerminalName}";
+        OperatorText.Text = $"Operador: {Pdv.UserName} ({Pdv.Email})";
+        ServerText.Text = "Central Gestão: " + Pdv.Server;
+        // An expired password shows red even when online, and its message takes priority over the
+        // offline message.
+        var green = Pdv.Online && !Pdv.NeedsPassword;
+        ConnectionBorder.Background = new SolidColorBrush(green
+            ? Color.FromRgb(6, 78, 59) : Color.FromRgb(127, 29, 29));
+        ConnectionText.Foreground = new SolidColorBrush(green
+            ? Color.FromRgb(110, 231, 183) : Color.FromRgb(254, 202, 202));
+        ConnectionText.Text = Pdv.NeedsPassword ? "● ACESSO VENCIDO — DIGITE A SENHA"
+            : green ? "● CONECTADO AO CENTRAL GESTÃO" : "● SEM INTERNET — VENDAS FICAM GUARDADAS";
+
+        // The operator's own session takes priority over a session another operator opened on this
+        // terminal.
+        CashText.Text = Pdv.CashSessionId != null ? "SEU CAIXA ESTÁ ABERTO"
+            : Pdv.Front?.SessionId != null ? "CAIXA ABERTO POR " + Pdv.Front.SessionOwnerName?.ToUpperInvariant()
+            : "CAIXA FECHADO";
+
+        var pending = Pdv.PendingCount();
+        var rejected = Pdv.ListQueue("REJECTED").Count;
+        PendingText.Text = (pending > 0 ? $"{pending} venda(s) guardada(s) aguardando envio" : "Todas as vendas enviadas")
+            + (rejected > 0 ? $"  |  {rejected} recusada(s): veja em VENDAS [F3]" : "");
+
+        var info = Pdv.LocalCatalogInfo();
+        CatalogText.Text = info is { Products: not 0 }
+            ? $"{info.Products} produtos — atualizados {DateTimeOffset.FromUnixTimeSeconds(info.SyncedAt).ToLocalTime():dd/MM HH:mm}"
+            : "Produtos ainda não baixados";
+    }
+
+    /// <summary>Garante a senha vigente antes de operar; abre o login (em modo senha) quando vencida.</summary>
+    private async Task<bool> EnsurePasswordAsync()
+    {
+        if (!Pdv.NeedsPassword) return true;
+        var login = new LoginWindow(reauthenticate: true) { Owner = this };
+        var ok = login.ShowDialog() == true;
+        RefreshHeader();
+        // Sending is skipped while the password is expired, so the queue is flushed as soon as it
+        // is re-entered.
+        if (ok) await BackgroundSendAsync();
+        return ok;
+    }
+
+    private async Task RefreshCashAsync()
+    {
+        try
+        {
+            var state = await Pdv.RefreshCashSessionAsync();
+            if (state.SessionId == null)
+                Say("Seu caixa está fechado. Abra o seu caixa em [F2] para vender.");
+            else if (state.SessionIsMine)
+                Say($"Seu caixa está aberto desde {Local(state.OpenedAt)}. Pronto para vender.");
+            else
+                Say($"Este caixa está aberto por {state.SessionOwnerName}. Ele precisa entrar e fechar o caixa " +
+                    "dele (ou o responsável fecha pelo Central Gestão) antes de você abrir o seu.", error: true);
+        }
+        catch (ErpOfflineException)
+        {
+            Say(Pdv.CashSessionId == null
+                ? "Sem internet: para abrir o caixa é preciso conexão."
+                : "Sem internet: vendendo com o seu caixa aberto; as vendas ficam guardadas.", error: true);
+        }
+        catch (Exception ex) { Say(App.Friendly(ex), error: true); }
+        RefreshHeader();
+    }
+
+    /// <summary>Horário UTC do servidor em horário local.</summary>
+    public static string Local(string? utc) =>
+        DateTimeOffset.TryParse(utc + (utc != null && !utc.EndsWith('Z') ? "Z" : ""),
+            CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)
+            ? d.ToLocalTime().ToString("dd/MM HH:mm", CultureInfo.InvariantCulture) : utc ?? "";
+
+    /// <summary>Envia a fila em segundo plano. Sempre chamado na thread da interface.</summary>
+    private async Task BackgroundSendAsync()
+    {
+        // Timers tick on the UI thread, so this plain flag is enough to keep one send or catalog
+        // download running at a time. A call that finds it set returns at once and is not queued;
+        // the next timer tick retries.
+        if (busy) return;
+        busy = true;
+        try
+        {
+            if (Pdv.PendingCount() > 0 && !Pdv.NeedsPassword)
+            {
+                var outcomes = await Pdv.SendPendingAsync();
+                var sent = outcomes.Count(r => r.Sent);
+                var rejected = outcomes.Where(r => r.Rejected).ToList();
+                if (sent > 0) Say($"{sent} venda(s) guardada(s) enviada(s) ao Central Gestão.");
+                // Say overwrites the status line, so when both counts are non-zero only the
+                // rejection is left visible. Only the first rejection's error is quoted.
+                if (rejected.Count > 0) Say($"O Central Gestão recusou {rejected.Count} venda(s): {rejected[0].Error} Veja em VENDAS [F3].", error: true);
+            }
+            else if (!Pdv.Online && Pdv.HasSavedLogin && await Pdv.Client.PingAsync())
+                await Pdv.RefreshCashSessionAsync();
+        }
+        catch (ErpException ex) when (ex.IsUnauthorized) { Say(ex.Message, error: true); }
+        catch (ErpOfflineException) { }
+        catch (Exception ex) { Say(App.Friendly(ex), error: true); }
+        finally { busy = false; RefreshHeader(); }
+    }
+
+    /// <summary>Baixa produtos + estado do caixa. Sempre chamado na thread da interface.</summary>
+    private async Task SyncCatalogAsync(bool silent)
+    {
+        if (Pdv.NeedsPassword || busy) return;
+        busy = true;
+        try
+        {
+            if (!silent) Say("Recebendo produtos e preços do Central Gestão...");
+            // Silent mode suppresses progress and error messages, but the header is still
+            // refreshed in finally.
+            var progress = new Progress<string>(m => { if (!silent) Say(m); });
+            var count = await Pdv.SyncCatalogAsync(progress);
+            await Pdv.RefreshSettingsAsync();
+            if (!silent) Say($"{count} produtos e preços atualizados do Central Gestão.");
+        }
+        catch (ErpOfflineException) { if (!silent) Say("Sem internet: usando os produtos baixados por último.", error: true); }
+        catch (Exception ex) { if (!silent) Say(App.Friendly(ex), error: true); }
+        finally { busy = false; RefreshHeader(); }
+    }
+
+    // --- ações do PDV ---
+
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        switch (e.Key)
+        {
+            case Key.F1: SellClick(sender, e); break;
+            case Key.F2: CashClick(sender, e); break;
+            case Key.F3: SalesClick(sender, e); break;
+            case Key.F4: SendNowClick(sender, e); break;
+            case Key.F5: SyncCatalogClick(sender, e); break;
+            case Key.F6: PeripheralsClick(sender, e); break;
+            case Key.F7: CustomerDisplayClick(sender, e); break;
+            case Key.F9: SwitchUserClick(sender, e); break;
+            case Key.Escape: ExitClick(sender, e); break;
+            // Unmapped keys return without setting Handled, so they reach other handlers.
+            default: return;
+        }
+        e.Handled = true;
+    }
+
+    private async void SellClick(object sender, RoutedEventArgs e)
+    {
+        if (!await EnsurePasswordAsync()) return;
+        if (!Pdv.Can("pos.sale"))
+        {
+            Say("Seu usuário não tem permissão para vender. Peça ao administrador do Central Gestão.", true);
+            return;
+        }
+        var info = Pdv.LocalCatalogInfo();
+        if (info == null || info.Products <= 0)
+        {
+            Say("Os produtos ainda não foram baixados. Conecte a internet e use [F5].", true);
+            return;
+        }
+        // Offline, the last known CashSessionId is used as it stands.
+        if (Pdv.Online) await RefreshCashAsync();
+        if (Pdv.CashSessionId == null)
+        {
+            if (Pdv.Front?.SessionId != null)
+            {
+                Say($"Este caixa está aberto por {Pdv.Front.SessionOwnerName}. Ele precisa fechar o caixa dele antes.", true);
+                return;
+            }
+            Say("Abra o seu caixa antes de vender.", true);
+            new CashShiftWindow { Owner = this }.ShowDialog();
+            RefreshHeader();
+            // The cash window may be cancelled, so the session is checked again before checkout.
+            if (Pdv.CashSessionId == null) return;
+        }
+        // ShowDialog runs a nested message loop, so timer ticks would still fire during checkout.
+        // Stopping the send timer keeps queued sales from being sent while a sale is in progress.
+        // The finally block restarts it even if checkout throws.
+        syncTimer.Stop();
+        try
+        {
+            new CheckoutWindow(customerDisplay) { Owner = this }.ShowDialog();
+        }
+        finally
+        {
+            syncTimer.Start();
+            RefreshHeader();
+        }
+        await BackgroundSendAsync();
+    }
+
+    private async void CashClick(object sender, RoutedEventArgs e)
+    {
+        if (!await EnsurePasswordAsync()) return;
+        new CashShiftWindow { Owner = this }.ShowDialog();
+        RefreshHeader();
+    }
+
+    private void SalesClick(object sender, RoutedEventArgs e)
+    {
+        new SalesWindow { Owner = this }.ShowDialog();
+        RefreshHeader();
+    }
+
+    private async void SendNowClick(object sender, RoutedEventArgs e)
+    {
+        if (!await EnsurePasswordAsync()) return;
+        if (Pdv.PendingCount() == 0)
+        {
+            Say("Não há vendas guardadas: todas já estão no Central Gestão.");
+            return;
+        }
+        Say("Enviando vendas guardadas...");
+        await BackgroundSendAsync();
+        if (!Pdv.Online) Say("Sem internet. As vendas continuam guardadas e serão enviadas quando a conexão voltar.", error: true);
+    }
+
+    private async void SyncCatalogClick(object sender, RoutedEventArgs e)
+    {
+        if (!await EnsurePasswordAsync()) return;
+        await SyncCatalogAsync(silent: false);
+    }
+
+    private void PeripheralsClick(object sender, RoutedEventArgs e) =>
+        new PeripheralsWindow(App.Database, App.Peripherals, App.DeviceKey) { Owner = this }.ShowDialog();
+
+    private void CustomerDisplayClick(object sender, RoutedEventArgs e)
+    {
+        if (customerDisplay is { IsLoaded: true })
+        {
+            customerDisplay.Close();
+            customerDisplay = null;
+            return;
+        }
+        customerDisplay = new CustomerDisplayWindow(App.Peripherals);
+        // Clears the field whenever the display closes, including when it is closed outside this
+        // toggle.
+        customerDisplay.Closed += (_, _) => customerDisplay = null;
+        customerDisplay.Show();
+    }
+
+    private bool switching;
+
+    private void SwitchUserClick(object sender, RoutedEventArgs e)
+    {
+        if (MessageBox.Show("Trocar o operador? O caixa aberto continua no nome de quem abriu até ser fechado.",
+            "Trocar operador", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        Pdv.Logout();
+        // Must be set before Close(): Closing reads it to skip the pending-sales prompt, and
+        // Closed reads it to skip shutting the application down.
+        switching = true;
+        var login = new LoginWindow();
+        Application.Current.MainWindow = login;
+        login.Show();
+        Close();
+    }
+
+    private void ExitClick(object sender, RoutedEventArgs e) => Close();
 }
