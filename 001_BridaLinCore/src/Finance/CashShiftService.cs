@@ -106,8 +106,8 @@ public sealed class CashShiftService
 
     public ShiftDetails? GetActiveShift(string terminalId)
     {
-        using var db = this.db.Open();
-        using var command = Offline.Sql.Cmd(db, null,
+        using var conn = db.Open();
+        using var command = Offline.Sql.Cmd(conn, null,
             "SELECT s.id, s.terminal_id, s.company_id, s.branch_id, s.operator_id,\n" +
             "       u.name, s.opened_at, s.initial_fund_cents, s.closed_at, s.closed_by_user_id, s.status\n" +
             "FROM cash_shifts_v2 s\n" +
@@ -134,18 +134,18 @@ public sealed class CashShiftService
         // Enum.Parse throws on any status text that has no ShiftStatus member.
         ShiftStatus status = Enum.Parse<ShiftStatus>(reader.GetString(10));
 
-        var movements = GetMovements(db, shiftId);
+        var movements = GetMovements(conn, shiftId);
 
         return new ShiftDetails(shiftId, terminalId, compId, branchId, operatorId,
             operatorName, openedAt, fund, closedAt, closedBy, status, movements);
     }
 
-    private List<CashMovement> GetMovements(SqliteConnection db, string shiftId)
+    private List<CashMovement> GetMovements(SqliteConnection conn, string shiftId)
     {
         // Rows are ordered by created_at in whole seconds, so movements from the same second have
         // no guaranteed order among themselves. The reason column is read with GetString, so a
         // NULL value would throw.
-        using var command = Offline.Sql.Cmd(db, null,
+        using var command = Offline.Sql.Cmd(conn, null,
             "SELECT id, shift_id, terminal_id, operator_id, movement_type, payment_method, amount_cents, reason, supervisor_auth_id, created_at\n" +
             "FROM cash_movements_v2\n" +
             "WHERE shift_id=$s\n" +
