@@ -159,12 +159,12 @@ public static class NfceGenerator
         {
             // FromUnixTimeSeconds yields offset zero, so dhCont ends in +00:00 even when dhEmi
             // carries a local offset. Without a stored timestamp, the emission instant is used.
-            var dhonCont = DateTimeOffset.FromUnixTimeSeconds(input.ContingencyTimestamp ?? emissionDate.ToUnixTimeSeconds())
+            var dhCont = DateTimeOffset.FromUnixTimeSeconds(input.ContingencyTimestamp ?? emissionDate.ToUnixTimeSeconds())
                 .ToString("yyyy-MM-ddTHH:mm:sszzz");
             // Blank reasons fall back to the fixed text. Supplied reasons are trimmed before
             // escaping.
             var xJust = string.IsNullOrWhiteSpace(input.ContingencyReason) ? "Problemas de comunicacao com a SEFAZ" : input.ContingencyReason.Trim();
-            sb.Append($"<dhCont>{dhonCont}</dhCont>");
+            sb.Append($"<dhCont>{dhCont}</dhCont>");
             sb.Append($"<xJust>{Esc(xJust)}</xJust>");
         }
 
@@ -212,7 +212,7 @@ public static class NfceGenerator
             sb.Append("</dest>");
         }
 
-        long totalPagDisplayCents = 0;
+        long totalProdCents = 0;
         long totalDescontoCents = 0;
         long totalBcCents = 0;
         long totalIcmsCents = 0;
@@ -220,8 +220,8 @@ public static class NfceGenerator
         foreach (var item in input.Items)
         {
             // Rounded half away from zero. Example: 1.5 × 333 = 499.5 becomes 500 cents.
-            var itemTotalDisplay = (long)decimal.Round(item.Quantity * item.UnitPriceCents, 0, MidpointRounding.AwayFromZero);
-            totalPagDisplayCents += itemTotalDisplay;
+            var itemProdCents = (long)decimal.Round(item.Quantity * item.UnitPriceCents, 0, MidpointRounding.AwayFromZero);
+            totalProdCents += itemProdCents;
             totalDescontoCents += item.DiscountCents;
 
             sb.Append($"<det nItem=\"{item.ItemNumber}\">");
@@ -284,7 +284,7 @@ public static class NfceGenerator
         }
 
         // The total is clamped at zero when the summed discounts exceed the summed item values.
-        var totalNfExactCents = Math.Max(0, totalPagDisplayCents - totalDescontoCents);
+        var totalNfCents = Math.Max(0, totalProdCents - totalDescontoCents);
 
         sb.Append("<total>");
         sb.Append("<ICMSTot>");
@@ -296,7 +296,7 @@ public static class NfceGenerator
         sb.Append("<vST>0.00</vST>");
         sb.Append("<vFCPST>0.00</vFCPST>");
         sb.Append("<vFCPSTRet>0.00</vFCPSTRet>");
-        sb.Append($"<vProd>{F2(totalPagDisplayCents)}</vProd>");
+        sb.Append($"<vProd>{F2(totalProdCents)}</vProd>");
         sb.Append("<vFrete>0.00</vFrete>");
         sb.Append("<vSeg>0.00</vSeg>");
         sb.Append($"<vDesc>{F2(totalDescontoCents)}</vDesc>");
@@ -306,7 +306,7 @@ public static class NfceGenerator
         sb.Append("<vPIS>0.00</vPIS>");
         sb.Append("<vCOFINS>0.00</vCOFINS>");
         sb.Append("<vOutro>0.00</vOutro>");
-        sb.Append($"<vNF>{F2(totalNfExactCents)}</vNF>");
+        sb.Append($"<vNF>{F2(totalNfCents)}</vNF>");
         sb.Append("</ICMSTot>");
         sb.Append("</total>");
 
