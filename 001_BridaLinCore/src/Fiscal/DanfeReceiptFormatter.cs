@@ -92,8 +92,8 @@ public static class DanfeReceiptFormatter
             sb.AppendLine($"{itemNumStr} {codeStr} {nameStr}");
 
             // Linha 2: Quantidade x Valor Unit  ... TOTAL DO ITEM ALINHADO À DIREITA
-            string qtyUnitStr = $"{item.Quantity:N3} {item.Unit} x R$ {(decimal)item.UnitPriceCents / 100m:N2}";
-            string lineTotalStr = $"R$ {(decimal)item.TotalCents / 100m:N2}".PadLeft(14);
+            string qtyUnitStr = $"{item.Quantity:N3} {item.Unit} x R$ {item.UnitPriceCents / 100m:N2}";
+            string lineTotalStr = $"R$ {item.TotalCents / 100m:N2}".PadLeft(14);
             
             // Formatar com padding para alinhar na coluna direita de 48
             string linha2 = qtyUnitStr.PadRight(34) + lineTotalStr;
@@ -102,7 +102,7 @@ public static class DanfeReceiptFormatter
             // Exibir desconto se houver
             if (item.DiscountCents > 0)
             {
-                string discStr = $"    Desconto item: -R$ {(decimal)item.DiscountCents / 100m:N2}";
+                string discStr = $"    Desconto item: -R$ {item.DiscountCents / 100m:N2}";
                 sb.AppendLine(discStr);
             }
         }
@@ -112,12 +112,12 @@ public static class DanfeReceiptFormatter
         // 5. Totais
         long totalPayCents = Math.Max(0, subtotalCents - totalDiscountCents);
         sb.AppendLine(FormatLine("QTD. TOTAL DE ITENS:", input.Items.Count.ToString(), 48));
-        sb.AppendLine(FormatLine("SUBTOTAL:", $"R$ {(decimal)subtotalCents / 100m:N2}", 48));
+        sb.AppendLine(FormatLine("SUBTOTAL:", $"R$ {subtotalCents / 100m:N2}", 48));
         if (totalDiscountCents > 0)
         {
-            sb.AppendLine(FormatLine("DESCONTOS:", $"-R$ {(decimal)totalDiscountCents / 100m:N2}", 48));
+            sb.AppendLine(FormatLine("DESCONTOS:", $"-R$ {totalDiscountCents / 100m:N2}", 48));
         }
-        sb.AppendLine(FormatLine("VALOR TOTAL A PAGAR:", $"R$ {(decimal)totalPayCents / 100m:N2}", 48));
+        sb.AppendLine(FormatLine("VALOR TOTAL A PAGAR:", $"R$ {totalPayCents / 100m:N2}", 48));
         sb.AppendLine(subDivider);
 
         // 6. Pagamento
@@ -141,12 +141,12 @@ public static class DanfeReceiptFormatter
 
             // Shows the amount tendered, not the amount applied. AmountCents 4230 plus ChangeCents
             // 770 prints R$ 50,00.
-            string line = FormatLine(payForma, $"R$ {(decimal)(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48);
+            string line = FormatLine(payForma, $"R$ {(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48);
             sb.AppendLine(line);
         }
         if (totalChangeCents > 0)
         {
-            sb.AppendLine(FormatLine("TROCO:", $"R$ {(decimal)totalChangeCents / 100m:N2}", 48));
+            sb.AppendLine(FormatLine("TROCO:", $"R$ {totalChangeCents / 100m:N2}", 48));
         }
         sb.AppendLine(subDivider);
 
@@ -205,7 +205,7 @@ public static class DanfeReceiptFormatter
             formattedKey,
             input.Config.LegalName,
             $"{input.Items.Count} itens registrados",
-            $"R$ {(decimal)totalPayCents / 100m:N2}",
+            $"R$ {totalPayCents / 100m:N2}",
             $"{input.Payments.Count} pagamento(s)",
             "Lei 12.741/2012",
             input.CustomerCpfOrCnpj ?? "Consumidor Final",

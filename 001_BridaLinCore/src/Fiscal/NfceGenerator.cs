@@ -101,7 +101,7 @@ public static class NfceGenerator
     /// <summary>
     /// Converte centavos para representação financeira string formatada com duas casas decimais.
     /// </summary>
-    private static string F2(long cents) => ((decimal)cents / 100m).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+    private static string F2(long cents) => (cents / 100m).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     private static string F2(decimal val) => val.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
@@ -269,7 +269,7 @@ public static class NfceGenerator
                 sb.Append($"<pICMS>{F2(item.IcmsAliquot)}</pICMS>");
                 // Example: 1000 cents at 18% is 180 cents, and 333 cents at 18% is 59.94, which
                 // rounds to 60.
-                var vIcms = (long)decimal.Round((decimal)item.TotalCents * (item.IcmsAliquot / 100m), 0, MidpointRounding.AwayFromZero);
+                var vIcms = (long)decimal.Round(item.TotalCents * (item.IcmsAliquot / 100m), 0, MidpointRounding.AwayFromZero);
                 sb.Append($"<vICMS>{F2(vIcms)}</vICMS>");
                 sb.Append("</ICMS00>");
                 totalBcCents += item.TotalCents;

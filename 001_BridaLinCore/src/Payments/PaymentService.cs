@@ -66,7 +66,7 @@ public sealed class PaymentService
         // still owed.
         if (request.Method != PaymentMethod.CASH && request.AmountCents > session.RemainingCents)
         {
-            throw new InvalidOperationException($"Valor informado (R$ {(decimal)request.AmountCents / 100m:N2}) excede o saldo restante da venda (R$ {(decimal)session.RemainingCents / 100m:N2}).");
+            throw new InvalidOperationException($"Valor informado (R$ {request.AmountCents / 100m:N2}) excede o saldo restante da venda (R$ {session.RemainingCents / 100m:N2}).");
         }
 
         var adapter = GetAdapter(request.Method);

@@ -36,7 +36,7 @@ public sealed class CashPaymentAdapter : IPaymentAdapter
                 MaskedCardNumber: null,
                 QrCodePayload: null,
                 QrCodeBase64Image: null,
-                ErrorMessage: $"Valor entregue (R$ {(decimal)received / 100m:N2}) é menor que o valor a pagar (R$ {(decimal)request.AmountCents / 100m:N2}).",
+                ErrorMessage: $"Valor entregue (R$ {received / 100m:N2}) é menor que o valor a pagar (R$ {request.AmountCents / 100m:N2}).",
                 PaidAmountCents: 0,
                 ChangeCents: 0));
         }

@@ -47,7 +47,7 @@ public sealed class PixPaymentAdapter : IPaymentAdapter
         var txId = !string.IsNullOrWhiteSpace(request.IdempotencyKey) ? request.IdempotencyKey : $"PIX{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{request.SaleId}_{request.AmountCents}_{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"))).Substring(0, 24)}";
 
         // EMV field 54 carries the amount as "0.00" with a dot, preceded by its own length.
-        var amount = ((decimal)request.AmountCents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        var amount = (request.AmountCents / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         var qrPayload = $"00020126580014br.gov.bcb.pix0136{Guid.NewGuid()}52040000530398654{amount.Length:D2}{amount}5802BR5912SUPERMERCADO6009SAO PAULO62070503***6304{txId[..Math.Min(4, txId.Length)]}";
 
         // Nsu and AuthorizationCode are sliced from txId; a supplied key shorter than 12 characters
