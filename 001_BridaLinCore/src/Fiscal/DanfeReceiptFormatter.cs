@@ -28,15 +28,14 @@ public static class DanfeReceiptFormatter
         string subDivider = new string('-', 48);
 
         // Formatar Chave de Acesso com espaçamento
-        string cleanKey = invoice.AccessKey;
         var formattedKeyBuilder = new StringBuilder();
-        for (int i = 0; i < cleanKey.Length; i++)
+        for (int i = 0; i < invoice.AccessKey.Length; i++)
         {
             // Puts a space before every fourth character except the first, so 12 characters become
             // "ABCD EFGH IJKL" (14 columns). A result wider than 48 is printed uncentred by
             // Center.
             if (i > 0 && i % 4 == 0) formattedKeyBuilder.Append(' ');
-            formattedKeyBuilder.Append(cleanKey[i]);
+            formattedKeyBuilder.Append(invoice.AccessKey[i]);
         }
         string formattedKey = formattedKeyBuilder.ToString();
 
@@ -96,14 +95,12 @@ public static class DanfeReceiptFormatter
             string lineTotalStr = $"R$ {item.TotalCents / 100m:N2}".PadLeft(14);
             
             // Formatar com padding para alinhar na coluna direita de 48
-            string linha2 = qtyUnitStr.PadRight(34) + lineTotalStr;
-            sb.AppendLine(linha2);
+            sb.AppendLine(qtyUnitStr.PadRight(34) + lineTotalStr);
 
             // Exibir desconto se houver
             if (item.DiscountCents > 0)
             {
-                string discStr = $"    Desconto item: -R$ {item.DiscountCents / 100m:N2}";
-                sb.AppendLine(discStr);
+                sb.AppendLine($"    Desconto item: -R$ {item.DiscountCents / 100m:N2}");
             }
         }
 
@@ -141,8 +138,7 @@ public static class DanfeReceiptFormatter
 
             // Shows the amount tendered, not the amount applied. AmountCents 4230 plus ChangeCents
             // 770 prints R$ 50,00.
-            string line = FormatLine(payForma, $"R$ {(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48);
-            sb.AppendLine(line);
+            sb.AppendLine(FormatLine(payForma, $"R$ {(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48));
         }
         if (totalChangeCents > 0)
         {
