@@ -84,7 +84,7 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
 
         // Values run from 1000 to 9998, so there are always four digits.
         var lastFour = Random.Shared.Next(1000, 9999).ToString();
-        var cardHolder = "**** **** **** " + lastFour;
+        var maskedCardNumber = "**** **** **** " + lastFour;
         var transactionId = "TEF-" + nsu;
 
         var response = new PaymentResponse(
@@ -96,7 +96,7 @@ public sealed class TefPaymentAdapter : IPaymentAdapter
             ProviderName: "TEF_MODERNO",
             AcquirerName: _defaultAcquirer,
             CardBrand: brand,
-            MaskedCardNumber: cardHolder,
+            MaskedCardNumber: maskedCardNumber,
             QrCodePayload: null,
             QrCodeBase64Image: null,
             ErrorMessage: null,
