@@ -257,7 +257,7 @@ public sealed class MonitoringService
         {
             var sid = reader.GetString(0);
             var tid = reader.GetString(1);
-            var oid = reader.GetString(2);
+            var operatorName = reader.GetString(2);
             // Stored seconds are shown in the local time zone of the machine running this code, as
             // dd/MM/yyyy HH:mm.
             var openedAt = DateTimeOffset.FromUnixTimeSeconds(reader.GetInt64(3)).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
@@ -270,7 +270,7 @@ public sealed class MonitoringService
             var diff = reader.GetInt64(9);
 
             list.Add(new CashShiftOverviewRecord(
-                sid, tid, oid, openedAt, closedAt, fund, expected, declared, diff, status
+                sid, tid, operatorName, openedAt, closedAt, fund, expected, declared, diff, status
             ));
         }
         return list;
