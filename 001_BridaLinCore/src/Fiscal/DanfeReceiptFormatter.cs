@@ -28,19 +28,18 @@ public static class DanfeReceiptFormatter
         string subDivider = new string('-', 48);
 
         // Formatar Chave de Acesso com espaçamento
-        string cleanKey = invoice.AccessKey;
         var formattedKeyBuilder = new StringBuilder();
-        for (int i = 0; i < cleanKey.Length; i++)
+        for (int i = 0; i < invoice.AccessKey.Length; i++)
         {
             // Puts a space before every fourth character except the first, so 12 characters become
             // "ABCD EFGH IJKL" (14 columns). A result wider than 48 is printed uncentred by
             // Center.
             if (i > 0 && i % 4 == 0) formattedKeyBuilder.Append(' ');
-            formattedKeyBuilder.Append(cleanKey[i]);
+            formattedKeyBuilder.Append(invoice.AccessKey[i]);
         }
         string formattedKey = formattedKeyBuilder.ToString();
 
-        // 1. Cabeçalho Emitente
+        // Cabeçalho Emitente
         sb.AppendLine(divider);
         // TradeName falls back to LegalName only when it is null.
         sb.AppendLine(Center(input.Config.TradeName ?? input.Config.LegalName, 48));
@@ -50,7 +49,7 @@ public static class DanfeReceiptFormatter
         sb.AppendLine(Center($"{input.Config.StateUf} - CEP: {input.Config.PostalCode}", 48));
         sb.AppendLine(divider);
 
-        // 2. Título DANFE
+        // Título DANFE
         sb.AppendLine(Center("DANFE NFC-e", 48));
         sb.AppendLine(Center("Documento Auxiliar da Nota Fiscal de Consumidor Eletrônica", 48));
         sb.AppendLine(Center("NÃO PERMITE APROVEITAMENTO DE CRÉDITO DE ICMS", 48));
@@ -65,12 +64,12 @@ public static class DanfeReceiptFormatter
         }
         sb.AppendLine(subDivider);
 
-        // 3. Cabeçalho da Tabela de Itens
+        // Cabeçalho da Tabela de Itens
         sb.AppendLine("#   CODIGO   DESCRICAO");
         sb.AppendLine("    QTD x VL.UNIT (R$)                  TOTAL (R$)");
         sb.AppendLine(subDivider);
 
-        // 4. Itens
+        // Itens
         long subtotalCents = 0;
         long totalDiscountCents = 0;
 
@@ -92,35 +91,33 @@ public static class DanfeReceiptFormatter
             sb.AppendLine($"{itemNumStr} {codeStr} {nameStr}");
 
             // Linha 2: Quantidade x Valor Unit  ... TOTAL DO ITEM ALINHADO À DIREITA
-            string qtyUnitStr = $"{item.Quantity:N3} {item.Unit} x R$ {(decimal)item.UnitPriceCents / 100m:N2}";
-            string lineTotalStr = $"R$ {(decimal)item.TotalCents / 100m:N2}".PadLeft(14);
+            string qtyUnitStr = $"{item.Quantity:N3} {item.Unit} x R$ {item.UnitPriceCents / 100m:N2}";
+            string lineTotalStr = $"R$ {item.TotalCents / 100m:N2}".PadLeft(14);
             
             // Formatar com padding para alinhar na coluna direita de 48
-            string linha2 = qtyUnitStr.PadRight(34) + lineTotalStr;
-            sb.AppendLine(linha2);
+            sb.AppendLine(qtyUnitStr.PadRight(34) + lineTotalStr);
 
             // Exibir desconto se houver
             if (item.DiscountCents > 0)
             {
-                string discStr = $"    Desconto item: -R$ {(decimal)item.DiscountCents / 100m:N2}";
-                sb.AppendLine(discStr);
+                sb.AppendLine($"    Desconto item: -R$ {item.DiscountCents / 100m:N2}");
             }
         }
 
         sb.AppendLine(subDivider);
 
-        // 5. Totais
+        // Totais
         long totalPayCents = Math.Max(0, subtotalCents - totalDiscountCents);
         sb.AppendLine(FormatLine("QTD. TOTAL DE ITENS:", input.Items.Count.ToString(), 48));
-        sb.AppendLine(FormatLine("SUBTOTAL:", $"R$ {(decimal)subtotalCents / 100m:N2}", 48));
+        sb.AppendLine(FormatLine("SUBTOTAL:", $"R$ {subtotalCents / 100m:N2}", 48));
         if (totalDiscountCents > 0)
         {
-            sb.AppendLine(FormatLine("DESCONTOS:", $"-R$ {(decimal)totalDiscountCents / 100m:N2}", 48));
+            sb.AppendLine(FormatLine("DESCONTOS:", $"-R$ {totalDiscountCents / 100m:N2}", 48));
         }
-        sb.AppendLine(FormatLine("VALOR TOTAL A PAGAR:", $"R$ {(decimal)totalPayCents / 100m:N2}", 48));
+        sb.AppendLine(FormatLine("VALOR TOTAL A PAGAR:", $"R$ {totalPayCents / 100m:N2}", 48));
         sb.AppendLine(subDivider);
 
-        // 6. Pagamento
+        // Pagamento
         sb.AppendLine("FORMA DE PAGAMENTO                    VALOR PAGO (R$)");
         long totalChangeCents = 0;
         foreach (var pay in input.Payments)
@@ -141,21 +138,20 @@ public static class DanfeReceiptFormatter
 
             // Shows the amount tendered, not the amount applied. AmountCents 4230 plus ChangeCents
             // 770 prints R$ 50,00.
-            string line = FormatLine(payForma, $"R$ {(decimal)(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48);
-            sb.AppendLine(line);
+            sb.AppendLine(FormatLine(payForma, $"R$ {(pay.AmountCents + pay.ChangeCents) / 100m:N2}", 48));
         }
         if (totalChangeCents > 0)
         {
-            sb.AppendLine(FormatLine("TROCO:", $"R$ {(decimal)totalChangeCents / 100m:N2}", 48));
+            sb.AppendLine(FormatLine("TROCO:", $"R$ {totalChangeCents / 100m:N2}", 48));
         }
         sb.AppendLine(subDivider);
 
-        // 7. Tributos (Lei 12.741/2012)
+        // Tributos (Lei 12.741/2012)
         sb.AppendLine(Center("Informacao dos Tributos Totais Incidentes", 48));
         sb.AppendLine(Center("(Lei Federal 12.741/2012): R$ 0,00", 48));
         sb.AppendLine(subDivider);
 
-        // 8. Identificação do Consumidor
+        // Identificação do Consumidor
         if (!string.IsNullOrWhiteSpace(input.CustomerCpfOrCnpj))
         {
             sb.AppendLine(Center($"CONSUMIDOR: CPF/CNPJ {input.CustomerCpfOrCnpj}", 48));
@@ -170,7 +166,7 @@ public static class DanfeReceiptFormatter
         }
         sb.AppendLine(subDivider);
 
-        // 9. Identificação da Nota
+        // Identificação da Nota
         sb.AppendLine(Center($"NFC-e Serie {invoice.Series}  Nro {invoice.Number:D9}", 48));
         // IssuedAt is Unix seconds, and FromUnixTimeSeconds yields offset zero, so the time is
         // printed in UTC.
@@ -181,7 +177,7 @@ public static class DanfeReceiptFormatter
         sb.AppendLine(Center(formattedKey, 48));
         sb.AppendLine(subDivider);
 
-        // 10. Autorização
+        // Autorização
         if (!string.IsNullOrWhiteSpace(invoice.ProtocolNumber))
         {
             sb.AppendLine(Center($"Protocolo de Autorizacao: {invoice.ProtocolNumber}", 48));
@@ -194,7 +190,7 @@ public static class DanfeReceiptFormatter
             sb.AppendLine(Center("Transmissao obrigatoria em ate 24 horas", 48));
         }
 
-        // 11. QR Code de Leitura Impressa
+        // QR Code de Leitura Impressa
         sb.AppendLine(Center("Consulta via leitor de QR Code:", 48));
         sb.AppendLine(Center(invoice.QrCodeUrl, 48));
         sb.AppendLine(divider);
@@ -205,7 +201,7 @@ public static class DanfeReceiptFormatter
             formattedKey,
             input.Config.LegalName,
             $"{input.Items.Count} itens registrados",
-            $"R$ {(decimal)totalPayCents / 100m:N2}",
+            $"R$ {totalPayCents / 100m:N2}",
             $"{input.Payments.Count} pagamento(s)",
             "Lei 12.741/2012",
             input.CustomerCpfOrCnpj ?? "Consumidor Final",
