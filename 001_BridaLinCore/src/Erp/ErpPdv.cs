@@ -910,29 +910,29 @@ public sealed class ErpPdv : IDisposable
     public static long LineGrossCents(decimal quantity, long unitPriceCents) => (long)decimal.Round(quantity * unitPriceCents, 0, MidpointRounding.AwayFromZero);
 
     /// <summary>Linhas líquidas (item e desconto total na linha, com a parte do desconto geral).</summary>
-    private static List<(SaleItemLine line, decimal net)> ErpLines(CurrentSale sale)
+    private static List<(SaleItemLine line, decimal discount)> ErpLines(CurrentSale sale)
     {
         var actives = sale.Items.Where(i => !i.IsCancelled).ToList();
         if (actives.Count == 0) return [];
 
         // Values are in reais, each line's gross rounded to cents as the screen and receipt show it.
-        var issued = actives.Select(l => LineGrossCents(l.Quantity, l.UnitPriceCents) / 100m).ToList();
-        var proportional = actives.Select(l => l.DiscountCents / 100m).ToList();
+        var gross = actives.Select(l => LineGrossCents(l.Quantity, l.UnitPriceCents) / 100m).ToList();
+        var lineDiscounts = actives.Select(l => l.DiscountCents / 100m).ToList();
         var general = sale.GeneralDiscountCents / 100m;
-        var totalProportional = issued.Zip(proportional, (g, d) => g - d).Sum();
+        var netTotal = gross.Zip(lineDiscounts, (g, d) => g - d).Sum();
 
         var lines = new List<(SaleItemLine, decimal)>();
         var allocated = 0m;
         for (var i = 0; i < actives.Count; i++)
         {
             var share = 0m;
-            if (general > 0 && totalProportional > 0)
-                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (issued[i] - proportional[i]) / totalProportional, 2, MidpointRounding.ToPositiveInfinity);
+            if (general > 0 && netTotal > 0)
+                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (gross[i] - lineDiscounts[i]) / netTotal, 2, MidpointRounding.ToPositiveInfinity);
             // Shares round up and never exceed what is left of their line or of the discount, so the
             // last line's rest fits it; only a discount over the lines leaves allocated short.
-            share = Math.Min(share, Math.Min(issued[i] - proportional[i], general - allocated));
+            share = Math.Min(share, Math.Min(gross[i] - lineDiscounts[i], general - allocated));
             allocated += share;
-            lines.Add((actives[i], proportional[i] + share));
+            lines.Add((actives[i], lineDiscounts[i] + share));
         }
         if (allocated < general) throw new InvalidOperationException("Desconto maior que o valor dos itens.");
         return lines;
@@ -943,11 +943,11 @@ public sealed class ErpPdv : IDisposable
         var lines = ErpLines(sale);
         // The total is the gross of the active lines, each rounded to cents, minus all line and
         // general discounts.
-        return (long)decimal.Round((lines.Sum(l => LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m) - lines.Sum(l => l.net)) * 100, 0, MidpointRounding.AwayFromZero);
+        return (long)decimal.Round((lines.Sum(l => LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m) - lines.Sum(l => l.discount)) * 100, 0, MidpointRounding.AwayFromZero);
     }
 
     public static long DiscountCents(CurrentSale sale)
-        => (long)decimal.Round(ErpLines(sale).Sum(l => l.net) * 100, 0, MidpointRounding.AwayFromZero);
+        => (long)decimal.Round(ErpLines(sale).Sum(l => l.discount) * 100, 0, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Valida os pagamentos antes da venda: precisa cobrir o total, troco só em dinheiro,
@@ -985,7 +985,7 @@ public sealed class ErpPdv : IDisposable
                 ["product_id"] = l.line.ProductId,
                 ["quantity"] = decimal.Round(l.line.Quantity, 3),
                 ["unit_price"] = l.line.UnitPriceCents / 100m,
-                ["discount_amount"] = decimal.Round(l.net, 2),
+                ["discount_amount"] = decimal.Round(l.discount, 2),
             }).ToList(),
             ["payments"] = payments.Select(p =>
             {
@@ -1042,8 +1042,8 @@ public sealed class ErpPdv : IDisposable
                 quantity = l.line.Quantity,
                 unit = l.line.Unit,
                 unit_price = l.line.UnitPriceCents / 100m,
-                discount = l.net,
-                total = LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m - l.net,
+                discount = l.discount,
+                total = LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m - l.discount,
             }),
             payments = payments.Select(p => new
             {
