@@ -1289,8 +1289,8 @@ public sealed class ErpPdv : IDisposable
         // With no document passed in, the one saved at the time of the sale is used.
         if (doc is null)
         {
-            using var cx0 = database.Open();
-            doc = Sql.Value(cx0, null, "SELECT consumer_doc FROM erp_sales WHERE local_id=$id", ("$id", localId)) as string;
+            using var cx = database.Open();
+            doc = Sql.Value(cx, null, "SELECT consumer_doc FROM erp_sales WHERE local_id=$id", ("$id", localId)) as string;
         }
 
         try
@@ -1299,19 +1299,19 @@ public sealed class ErpPdv : IDisposable
             // nfce_id is still on record and the duplicate check above prevents a second issue.
             var (id, situation) = await Remote(() => Client.IssueNfceRawAsync(sale.ServerId, doc, ct));
             SaveNfce(localId, string.IsNullOrEmpty(situation) ? "PENDING" : situation, id, null);
-            var doc2 = await Remote(() => Client.NfceDocumentAsync(id, ct));
-            SaveNfce(localId, doc2.Status, doc2.Id, doc2.IsAuthorized ? null : doc2.Message);
-            return doc2;
+            var issued = await Remote(() => Client.NfceDocumentAsync(id, ct));
+            SaveNfce(localId, issued.Status, issued.Id, issued.IsAuthorized ? null : issued.Message);
+            return issued;
         }
         catch (ErpException e) when (!e.IsUnauthorized)
         {
             // Se já tinha uma NFC-e anterior, não sobrescreve a situação real dela pela falha
             // desta tentativa.
-            var sale2 = QueuedSale(localId);
+            var latest = QueuedSale(localId);
             // Without an earlier NFC-e this attempt is recorded as ERROR. With one, its status is
             // kept and only the error message is updated.
-            if (sale2?.NfceId is null) SaveNfce(localId, "ERROR", null, e.Message);
-            else SaveNfce(localId, sale2.NfceStatus ?? "PENDING", sale2.NfceId, e.Message);
+            if (latest?.NfceId is null) SaveNfce(localId, "ERROR", null, e.Message);
+            else SaveNfce(localId, latest.NfceStatus ?? "PENDING", latest.NfceId, e.Message);
             throw;
         }
     }
