@@ -604,11 +604,11 @@ public sealed class ErpPdv : IDisposable
         {
             // Every page is downloaded before the database is touched. A network error part way
             // through leaves the local catalogue as it was.
-            var (items, total) = await Remote(() => Client.CatalogPageAsync(page, 500, ct));
+            var (items, totalPages) = await Remote(() => Client.CatalogPageAsync(page, 500, ct));
             all.AddRange(items);
             // The page count comes from each response, so the loop follows the server if it
             // changes while downloading.
-            pages = total;
+            pages = totalPages;
             progress?.Report($"Recebendo produtos do Central Gestão... página {page} de {pages}");
             page++;
         } while (page <= pages);
