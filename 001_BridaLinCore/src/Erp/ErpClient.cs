@@ -292,7 +292,7 @@ public sealed class ErpClient : IDisposable
     {
         // Counted cash is the sum of DINHEIRO tenders only. For example, 5000 + 2550 cents gives
         // 75.50. It is sent as a JSON number, while the tenders go as strings.
-        var cash = tenders.Where(t => t.Method == "DINHEIRO").Sum(t => t.DeclaredCents) / 100m;
+        var cash = tenders.Where(t => t.Method == ErpPaymentMethods.Cash).Sum(t => t.DeclaredCents) / 100m;
         var json = await Call(HttpMethod.Post, "/api/pos/close-session", new
         {
             session_id = sessionId, company_id = companyId, branch_id = branchId,

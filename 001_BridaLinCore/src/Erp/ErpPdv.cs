@@ -960,12 +960,12 @@ public sealed class ErpPdv : IDisposable
         var given = payments.Sum(p => p.AmountCents);
         if (given < totalCents) throw new InvalidOperationException($"Falta receber R$ {(totalCents - given) / 100m:N2}.");
         var change = given - totalCents;
-        var cash = payments.Where(p => p.Method == "DINHEIRO").Sum(p => p.AmountCents);
+        var cash = payments.Where(p => p.Method == ErpPaymentMethods.Cash).Sum(p => p.AmountCents);
         // Change must fit inside the cash given. With a total of 50.00, card 30 plus cash 30
         // leaves 10 change, which is fine. Card 60 alone leaves 10 change with no cash and fails.
         if (change > cash) throw new InvalidOperationException("Só pagamento em dinheiro pode ter troco. Ajuste os valores.");
-        var onAccount = payments.Any(p => p.Method == "A_PRAZO");
-        var voucher = payments.Any(p => p.Method == "VALE");
+        var onAccount = payments.Any(p => p.Method == ErpPaymentMethods.OnAccount);
+        var voucher = payments.Any(p => p.Method == ErpPaymentMethods.Voucher);
         if (onAccount && voucher) throw new InvalidOperationException("Não combine crediário e vale na mesma venda.");
         if ((onAccount || voucher) && customer is null)
             throw new InvalidOperationException((voucher ? "Vale exige cliente cadastrado" : "Venda no crediário exige cliente cadastrado") + " (F5).");
