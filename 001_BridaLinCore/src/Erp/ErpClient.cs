@@ -85,7 +85,7 @@ public sealed class ErpClient : IDisposable
             {
                 // An unparseable body on a 5xx means offline. Any other status, even 2xx, becomes
                 // ErpException with that status.
-                if ((int)response.StatusCode >= 500 || response.StatusCode == System.Net.HttpStatusCode.BadGateway)
+                if ((int)response.StatusCode >= 500)
                     throw new ErpOfflineException("O Central Gestão está indisponível no momento.");
                 throw new ErpException("Resposta inválida do Central Gestão.", (int)response.StatusCode);
             }
