@@ -551,7 +551,7 @@ public sealed class ErpClient : IDisposable
             Json.Text(i, "code"), Json.Text(i, "description"), Json.Text(i, "quantity"), Json.Text(i, "unit"),
             Json.Text(i, "unit_price"), Json.Str(i, "discount") ?? "0.00", Json.Text(i, "total"))).ToList();
         // Payments use the tPag and vPag field names and are kept in the order received.
-        var payments = Json.Arr(d, "payments").Select(p => (Method: Json.Text(p, "tPag"), Amount: Json.Dec(p, "vPag"))).ToList();
+        var payments = Json.Arr(d, "payments").Select(p => (Method: Json.Text(p, "tPag"), Value: Json.Dec(p, "vPag"))).ToList();
         var consumerNode = Json.Obj(d, "consumer");
         var consumerDoc = Json.Str(d, "consumer_doc");
         // When consumer_doc is blank, consumer.cpf is used if non-empty, otherwise consumer.cnpj.
