@@ -383,8 +383,8 @@ public static class ErpReceipts
         doc.Line("Operador: " + Json.Text(r, "operator"));
         // Stored times carry no zone and are read as UTC by appending "Z". A missing value prints
         // an empty time.
-        doc.Line("Abertura: " + When(Json.Str(r, "opened_at") is { } o ? o + "Z" : null));
-        doc.Line("Fechamento: " + When(Json.Str(r, "closed_at") is { } cAt ? cAt + "Z" : null));
+        doc.Line("Abertura: " + When(Json.Str(r, "opened_at") is { } openedAt ? openedAt + "Z" : null));
+        doc.Line("Fechamento: " + When(Json.Str(r, "closed_at") is { } closedAt ? closedAt + "Z" : null));
         doc.Pair("Fundo de troco R$", Money(Json.Dec(r, "opening_balance")));
         doc.Divider();
         doc.Pair("Vendas registradas", Json.Long(r, "sale_count").ToString(Br));
