@@ -85,7 +85,7 @@ public sealed class ErpClient : IDisposable
             {
                 // An unparseable body on a 5xx means offline. Any other status, even 2xx, becomes
                 // ErpException with that status.
-                if ((int)response.StatusCode >= 500 || response.StatusCode == System.Net.HttpStatusCode.BadGateway)
+                if ((int)response.StatusCode >= 500)
                     throw new ErpOfflineException("O Central Gestão está indisponível no momento.");
                 throw new ErpException("Resposta inválida do Central Gestão.", (int)response.StatusCode);
             }
@@ -292,7 +292,7 @@ public sealed class ErpClient : IDisposable
     {
         // Counted cash is the sum of DINHEIRO tenders only. For example, 5000 + 2550 cents gives
         // 75.50. It is sent as a JSON number, while the tenders go as strings.
-        var cash = tenders.Where(t => t.Method == "DINHEIRO").Sum(t => t.DeclaredCents) / 100m;
+        var cash = tenders.Where(t => t.Method == ErpPaymentMethods.Cash).Sum(t => t.DeclaredCents) / 100m;
         var json = await Call(HttpMethod.Post, "/api/pos/close-session", new
         {
             session_id = sessionId, company_id = companyId, branch_id = branchId,
@@ -551,7 +551,7 @@ public sealed class ErpClient : IDisposable
             Json.Text(i, "code"), Json.Text(i, "description"), Json.Text(i, "quantity"), Json.Text(i, "unit"),
             Json.Text(i, "unit_price"), Json.Str(i, "discount") ?? "0.00", Json.Text(i, "total"))).ToList();
         // Payments use the tPag and vPag field names and are kept in the order received.
-        var payments = Json.Arr(d, "payments").Select(p => (Method: Json.Text(p, "tPag"), Amount: Json.Dec(p, "vPag"))).ToList();
+        var payments = Json.Arr(d, "payments").Select(p => (Method: Json.Text(p, "tPag"), Value: Json.Dec(p, "vPag"))).ToList();
         var consumerNode = Json.Obj(d, "consumer");
         var consumerDoc = Json.Str(d, "consumer_doc");
         // When consumer_doc is blank, consumer.cpf is used if non-empty, otherwise consumer.cnpj.

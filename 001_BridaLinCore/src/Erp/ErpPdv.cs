@@ -604,11 +604,11 @@ public sealed class ErpPdv : IDisposable
         {
             // Every page is downloaded before the database is touched. A network error part way
             // through leaves the local catalogue as it was.
-            var (items, total) = await Remote(() => Client.CatalogPageAsync(page, 500, ct));
+            var (items, totalPages) = await Remote(() => Client.CatalogPageAsync(page, 500, ct));
             all.AddRange(items);
             // The page count comes from each response, so the loop follows the server if it
             // changes while downloading.
-            pages = total;
+            pages = totalPages;
             progress?.Report($"Recebendo produtos do Central Gestão... página {page} de {pages}");
             page++;
         } while (page <= pages);
@@ -910,29 +910,29 @@ public sealed class ErpPdv : IDisposable
     public static long LineGrossCents(decimal quantity, long unitPriceCents) => (long)decimal.Round(quantity * unitPriceCents, 0, MidpointRounding.AwayFromZero);
 
     /// <summary>Linhas líquidas (item e desconto total na linha, com a parte do desconto geral).</summary>
-    private static List<(SaleItemLine line, decimal net)> ErpLines(CurrentSale sale)
+    private static List<(SaleItemLine line, decimal discount)> ErpLines(CurrentSale sale)
     {
         var actives = sale.Items.Where(i => !i.IsCancelled).ToList();
         if (actives.Count == 0) return [];
 
         // Values are in reais, each line's gross rounded to cents as the screen and receipt show it.
-        var issued = actives.Select(l => LineGrossCents(l.Quantity, l.UnitPriceCents) / 100m).ToList();
-        var proportional = actives.Select(l => l.DiscountCents / 100m).ToList();
+        var gross = actives.Select(l => LineGrossCents(l.Quantity, l.UnitPriceCents) / 100m).ToList();
+        var lineDiscounts = actives.Select(l => l.DiscountCents / 100m).ToList();
         var general = sale.GeneralDiscountCents / 100m;
-        var totalProportional = issued.Zip(proportional, (g, d) => g - d).Sum();
+        var netTotal = gross.Zip(lineDiscounts, (g, d) => g - d).Sum();
 
         var lines = new List<(SaleItemLine, decimal)>();
         var allocated = 0m;
         for (var i = 0; i < actives.Count; i++)
         {
             var share = 0m;
-            if (general > 0 && totalProportional > 0)
-                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (issued[i] - proportional[i]) / totalProportional, 2, MidpointRounding.ToPositiveInfinity);
+            if (general > 0 && netTotal > 0)
+                share = i == actives.Count - 1 ? general - allocated : decimal.Round(general * (gross[i] - lineDiscounts[i]) / netTotal, 2, MidpointRounding.ToPositiveInfinity);
             // Shares round up and never exceed what is left of their line or of the discount, so the
             // last line's rest fits it; only a discount over the lines leaves allocated short.
-            share = Math.Min(share, Math.Min(issued[i] - proportional[i], general - allocated));
+            share = Math.Min(share, Math.Min(gross[i] - lineDiscounts[i], general - allocated));
             allocated += share;
-            lines.Add((actives[i], proportional[i] + share));
+            lines.Add((actives[i], lineDiscounts[i] + share));
         }
         if (allocated < general) throw new InvalidOperationException("Desconto maior que o valor dos itens.");
         return lines;
@@ -943,11 +943,11 @@ public sealed class ErpPdv : IDisposable
         var lines = ErpLines(sale);
         // The total is the gross of the active lines, each rounded to cents, minus all line and
         // general discounts.
-        return (long)decimal.Round((lines.Sum(l => LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m) - lines.Sum(l => l.net)) * 100, 0, MidpointRounding.AwayFromZero);
+        return (long)decimal.Round((lines.Sum(l => LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m) - lines.Sum(l => l.discount)) * 100, 0, MidpointRounding.AwayFromZero);
     }
 
     public static long DiscountCents(CurrentSale sale)
-        => (long)decimal.Round(ErpLines(sale).Sum(l => l.net) * 100, 0, MidpointRounding.AwayFromZero);
+        => (long)decimal.Round(ErpLines(sale).Sum(l => l.discount) * 100, 0, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Valida os pagamentos antes da venda: precisa cobrir o total, troco só em dinheiro,
@@ -960,12 +960,12 @@ public sealed class ErpPdv : IDisposable
         var given = payments.Sum(p => p.AmountCents);
         if (given < totalCents) throw new InvalidOperationException($"Falta receber R$ {(totalCents - given) / 100m:N2}.");
         var change = given - totalCents;
-        var cash = payments.Where(p => p.Method == "DINHEIRO").Sum(p => p.AmountCents);
+        var cash = payments.Where(p => p.Method == ErpPaymentMethods.Cash).Sum(p => p.AmountCents);
         // Change must fit inside the cash given. With a total of 50.00, card 30 plus cash 30
         // leaves 10 change, which is fine. Card 60 alone leaves 10 change with no cash and fails.
         if (change > cash) throw new InvalidOperationException("Só pagamento em dinheiro pode ter troco. Ajuste os valores.");
-        var onAccount = payments.Any(p => p.Method == "A_PRAZO");
-        var voucher = payments.Any(p => p.Method == "VALE");
+        var onAccount = payments.Any(p => p.Method == ErpPaymentMethods.OnAccount);
+        var voucher = payments.Any(p => p.Method == ErpPaymentMethods.Voucher);
         if (onAccount && voucher) throw new InvalidOperationException("Não combine crediário e vale na mesma venda.");
         if ((onAccount || voucher) && customer is null)
             throw new InvalidOperationException((voucher ? "Vale exige cliente cadastrado" : "Venda no crediário exige cliente cadastrado") + " (F5).");
@@ -985,7 +985,7 @@ public sealed class ErpPdv : IDisposable
                 ["product_id"] = l.line.ProductId,
                 ["quantity"] = decimal.Round(l.line.Quantity, 3),
                 ["unit_price"] = l.line.UnitPriceCents / 100m,
-                ["discount_amount"] = decimal.Round(l.net, 2),
+                ["discount_amount"] = decimal.Round(l.discount, 2),
             }).ToList(),
             ["payments"] = payments.Select(p =>
             {
@@ -1042,8 +1042,8 @@ public sealed class ErpPdv : IDisposable
                 quantity = l.line.Quantity,
                 unit = l.line.Unit,
                 unit_price = l.line.UnitPriceCents / 100m,
-                discount = l.net,
-                total = LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m - l.net,
+                discount = l.discount,
+                total = LineGrossCents(l.line.Quantity, l.line.UnitPriceCents) / 100m - l.discount,
             }),
             payments = payments.Select(p => new
             {
@@ -1289,8 +1289,8 @@ public sealed class ErpPdv : IDisposable
         // With no document passed in, the one saved at the time of the sale is used.
         if (doc is null)
         {
-            using var cx0 = database.Open();
-            doc = Sql.Value(cx0, null, "SELECT consumer_doc FROM erp_sales WHERE local_id=$id", ("$id", localId)) as string;
+            using var cx = database.Open();
+            doc = Sql.Value(cx, null, "SELECT consumer_doc FROM erp_sales WHERE local_id=$id", ("$id", localId)) as string;
         }
 
         try
@@ -1299,19 +1299,19 @@ public sealed class ErpPdv : IDisposable
             // nfce_id is still on record and the duplicate check above prevents a second issue.
             var (id, situation) = await Remote(() => Client.IssueNfceRawAsync(sale.ServerId, doc, ct));
             SaveNfce(localId, string.IsNullOrEmpty(situation) ? "PENDING" : situation, id, null);
-            var doc2 = await Remote(() => Client.NfceDocumentAsync(id, ct));
-            SaveNfce(localId, doc2.Status, doc2.Id, doc2.IsAuthorized ? null : doc2.Message);
-            return doc2;
+            var issued = await Remote(() => Client.NfceDocumentAsync(id, ct));
+            SaveNfce(localId, issued.Status, issued.Id, issued.IsAuthorized ? null : issued.Message);
+            return issued;
         }
         catch (ErpException e) when (!e.IsUnauthorized)
         {
             // Se já tinha uma NFC-e anterior, não sobrescreve a situação real dela pela falha
             // desta tentativa.
-            var sale2 = QueuedSale(localId);
+            var latest = QueuedSale(localId);
             // Without an earlier NFC-e this attempt is recorded as ERROR. With one, its status is
             // kept and only the error message is updated.
-            if (sale2?.NfceId is null) SaveNfce(localId, "ERROR", null, e.Message);
-            else SaveNfce(localId, sale2.NfceStatus ?? "PENDING", sale2.NfceId, e.Message);
+            if (latest?.NfceId is null) SaveNfce(localId, "ERROR", null, e.Message);
+            else SaveNfce(localId, latest.NfceStatus ?? "PENDING", latest.NfceId, e.Message);
             throw;
         }
     }
