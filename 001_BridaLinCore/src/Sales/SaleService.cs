@@ -5,10 +5,9 @@ using BridaLin.Core.Storage;
 namespace BridaLin.Core.Sales;
 
 /// <summary>
-/// Serviço de Vendas (PDV) COMPLETO - U1
-/// Backlog: U1.1 a U1.5
+/// Serviço de Vendas (PDV).
 /// 
-/// Agrega catálogo de produtos (U0), autenticação (U0.1) e persistência offline (U0.5)
+/// Agrega catálogo de produtos, autenticação e persistência offline
 /// para operacionalizar o fluxo comercial in-store.
 /// </summary>
 public sealed class SaleService
@@ -36,7 +35,7 @@ public sealed class SaleService
     /// </summary>
     private long Now => _clock.GetUtcNow().ToUnixTimeSeconds();
 
-    #region 1. Scanner Input & Parsing (U1.1 e U1.2)
+    #region 1. Scanner Input & Parsing
 
     /// <summary>
     /// Processa entrada do usuário com prefixo de quantidade N*barcode.
@@ -296,7 +295,7 @@ public sealed class SaleService
 
     #endregion
 
-    #region 3. Ciclo de Vida da Venda (U1.4 e U1.5)
+    #region 3. Ciclo de Vida da Venda
 
     /// <summary>
     /// Suspende a venda corrente (JSON blob) em estado recuperavel com persistência física por Terminal.

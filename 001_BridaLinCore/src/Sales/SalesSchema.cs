@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace BridaLin.Core.Sales;
 
 /// <summary>
-/// Schema de migração para o Fluxo de Vendas (U1).
+/// Schema de migração para o Fluxo de Vendas.
 /// Adiciona tabelas de persistência de vendas suspensas e atalhos de venda rápida por terminal.
 /// </summary>
 internal static class SalesSchema
