@@ -124,8 +124,6 @@ public sealed class SaleService
 
         var resolved = _catalog.ResolveItem(sale.CompanyId, sale.BranchId, code, qty);
         
-        long discount = 0;
-
         // Sequence is the list count plus one. Cancelled lines are never removed, so sequences
         // stay unique and match the position in the list.
         var item = new SaleItemLine(
@@ -136,7 +134,7 @@ public sealed class SaleService
             Unit: resolved.Unit,
             Quantity: resolved.Quantity,
             UnitPriceCents: resolved.UnitPriceCents,
-            DiscountCents: discount,
+            DiscountCents: 0,
             TotalCents: resolved.TotalCents,
             BarcodeUsed: resolved.BarcodeUsed,
             IsWeighed: resolved.IsWeighed,
@@ -271,11 +269,11 @@ public sealed class SaleService
             throw new UnauthorizedAccessException($"Desconto geral de {pct:N1}% exige autorizacao de supervisor.");
 
         // Update mutable via reflection or rebuild since Sale has init/get properties on record
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.GeneralDiscountCents));
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.GeneralDiscountCents));
         // The stored discount is capped at the subtotal. For example, 12000 requested on 10000
         // stores 10000. The value replaces any earlier general discount rather than adding to it.
         var capped = Math.Min(subtotal, discountCents);
-        field?.SetValue(sale, capped);
+        property?.SetValue(sale, capped);
     }
 
     /// <summary>
@@ -286,11 +284,11 @@ public sealed class SaleService
         if (sale.Status != SaleStatus.OPEN)
             throw new InvalidOperationException("Venda nao esta aberta.");
 
-        var docField = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerDocument));
-        var nameField = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerName));
+        var docProperty = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerDocument));
+        var nameProperty = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerName));
         // Blank values clear the field to null. Other values are stored trimmed.
-        docField?.SetValue(sale, string.IsNullOrWhiteSpace(customerDoc) ? null : customerDoc.Trim());
-        nameField?.SetValue(sale, string.IsNullOrWhiteSpace(customerName) ? null : customerName.Trim());
+        docProperty?.SetValue(sale, string.IsNullOrWhiteSpace(customerDoc) ? null : customerDoc.Trim());
+        nameProperty?.SetValue(sale, string.IsNullOrWhiteSpace(customerName) ? null : customerName.Trim());
     }
 
     #endregion
@@ -419,8 +417,8 @@ public sealed class SaleService
             throw new UnauthorizedAccessException("Cancelamento de venda exige autorizacao expressa de supervisor.");
 
         // The change is made in memory only. Nothing is written to the database.
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
-        field?.SetValue(sale, SaleStatus.CANCELLED);
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
+        property?.SetValue(sale, SaleStatus.CANCELLED);
 
         _access.RecordAudit(sale.TerminalId, sale.CompanyId, sale.BranchId, session.UserId, 
             "SALE_CANCELLED", 
@@ -471,8 +469,8 @@ public sealed class SaleService
         // If RecordSale throws, the status below is never set and the sale stays OPEN.
         var result = store.RecordSale(request, operatorPin);
         
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
-        field?.SetValue(sale, SaleStatus.COMPLETED);
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
+        property?.SetValue(sale, SaleStatus.COMPLETED);
 
         // The audit total is the one returned by the store, not the one computed on the sale.
         _access.RecordAudit(sale.TerminalId, sale.CompanyId, sale.BranchId, sale.OperatorId, 
