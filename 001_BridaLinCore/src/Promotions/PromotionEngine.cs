@@ -204,7 +204,7 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
         // --- Avaliação item a item ---
         // Item rules with a minimum cart total count only once the cart's gross reaches it.
         long cartGross = sale.SubtotalCents;
-        var nLevelPromos = allPromos.Where(p => p.Type == PromotionType.TAKE_N_PAY_M && cartGross >= p.MinCartTotalCents).ToList();
+        var takeNPayMPromos = allPromos.Where(p => p.Type == PromotionType.TAKE_N_PAY_M && cartGross >= p.MinCartTotalCents).ToList();
 
         for (int i = 0; i < sale.Items.Count; i++)
         {
@@ -220,19 +220,19 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             long calculatedItemDiscount = 0;
             Promotion? appliedPromo = null;
 
-            // 1. Checa promoção "Leve N Pague M" (PASSO 5.3)
-            var nLevelPromo = nLevelPromos.FirstOrDefault(p => p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId);
+            // 1. Checa promoção "Leve N Pague M"
+            var takeNPayMPromo = takeNPayMPromos.FirstOrDefault(p => p.TargetType == PromotionTargetType.PRODUCT && p.TargetId == item.ProductId);
             // The TakeN > PayM guard skips rules that would free zero or fewer units. It also
             // keeps TakeN at least 1 whenever PayM is not negative, so the division below never
             // divides by zero.
-            if (nLevelPromo is not null && item.Quantity >= nLevelPromo.TakeN && nLevelPromo.TakeN > nLevelPromo.PayM)
+            if (takeNPayMPromo is not null && item.Quantity >= takeNPayMPromo.TakeN && takeNPayMPromo.TakeN > takeNPayMPromo.PayM)
             {
                 // Para cada N comprado, N - M são isentos
-                int fullSetsCount = (int)decimal.Truncate(item.Quantity / nLevelPromo.TakeN);
-                int freeItemsCount = fullSetsCount * (nLevelPromo.TakeN - nLevelPromo.PayM);
+                int fullSetsCount = (int)decimal.Truncate(item.Quantity / takeNPayMPromo.TakeN);
+                int freeItemsCount = fullSetsCount * (takeNPayMPromo.TakeN - takeNPayMPromo.PayM);
                 
                 calculatedItemDiscount = (long)decimal.Round(freeItemsCount * item.UnitPriceCents, 0, MidpointRounding.AwayFromZero);
-                appliedPromo = nLevelPromo;
+                appliedPromo = takeNPayMPromo;
             }
 
             if (calculatedItemDiscount == 0)
@@ -409,7 +409,7 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
 }
 
 /// <summary>
-/// Schema SQLite com versionamento de esquema local idempotente (PASSO 5.1).
+/// Schema SQLite com versionamento de esquema local idempotente.
 /// </summary>
 internal static class PromotionSchema
 {
