@@ -281,7 +281,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
         long totalCents = (long)decimal.Round(finalQty * price.PriceCents, 0, MidpointRounding.AwayFromZero);
         // The wholesale flag is set only for a real tier above 1 that the quantity has reached. A
         // plain base price never counts.
-        bool isWhole = price.MinQuantity > 1.0m && finalQty >= price.MinQuantity;
+        bool isWholesale = price.MinQuantity > 1.0m && finalQty >= price.MinQuantity;
 
         return new ResolvedProductItem(
             ProductId: product.Id,
@@ -293,7 +293,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             TotalCents: totalCents,
             IsWeighed: product.IsWeighed,
             BarcodeUsed: barcode,
-            IsWholesalePrice: isWhole,
+            IsWholesalePrice: isWholesale,
             IsScaleBarcode: false,
             ScaleDetails: null,
             PriceTableVersion: price.PriceTableVersion,
