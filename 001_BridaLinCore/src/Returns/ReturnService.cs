@@ -52,8 +52,6 @@ public sealed class ReturnService
         var createdAt = reader.GetInt64(4);
         var accessKey = reader.IsDBNull(5) ? null : reader.GetString(5);
         var invoiceNumber = reader.IsDBNull(6) ? (long?)null : reader.GetInt64(6);
-        // No source for this value is read, so the summary always carries a null PDV code.
-        var pdvCode = (string?)null;
 
         // The reader has to be closed before another command runs on the same connection.
         reader.Close();
@@ -67,7 +65,7 @@ public sealed class ReturnService
             shiftId,
             totalCents,
             createdAt,
-            pdvCode,
+            null, // No customer document is read, so the summary always carries null here.
             accessKey,
             invoiceNumber,
             eligibleItems
@@ -144,7 +142,6 @@ public sealed class ReturnService
             if (avail < 0) avail = 0; // safety clamps
 
             // Net refund per unit derived from the line total less its share of the sale's discount
-            var grossUnit = ri.UnitCents;
             seen += ri.TotalCents;
             var discountTotal = grossSum > 0 ? saleDiscount * seen / grossSum - spread : 0L;
             spread += discountTotal;
@@ -161,7 +158,7 @@ public sealed class ReturnService
                 ri.OriginalQty,
                 returned,
                 avail,
-                grossUnit,
+                ri.UnitCents,
                 discountTotal,
                 discUnit
             ));
