@@ -333,7 +333,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             // 0.50200..., shown as 0.502.
             calculatedWeight = decimal.Round((decimal)valCents / price.PriceCents, 3, MidpointRounding.AwayFromZero);
             totalCents = valCents;
-            detail = $"VALOR EMBUTIDO: R$ {(decimal)valCents / 100m:N2} | Peso calc: {calculatedWeight:N3} {product.PrimaryUnit}";
+            detail = $"VALOR EMBUTIDO: R$ {valCents / 100m:N2} | Peso calc: {calculatedWeight:N3} {product.PrimaryUnit}";
         }
         else
         {
@@ -344,7 +344,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             // The label carries the weight, so the total is weight times unit price, rounded half
             // away from zero. For example, 0.750 × 2490 = 1867.5 becomes 1868 cents.
             totalCents = (long)decimal.Round(weightKg * price.PriceCents, 0, MidpointRounding.AwayFromZero);
-            detail = $"PESO EMBUTIDO: {weightKg:N3} {product.PrimaryUnit} | Total calc: R$ {(decimal)totalCents / 100m:N2}";
+            detail = $"PESO EMBUTIDO: {weightKg:N3} {product.PrimaryUnit} | Total calc: R$ {totalCents / 100m:N2}";
         }
 
         return new ResolvedProductItem(

@@ -356,7 +356,7 @@ VALUES($id, $cid, $sid, $t, $doc, $disc, $now)",
             // discounts gives a base of 8500, and a 10% coupon on it gives 850.
             long purchaseBase = gross - totalItemDiscount;
             if (purchaseBase < coupon.MinPurchaseCents)
-                throw new InvalidOperationException($"Valor da compra (R$ {(decimal)purchaseBase / 100m:N2}) e inferior ao minimo exigido pelo cupom (R$ {(decimal)coupon.MinPurchaseCents / 100m:N2}).");
+                throw new InvalidOperationException($"Valor da compra (R$ {purchaseBase / 100m:N2}) e inferior ao minimo exigido pelo cupom (R$ {coupon.MinPurchaseCents / 100m:N2}).");
 
             // A percent coupon takes precedence, and the fixed amount is used only when the
             // percent is zero.

@@ -494,15 +494,15 @@ public sealed class ReturnService
             // description fit on one line.
             var desc = item.Eligible.Description.Length > 28 ? item.Eligible.Description.Substring(0, 28) : item.Eligible.Description;
             sb.AppendLine($"{item.In.ProductId.PadRight(8)} {desc}");
-            var qtyLine = $"  Qtd: {item.In.QuantityToReturn:N3} x R$ {(decimal)item.Eligible.NetUnitRefundCents / 100m:N2}";
+            var qtyLine = $"  Qtd: {item.In.QuantityToReturn:N3} x R$ {item.Eligible.NetUnitRefundCents / 100m:N2}";
             // The left padding pushes the line total to the right so the whole line fills 48
             // columns.
-            var totalText = $"R$ {(decimal)item.Refund / 100m:N2}".PadLeft(48 - qtyLine.Length);
+            var totalText = $"R$ {item.Refund / 100m:N2}".PadLeft(48 - qtyLine.Length);
             sb.AppendLine($"{qtyLine}{totalText}");
         }
 
         sb.AppendLine(lineSep);
-        sb.AppendLine($"TOTAL REEMBOLSADO:   R$ {(decimal)totalRefundCents / 100m:N2}");
+        sb.AppendLine($"TOTAL REEMBOLSADO:   R$ {totalRefundCents / 100m:N2}");
         sb.AppendLine($"FORMA DE REEMBOLSO:  {input.RefundMethod}");
         sb.AppendLine($"MOTIVO:              {input.Reason}");
 
@@ -511,7 +511,7 @@ public sealed class ReturnService
             sb.AppendLine(separator);
             sb.AppendLine("VALE-CRÉDITO GERADO PARA PRÓXIMAS COMPRAS:");
             sb.AppendLine($"CÓDIGO: {voucherCode}");
-            sb.AppendLine($"VALOR:  R$ {(decimal)totalRefundCents / 100m:N2}");
+            sb.AppendLine($"VALOR:  R$ {totalRefundCents / 100m:N2}");
             // The expiry printed here comes from the local clock and can differ slightly from the
             // stored expires_at.
             sb.AppendLine($"VALIDADE: 30 DIAS (até {DateTime.Now.AddDays(30):dd/MM/yyyy})");
