@@ -141,7 +141,7 @@ namespace BridaLin.Core.Customers
         }
 
         // ==================================================================
-        // 2. ORÇAMENTOS E PEDIDOS — CONTROLe anti-FATURAMENTO DUPLO
+        // 2. ORÇAMENTOS E PEDIDOS — CONTROLE ANTI-FATURAMENTO DUPLO
         // ==================================================================
         public void SaveOrder(SalesOrderRecord order)
         {
