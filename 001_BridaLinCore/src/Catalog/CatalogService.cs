@@ -281,7 +281,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
         long totalCents = (long)decimal.Round(finalQty * price.PriceCents, 0, MidpointRounding.AwayFromZero);
         // The wholesale flag is set only for a real tier above 1 that the quantity has reached. A
         // plain base price never counts.
-        bool isWhole = price.MinQuantity > 1.0m && finalQty >= price.MinQuantity;
+        bool isWholesale = price.MinQuantity > 1.0m && finalQty >= price.MinQuantity;
 
         return new ResolvedProductItem(
             ProductId: product.Id,
@@ -293,7 +293,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             TotalCents: totalCents,
             IsWeighed: product.IsWeighed,
             BarcodeUsed: barcode,
-            IsWholesalePrice: isWhole,
+            IsWholesalePrice: isWholesale,
             IsScaleBarcode: false,
             ScaleDetails: null,
             PriceTableVersion: price.PriceTableVersion,
@@ -333,7 +333,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             // 0.50200..., shown as 0.502.
             calculatedWeight = decimal.Round((decimal)valCents / price.PriceCents, 3, MidpointRounding.AwayFromZero);
             totalCents = valCents;
-            detail = $"VALOR EMBUTIDO: R$ {(decimal)valCents / 100m:N2} | Peso calc: {calculatedWeight:N3} {product.PrimaryUnit}";
+            detail = $"VALOR EMBUTIDO: R$ {valCents / 100m:N2} | Peso calc: {calculatedWeight:N3} {product.PrimaryUnit}";
         }
         else
         {
@@ -344,7 +344,7 @@ WHERE barcode=$bar AND company_id=$c AND branch_id=$b",
             // The label carries the weight, so the total is weight times unit price, rounded half
             // away from zero. For example, 0.750 × 2490 = 1867.5 becomes 1868 cents.
             totalCents = (long)decimal.Round(weightKg * price.PriceCents, 0, MidpointRounding.AwayFromZero);
-            detail = $"PESO EMBUTIDO: {weightKg:N3} {product.PrimaryUnit} | Total calc: R$ {(decimal)totalCents / 100m:N2}";
+            detail = $"PESO EMBUTIDO: {weightKg:N3} {product.PrimaryUnit} | Total calc: R$ {totalCents / 100m:N2}";
         }
 
         return new ResolvedProductItem(

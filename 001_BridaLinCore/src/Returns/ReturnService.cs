@@ -52,8 +52,6 @@ public sealed class ReturnService
         var createdAt = reader.GetInt64(4);
         var accessKey = reader.IsDBNull(5) ? null : reader.GetString(5);
         var invoiceNumber = reader.IsDBNull(6) ? (long?)null : reader.GetInt64(6);
-        // No source for this value is read, so the summary always carries a null PDV code.
-        var pdvCode = (string?)null;
 
         // The reader has to be closed before another command runs on the same connection.
         reader.Close();
@@ -67,7 +65,7 @@ public sealed class ReturnService
             shiftId,
             totalCents,
             createdAt,
-            pdvCode,
+            null, // No customer document is read, so the summary always carries null here.
             accessKey,
             invoiceNumber,
             eligibleItems
@@ -144,7 +142,6 @@ public sealed class ReturnService
             if (avail < 0) avail = 0; // safety clamps
 
             // Net refund per unit derived from the line total less its share of the sale's discount
-            var grossUnit = ri.UnitCents;
             seen += ri.TotalCents;
             var discountTotal = grossSum > 0 ? saleDiscount * seen / grossSum - spread : 0L;
             spread += discountTotal;
@@ -161,7 +158,7 @@ public sealed class ReturnService
                 ri.OriginalQty,
                 returned,
                 avail,
-                grossUnit,
+                ri.UnitCents,
                 discountTotal,
                 discUnit
             ));
@@ -497,15 +494,15 @@ public sealed class ReturnService
             // description fit on one line.
             var desc = item.Eligible.Description.Length > 28 ? item.Eligible.Description.Substring(0, 28) : item.Eligible.Description;
             sb.AppendLine($"{item.In.ProductId.PadRight(8)} {desc}");
-            var qtyLine = $"  Qtd: {item.In.QuantityToReturn:N3} x R$ {(decimal)item.Eligible.NetUnitRefundCents / 100m:N2}";
+            var qtyLine = $"  Qtd: {item.In.QuantityToReturn:N3} x R$ {item.Eligible.NetUnitRefundCents / 100m:N2}";
             // The left padding pushes the line total to the right so the whole line fills 48
             // columns.
-            var totalText = $"R$ {(decimal)item.Refund / 100m:N2}".PadLeft(48 - qtyLine.Length);
+            var totalText = $"R$ {item.Refund / 100m:N2}".PadLeft(48 - qtyLine.Length);
             sb.AppendLine($"{qtyLine}{totalText}");
         }
 
         sb.AppendLine(lineSep);
-        sb.AppendLine($"TOTAL REEMBOLSADO:   R$ {(decimal)totalRefundCents / 100m:N2}");
+        sb.AppendLine($"TOTAL REEMBOLSADO:   R$ {totalRefundCents / 100m:N2}");
         sb.AppendLine($"FORMA DE REEMBOLSO:  {input.RefundMethod}");
         sb.AppendLine($"MOTIVO:              {input.Reason}");
 
@@ -514,7 +511,7 @@ public sealed class ReturnService
             sb.AppendLine(separator);
             sb.AppendLine("VALE-CRÉDITO GERADO PARA PRÓXIMAS COMPRAS:");
             sb.AppendLine($"CÓDIGO: {voucherCode}");
-            sb.AppendLine($"VALOR:  R$ {(decimal)totalRefundCents / 100m:N2}");
+            sb.AppendLine($"VALOR:  R$ {totalRefundCents / 100m:N2}");
             // The expiry printed here comes from the local clock and can differ slightly from the
             // stored expires_at.
             sb.AppendLine($"VALIDADE: 30 DIAS (até {DateTime.Now.AddDays(30):dd/MM/yyyy})");

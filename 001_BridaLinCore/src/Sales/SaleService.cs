@@ -5,10 +5,9 @@ using BridaLin.Core.Storage;
 namespace BridaLin.Core.Sales;
 
 /// <summary>
-/// Serviço de Vendas (PDV) COMPLETO - U1
-/// Backlog: U1.1 a U1.5
+/// Serviço de Vendas (PDV).
 /// 
-/// Agrega catálogo de produtos (U0), autenticação (U0.1) e persistência offline (U0.5)
+/// Agrega catálogo de produtos, autenticação e persistência offline
 /// para operacionalizar o fluxo comercial in-store.
 /// </summary>
 public sealed class SaleService
@@ -36,7 +35,7 @@ public sealed class SaleService
     /// </summary>
     private long Now => _clock.GetUtcNow().ToUnixTimeSeconds();
 
-    #region 1. Scanner Input & Parsing (U1.1 e U1.2)
+    #region 1. Scanner Input & Parsing
 
     /// <summary>
     /// Processa entrada do usuário com prefixo de quantidade N*barcode.
@@ -125,8 +124,6 @@ public sealed class SaleService
 
         var resolved = _catalog.ResolveItem(sale.CompanyId, sale.BranchId, code, qty);
         
-        long discount = 0;
-
         // Sequence is the list count plus one. Cancelled lines are never removed, so sequences
         // stay unique and match the position in the list.
         var item = new SaleItemLine(
@@ -137,7 +134,7 @@ public sealed class SaleService
             Unit: resolved.Unit,
             Quantity: resolved.Quantity,
             UnitPriceCents: resolved.UnitPriceCents,
-            DiscountCents: discount,
+            DiscountCents: 0,
             TotalCents: resolved.TotalCents,
             BarcodeUsed: resolved.BarcodeUsed,
             IsWeighed: resolved.IsWeighed,
@@ -272,11 +269,11 @@ public sealed class SaleService
             throw new UnauthorizedAccessException($"Desconto geral de {pct:N1}% exige autorizacao de supervisor.");
 
         // Update mutable via reflection or rebuild since Sale has init/get properties on record
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.GeneralDiscountCents));
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.GeneralDiscountCents));
         // The stored discount is capped at the subtotal. For example, 12000 requested on 10000
         // stores 10000. The value replaces any earlier general discount rather than adding to it.
         var capped = Math.Min(subtotal, discountCents);
-        field?.SetValue(sale, capped);
+        property?.SetValue(sale, capped);
     }
 
     /// <summary>
@@ -287,16 +284,16 @@ public sealed class SaleService
         if (sale.Status != SaleStatus.OPEN)
             throw new InvalidOperationException("Venda nao esta aberta.");
 
-        var docField = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerDocument));
-        var nameField = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerName));
+        var docProperty = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerDocument));
+        var nameProperty = typeof(CurrentSale).GetProperty(nameof(CurrentSale.CustomerName));
         // Blank values clear the field to null. Other values are stored trimmed.
-        docField?.SetValue(sale, string.IsNullOrWhiteSpace(customerDoc) ? null : customerDoc.Trim());
-        nameField?.SetValue(sale, string.IsNullOrWhiteSpace(customerName) ? null : customerName.Trim());
+        docProperty?.SetValue(sale, string.IsNullOrWhiteSpace(customerDoc) ? null : customerDoc.Trim());
+        nameProperty?.SetValue(sale, string.IsNullOrWhiteSpace(customerName) ? null : customerName.Trim());
     }
 
     #endregion
 
-    #region 3. Ciclo de Vida da Venda (U1.4 e U1.5)
+    #region 3. Ciclo de Vida da Venda
 
     /// <summary>
     /// Suspende a venda corrente (JSON blob) em estado recuperavel com persistência física por Terminal.
@@ -420,8 +417,8 @@ public sealed class SaleService
             throw new UnauthorizedAccessException("Cancelamento de venda exige autorizacao expressa de supervisor.");
 
         // The change is made in memory only. Nothing is written to the database.
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
-        field?.SetValue(sale, SaleStatus.CANCELLED);
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
+        property?.SetValue(sale, SaleStatus.CANCELLED);
 
         _access.RecordAudit(sale.TerminalId, sale.CompanyId, sale.BranchId, session.UserId, 
             "SALE_CANCELLED", 
@@ -472,8 +469,8 @@ public sealed class SaleService
         // If RecordSale throws, the status below is never set and the sale stays OPEN.
         var result = store.RecordSale(request, operatorPin);
         
-        var field = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
-        field?.SetValue(sale, SaleStatus.COMPLETED);
+        var property = typeof(CurrentSale).GetProperty(nameof(CurrentSale.Status));
+        property?.SetValue(sale, SaleStatus.COMPLETED);
 
         // The audit total is the one returned by the store, not the one computed on the sale.
         _access.RecordAudit(sale.TerminalId, sale.CompanyId, sale.BranchId, sale.OperatorId, 
