@@ -39,7 +39,7 @@ public class CustomerTests
 
         customers.SaveOrder(new SalesOrderRecord("PED-1", "1001", C, B, "CLI-1", "Maria Cliente", "12345678909", "APPROVED",
             10000, 0, 10000, null, 0, null, [new("PI-1", "PED-1", "P1", "Arroz Tipo 1 5kg", 4, 2500, 0, 10000)]));
-        var order = customers.FindApprovedOrder(" 1001 ")!;
+        var order = customers.FindOrder(" 1001 ")!;
         var line = Assert.Single(order.Items);
 
         // The till sells what the order holds, then bills the order to that sale.
@@ -51,7 +51,7 @@ public class CustomerTests
         var recorded = sales.CompleteSale(sale, new OfflineStore(store.Database, store.Vault), TestStore.OperatorPin, "crediario");
         customers.BillOrderToSale(order.Id, sale.Id);
         Assert.Throws<InvalidOperationException>(() => customers.BillOrderToSale(order.Id, "OUTRA-VENDA"));
-        Assert.Equal(("BILLED", sale.Id), (customers.FindApprovedOrder("PED-1")!.Status, customers.FindApprovedOrder("PED-1")!.BilledSaleId));
+        Assert.Equal(("BILLED", sale.Id), (customers.FindOrder("PED-1")!.Status, customers.FindOrder("PED-1")!.BilledSaleId));
 
         var loaded = customers.GetCustomerById("CLI-1")!;
         var titles = customers.CreateInstallmentTitles("CLI-1", sale.Id, recorded.TotalCents, 3);

@@ -198,7 +198,7 @@ namespace BridaLin.Core.Customers
                 cItem.Parameters.AddWithValue("@pid", item.ProductId);
                 cItem.Parameters.AddWithValue("@desc", item.Description);
                 // Quantity is stored as a double and read back through Convert.ToDecimal in
-                // FindApprovedOrder.
+                // FindOrder.
                 cItem.Parameters.AddWithValue("@qty", (double)item.Quantity);
                 cItem.Parameters.AddWithValue("@unit", item.UnitPriceCents);
                 cItem.Parameters.AddWithValue("@disc", item.DiscountCents);
@@ -213,7 +213,7 @@ namespace BridaLin.Core.Customers
         /// Returns the first matching row in any status. Order number and id are both compared to
         /// the same trimmed text.
         /// </summary>
-        public SalesOrderRecord? FindApprovedOrder(string orderNumberOrId)
+        public SalesOrderRecord? FindOrder(string orderNumberOrId)
         {
             using var conn = _database.Open();
             using var command = conn.CreateCommand();
