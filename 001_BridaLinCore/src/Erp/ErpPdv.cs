@@ -833,10 +833,10 @@ public sealed class ErpPdv : IDisposable
             ORDER BY p.description LIMIT $n
             """, ("$c", CompanyId), ("$b", BranchId), ("$q", like), ("$n", limit));
         using var r = cmd.ExecuteReader();
-        var list = new List<(string, string, string, long, string?)>();
+        var list = new List<(string id, string desc, string unit, long priceCents, string? barcode)>();
         while (r.Read()) list.Add((r.GetString(0), r.GetString(1), r.GetString(2), r.GetInt64(3), r.IsDBNull(4) ? null : r.GetString(4)));
         // An internal code is shown without its "COD:" prefix.
-        return [.. list.Select(l => l.Item5 is { } b && b.StartsWith("COD:", StringComparison.Ordinal) ? l with { Item5 = b[4..] } : l)];
+        return [.. list.Select(l => l.barcode is { } b && b.StartsWith("COD:", StringComparison.Ordinal) ? l with { barcode = b[4..] } : l)];
     }
 
     // ------------------------------------------------------------------ venda
