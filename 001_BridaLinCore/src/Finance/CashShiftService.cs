@@ -42,7 +42,7 @@ public sealed class CashShiftService
         using var conn = db.Open();
         using var tx = conn.BeginTransaction();
 
-        // Already open?
+        // 1 – Already open?
         object? existing = Offline.Sql.Value(conn, tx,
             "SELECT COUNT(*) FROM cash_shifts_v2\n" +
             "WHERE terminal_id=$t AND status IN ('OPEN','REOPENED')", ("$t", terminalId));
@@ -52,7 +52,7 @@ public sealed class CashShiftService
         if ((long?)existing > 0)
             throw new InvalidOperationException("Ja existe um turno de caixa aberto neste terminal. Faca o fechamento antes de iniciar um novo.");
 
-        // Create shift
+        // 2 – Create shift
         string shiftId = Guid.NewGuid().ToString();
 
         Offline.Sql.Run(conn, tx,
@@ -68,7 +68,7 @@ public sealed class CashShiftService
             "VALUES($id, $t, $op, $now, NULL)",
             ("$id", shiftId), ("$t", terminalId), ("$op", session.UserId), ("$now", Now));
 
-        // Opening movement (fundo de troco inicial)
+        // 3 – Opening movement (fundo de troco inicial)
         string initMovId = Guid.NewGuid().ToString();
         // The opening fund is recorded as a CASH movement so that it appears in the movement list.
         // A fund of zero is accepted.
@@ -83,7 +83,7 @@ public sealed class CashShiftService
             ("$op", session.UserId), ("$amt", initialFundCents),
             ("$reason", "Fundo de Troco Inicial"), ("$now", Now));
 
-        // Sync event + audit
+        // 4 – Sync event + audit
         string syncId = Guid.NewGuid().ToString();
         string payload = JsonSerializer.Serialize(new { shiftId, terminalId, companyId = info.CompanyId, branchId = info.BranchId, operatorId = session.UserId, openedAt = Now, initialFundCents });
         // The hash is taken over the exact serialized string stored beside it.

@@ -39,7 +39,7 @@ public static class DanfeReceiptFormatter
         }
         string formattedKey = formattedKeyBuilder.ToString();
 
-        // Cabeçalho Emitente
+        // 1. Cabeçalho Emitente
         sb.AppendLine(divider);
         // TradeName falls back to LegalName only when it is null.
         sb.AppendLine(Center(input.Config.TradeName ?? input.Config.LegalName, 48));
@@ -49,7 +49,7 @@ public static class DanfeReceiptFormatter
         sb.AppendLine(Center($"{input.Config.StateUf} - CEP: {input.Config.PostalCode}", 48));
         sb.AppendLine(divider);
 
-        // Título DANFE
+        // 2. Título DANFE
         sb.AppendLine(Center("DANFE NFC-e", 48));
         sb.AppendLine(Center("Documento Auxiliar da Nota Fiscal de Consumidor Eletrônica", 48));
         sb.AppendLine(Center("NÃO PERMITE APROVEITAMENTO DE CRÉDITO DE ICMS", 48));
@@ -64,12 +64,12 @@ public static class DanfeReceiptFormatter
         }
         sb.AppendLine(subDivider);
 
-        // Cabeçalho da Tabela de Itens
+        // 3. Cabeçalho da Tabela de Itens
         sb.AppendLine("#   CODIGO   DESCRICAO");
         sb.AppendLine("    QTD x VL.UNIT (R$)                  TOTAL (R$)");
         sb.AppendLine(subDivider);
 
-        // Itens
+        // 4. Itens
         long subtotalCents = 0;
         long totalDiscountCents = 0;
 
@@ -106,7 +106,7 @@ public static class DanfeReceiptFormatter
 
         sb.AppendLine(subDivider);
 
-        // Totais
+        // 5. Totais
         long totalPayCents = Math.Max(0, subtotalCents - totalDiscountCents);
         sb.AppendLine(FormatLine("QTD. TOTAL DE ITENS:", input.Items.Count.ToString(), 48));
         sb.AppendLine(FormatLine("SUBTOTAL:", $"R$ {subtotalCents / 100m:N2}", 48));
@@ -117,7 +117,7 @@ public static class DanfeReceiptFormatter
         sb.AppendLine(FormatLine("VALOR TOTAL A PAGAR:", $"R$ {totalPayCents / 100m:N2}", 48));
         sb.AppendLine(subDivider);
 
-        // Pagamento
+        // 6. Pagamento
         sb.AppendLine("FORMA DE PAGAMENTO                    VALOR PAGO (R$)");
         long totalChangeCents = 0;
         foreach (var pay in input.Payments)
@@ -146,12 +146,12 @@ public static class DanfeReceiptFormatter
         }
         sb.AppendLine(subDivider);
 
-        // Tributos (Lei 12.741/2012)
+        // 7. Tributos (Lei 12.741/2012)
         sb.AppendLine(Center("Informacao dos Tributos Totais Incidentes", 48));
         sb.AppendLine(Center("(Lei Federal 12.741/2012): R$ 0,00", 48));
         sb.AppendLine(subDivider);
 
-        // Identificação do Consumidor
+        // 8. Identificação do Consumidor
         if (!string.IsNullOrWhiteSpace(input.CustomerCpfOrCnpj))
         {
             sb.AppendLine(Center($"CONSUMIDOR: CPF/CNPJ {input.CustomerCpfOrCnpj}", 48));
@@ -166,7 +166,7 @@ public static class DanfeReceiptFormatter
         }
         sb.AppendLine(subDivider);
 
-        // Identificação da Nota
+        // 9. Identificação da Nota
         sb.AppendLine(Center($"NFC-e Serie {invoice.Series}  Nro {invoice.Number:D9}", 48));
         // IssuedAt is Unix seconds, and FromUnixTimeSeconds yields offset zero, so the time is
         // printed in UTC.
@@ -177,7 +177,7 @@ public static class DanfeReceiptFormatter
         sb.AppendLine(Center(formattedKey, 48));
         sb.AppendLine(subDivider);
 
-        // Autorização
+        // 10. Autorização
         if (!string.IsNullOrWhiteSpace(invoice.ProtocolNumber))
         {
             sb.AppendLine(Center($"Protocolo de Autorizacao: {invoice.ProtocolNumber}", 48));
@@ -190,7 +190,7 @@ public static class DanfeReceiptFormatter
             sb.AppendLine(Center("Transmissao obrigatoria em ate 24 horas", 48));
         }
 
-        // QR Code de Leitura Impressa
+        // 11. QR Code de Leitura Impressa
         sb.AppendLine(Center("Consulta via leitor de QR Code:", 48));
         sb.AppendLine(Center(invoice.QrCodeUrl, 48));
         sb.AppendLine(divider);
